@@ -11,7 +11,6 @@ namespace Fraccionamiento.Controllers
 {
     public partial class AdministracionController : ControllerBase
     {
-        private readonly DataDBContext db = new DataDBContext();
 
         /// <summary>
         /// Lista de respuestas para el flujo asignar representante

@@ -1,9 +1,7 @@
 using Fraccionamiento.Classes;
 using Fraccionamiento.Models;
-using Fraccionamiento.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -15,7 +13,6 @@ namespace Fraccionamiento.Controllers
 {
   public partial class AdministracionController: ControllerBase
   {
-    private readonly DataDBContext db;
 
 	[HttpPost("[action]")]
     public async Task<ActionResult> EliminarRepresentante([FromBody] Classes.Message Body)

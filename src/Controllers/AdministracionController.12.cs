@@ -15,7 +15,6 @@ using Fraccionamiento.Models;
 namespace Fraccionamiento.Controllers{
     public partial class AdministracionController : ControllerBase{
 
-        private readonly DataDBContext db;
 
         [HttpPost("[action]")]
         public async Task<ActionResult> ConsultarDomicilio([FromBody] Message Body){

@@ -11,7 +11,6 @@ namespace Fraccionamiento.Controllers;
 
 public partial class AdministracionController : ControllerBase
 {
-    private readonly DataDBContext db;
     
     [HttpPost("[action]")]
     public async Task<ActionResult> ActualizarMorosidadDomicilio([FromBody] Message Body)

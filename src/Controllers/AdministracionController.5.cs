@@ -1,7 +1,6 @@
 using System.Net.Mail;
 using System.Security.Claims;
 using Fraccionamiento.Classes;
-using Fraccionamiento.Data;
 using Fraccionamiento.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

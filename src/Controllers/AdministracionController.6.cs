@@ -11,7 +11,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Net.Mail;
 using Fraccionamiento.Classes;
 using Fraccionamiento.Models;
-using Fraccionamiento.Data;
 using Microsoft.AspNetCore.Hosting;
 using QRCoder;
 using static Fraccionamiento.Classes.Return;

@@ -1,5 +1,4 @@
 using Fraccionamiento.Classes;
-using Fraccionamiento.Classes.Binding;
 using Fraccionamiento.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

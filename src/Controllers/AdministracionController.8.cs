@@ -9,7 +9,6 @@ namespace Fraccionamiento.Controllers
 {
     public partial class AdministracionController : ControllerBase
     {
-        private readonly DataDBContext db = new();
         #region Eliminar_Residente
 
         [HttpPost("[action]")]

@@ -24,6 +24,11 @@ namespace Fraccionamiento.Controllers
     {
         private readonly DataDBContext db;
 
+        public AdministracionController(DataDBContext context)
+        {
+            db = context;
+        }
+
         #region EliminarVehiculo
         [HttpPost("[action]")]
         public async Task<ActionResult> EliminarVehiculo([FromBody] Classes.Message Body)

@@ -1,6 +1,5 @@
 using Fraccionamiento.Classes;
 using Fraccionamiento.Models;
-using Fraccionamiento.Utils;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.EntityFrameworkCore;
@@ -11,6 +10,13 @@ namespace Fraccionamiento.Controllers
     [ApiController]
     public partial class ResidentesController : ControllerBase
     {
+        private readonly DataDBContext db;
+
+        public ResidentesController(DataDBContext context)
+        {
+            db = context;
+        }
+
         [HttpPost("[action]")]
         public async Task<ActionResult> Consultar_Domicilio([FromBody]Classes.Message Body)
         {

@@ -56,7 +56,7 @@ namespace Fraccionamiento.Controllers
             List<T_Domicilios_Residentes> Residentes = ListTask.Result;
 
             // With no home list, every retrieved resident becomes an option. Otherwise only
-            // residents whose DoResDomicilio is in the list are kept, in retrieval order.
+            // residents whose Domicilio_ID is in the list are kept, in retrieval order.
             if (GLDomicilios.Count == 0)
             {
                 // Both branches build the same option markup; the endpoint check does not change
@@ -67,11 +67,11 @@ namespace Fraccionamiento.Controllers
                     {
                         Options.Add(new Return.Entry._List._Options
                         {
-                            Value = item.DoResId.ToString(),
-                            Text = item.Residente,
+                            Value = item.ID.ToString(),
+                            Text = item.Nombre,
                             Icon = "private/img/user_portrait_72009-512.png",
                             SubText = item.Domicilio + "<br />" +
-                                      "<i class=\"fa-solid fa-house-chimney-user\"></i> " + item.TiResNombre
+                                      "<i class=\"fa-solid fa-house-chimney-user\"></i> " + item.Tipo
                         });
                     }
                 }
@@ -81,10 +81,10 @@ namespace Fraccionamiento.Controllers
                     {
                         Options.Add(new Return.Entry._List._Options
                         {
-                            Value = item.DoResId.ToString(),
-                            Text = item.Residente,
+                            Value = item.ID.ToString(),
+                            Text = item.Nombre,
                             Icon = "private/img/user_portrait_72009-512.png",
-                            SubText = item.Domicilio + "<br /><i class=\"fa-solid fa-house-chimney-user\"></i> " + item.TiResNombre
+                            SubText = item.Domicilio + "<br /><i class=\"fa-solid fa-house-chimney-user\"></i> " + item.Tipo
                         });
                     }
                 }
@@ -97,7 +97,7 @@ namespace Fraccionamiento.Controllers
                 {
                     // Contains is a linear scan of GLDomicilios for each resident, which is fine
                     // for short home lists.
-                    if (!GLDomicilios.Contains(item.DoResDomicilio))
+                    if (!GLDomicilios.Contains(item.Domicilio_ID))
                     {
                         continue;
                     }
@@ -109,16 +109,16 @@ namespace Fraccionamiento.Controllers
                 {
                     Options.Add(new Return.Entry._List._Options
                     {
-                        Value = item.DoResId.ToString(),
-                        Text = item.Residente,
+                        Value = item.ID.ToString(),
+                        Text = item.Nombre,
                         Icon = "private/img/user_portrait_72009-512.png",
-                        SubText = item.Domicilio + "<br /><i class=\"fa-solid fa-house-chimney-user\"></i> " + item.TiResNombre
+                        SubText = item.Domicilio + "<br /><i class=\"fa-solid fa-house-chimney-user\"></i> " + item.Tipo
                     });
                 }
             }
 
             // Checkbox on header and footer lets the selection screen pick multiple residents;
-            // Value carries DoResId as the selected key.
+            // Value carries the resident ID as the selected key.
             dynamic Entry = new
             {
                 _List = new

@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
 namespace Fraccionamiento.Models;
 
 /// <summary>
@@ -11,4 +13,10 @@ public class T_Domicilios_Residentes
     public string Celular { get; set; }
     public string Correo { get; set; }
     public string Tipo { get; set; }
+
+    /// <summary>
+    /// The house's street and number as text; no column holds it (Functions.RetrieveList fills it).
+    /// </summary>
+    [NotMapped]
+    public string Domicilio { get; set; }
 }
