@@ -225,11 +225,11 @@ namespace Fraccionamiento.Controllers
                     if (Body.Text == "Eliminar") {
                         Options.Add(new Return.Entry._List._Options
                         {
-                            Text="Si"
+                            Value="Si"
                         });
                         Options.Add(new Return.Entry._List._Options
                         {
-                            Text = "No"
+                            Value = "No"
                         });
           Response_Api.Question = new Return.Entry
                         {

@@ -398,11 +398,11 @@ namespace Fraccionamiento.Controllers
                     {
                         Options.Add(new Classes.Return.Entry._List._Options
                         {
-                            Text = "Si"
+                            Value = "Si"
                         });
                         Options.Add(new Classes.Return.Entry._List._Options
                         {
-                            Text = "No"
+                            Value = "No"
                         });
 
                         Response_Api.Question = new Classes.Return.Entry()

@@ -320,12 +320,12 @@ namespace Fraccionamiento.Controllers
                     {
                         Options.Add(new Entry._List._Options
                             {
-                                Text = "Si"
+                                Value = "Si"
                             });
 
                             Options.Add(new Entry._List._Options
                             {
-                                Text = "No"
+                                Value = "No"
                             });
                         Response_Api.Question = new Entry
                         {
