@@ -18,6 +18,8 @@ public class ApiFixture : IDisposable
 
     public ApiFixture()
     {
+        // Set before anything opens the database, as Program sets it at start.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         var server = Environment.GetEnvironmentVariable("TEST_DATADB") ?? "Host=localhost;Username=postgres;Password=postgres";
         Environment.SetEnvironmentVariable("ConnectionStrings__DataDB", $"{server};Database=fraccionamiento_test_{Environment.ProcessId}");
         using (var db = new DataDBContext()) db.Database.EnsureDeleted();

@@ -1,16 +1,8 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Fraccionamiento.Models;
 using Xunit;
 
 namespace Fraccionamiento.Tests;
-
-static class LegacyTimestamps
-{
-    /// <summary>ApiFixture opens the database before Program sets this switch; set it first, as the program runs.</summary>
-    [ModuleInitializer]
-    internal static void Set() => AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
-}
 
 [Collection("api")]
 public class RepresentantesDirectorioTests(ApiFixture api)
