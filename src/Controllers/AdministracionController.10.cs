@@ -129,9 +129,9 @@ namespace Fraccionamiento.Controllers
 
                         Response_Api.Question = new Return.Entry()
                         {
-                            List = new Return.Entry._List
+                            Input = new Return.Entry._Input()
                             {
-                                Options = Options
+                                Text = new Return.Entry._Input._Text() { Placeholder = "Ejemplo usuario@micuenta.com" }
                             }
                         };
                         Answers.Add(new Return.Message()

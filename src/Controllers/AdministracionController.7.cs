@@ -443,16 +443,13 @@ namespace Fraccionamiento.Controllers
                     // message below and repeats step 4.
                     if (Body.Text == "Eliminar")
                     {
-                        // These two options set Text instead of Value, unlike the other Si/No
-                        // lists in this flow. Step 6 compares Body.Text with "Si", so whatever the
-                        // client sends back for this option has to equal "Si".
                         Options.Add(new Return.Entry._List._Options
                         {
-                            Text = "Si"
+                            Value = "Si"
                         });
                         Options.Add(new Return.Entry._List._Options
                         {
-                            Text = "No"
+                            Value = "No"
                         });
 
                         Response_Api.Question = new Return.Entry
