@@ -18,6 +18,8 @@ public class ApiFixture : IDisposable
 
     public ApiFixture()
     {
+        // Npgsql reads this once, at its first use in the process: set it before EnsureDeleted below, as Program does.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         var server = Environment.GetEnvironmentVariable("TEST_DATADB") ?? "Host=localhost;Username=postgres;Password=postgres";
         Environment.SetEnvironmentVariable("ConnectionStrings__DataDB", $"{server};Database=fraccionamiento_test_{Environment.ProcessId}");
         using (var db = new DataDBContext()) db.Database.EnsureDeleted();
