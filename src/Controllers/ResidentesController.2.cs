@@ -1,8 +1,5 @@
 using Fraccionamiento.Classes;
 using Fraccionamiento.DB;
-using Fraccionamiento.DB.Entity.Residentes;
-using Fraccionamiento.DB.Entity.Reportes;
-using Fraccionamiento.DB.Entity.Residencias;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -14,7 +11,6 @@ using System.Linq.Expressions;
 using System.Net.Mail;
 using System.Security.Claims;
 using System.Security.Cryptography;
-using static Fraccionamiento.Classes.DifinedTypes;
 
 namespace Fraccionamiento.Controllers
 {
