@@ -18,6 +18,7 @@ public class ApiFixture : IDisposable
 
     public ApiFixture()
     {
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true); // as Program.cs does, before Npgsql is first used here
         var server = Environment.GetEnvironmentVariable("TEST_DATADB") ?? "Host=localhost;Username=postgres;Password=postgres";
         Environment.SetEnvironmentVariable("ConnectionStrings__DataDB", $"{server};Database=fraccionamiento_test_{Environment.ProcessId}");
         using (var db = new DataDBContext()) db.Database.EnsureDeleted();
