@@ -1350,7 +1350,7 @@ namespace Fraccionamiento.Controllers
 
 
                     //En caso de estar dentro de los horarios reestricitvos procedemos a enviar mensaje de aviso de hora restringida y volvemos a preguntar el tipo de visita
-                    if (DateTime.Now < fecha_ingreso_inicio && DateTime.Now > fecha_ingreso_final)
+                    if (DateTime.Now < fecha_ingreso_inicio || DateTime.Now > fecha_ingreso_final)
                     {
                         //Agregaremos un mensaje a la lista de mensajes que enviaremos posteriormente
                         Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "Ingreso no permitido por horario fuera de tiempo permitido, le gustaria registrar otro ingreso?" } });
@@ -2509,8 +2509,9 @@ namespace Fraccionamiento.Controllers
                     var Casa = db.T_Domicilios.Where(U => U.ID == VariableCasa.Number).FirstOrDefault();
                     //Obtenemos el nombre de la persona
                     var VariableNombre = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Nombre" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
-                    //Obtenemos el tipo
-                    var VariableTipo = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Tipo" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
+                    //Obtenemos el permiso escaneado, que da el tipo de visita
+                    var VariableCodigo = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Codigo" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
+                    var Permiso = db.T_Permisos.Where(u => u.ID == VariableCodigo.Number).FirstOrDefault();
                     //Obtenemos la ruta de la foto de la identificacion
                     var VariableFoto = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Foto" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
                     var RouteTemp_Photo_Identification = db.T_Parametros.Where(u => u.Parametro == "IDENTIFICATION_PICTURE_LOCATION_TEMP_PATH").FirstOrDefault();
@@ -2529,7 +2530,7 @@ namespace Fraccionamiento.Controllers
                     db.SaveChanges();
 
                     //Inserto el regstro de ingrso con el vehiculo
-                    T_Ingreso_Visitas_Vehiculo IngresoVisitaVehiculo = new T_Ingreso_Visitas_Vehiculo { Fecha = DateTime.Now, Casa = Casa.ID, Vehiculo = NuevoVehiculo.ID, Identificacion = VariableFoto.Text, Nombre = VariableNombre.Text, Tipo_ID = VariableTipo.Number };
+                    T_Ingreso_Visitas_Vehiculo IngresoVisitaVehiculo = new T_Ingreso_Visitas_Vehiculo { Fecha = DateTime.Now, Casa = Casa.ID, Vehiculo = NuevoVehiculo.ID, Identificacion = VariableFoto.Text, Nombre = VariableNombre.Text, Tipo_ID = Permiso.Tipo_ID };
                     db.T_Ingreso_Visitas_Vehiculo.Add(IngresoVisitaVehiculo);
                     db.SaveChanges();
 
@@ -2545,9 +2546,7 @@ namespace Fraccionamiento.Controllers
                     System.IO.File.Move(RouteTemp, RutaNueva + "/" + VariableFoto.Text);
 
 
-                    //Obtenemos el codigo y lo finalizamos para que no pueda utilizarlo de nuevo
-                    var VariableCodigo = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Codigo" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
-                    var Permiso = db.T_Permisos.Where(u => u.ID == VariableCodigo.Number).FirstOrDefault();
+                    //Finalizamos el codigo para que no pueda utilizarlo de nuevo
                     Permiso.Uso = 1;
                     db.SaveChanges();
 
@@ -2663,15 +2662,16 @@ namespace Fraccionamiento.Controllers
                     var Casa = db.T_Domicilios.Where(U => U.ID == VariableCasa.Number).FirstOrDefault();
                     //Obtenemos el nombre de la persona
                     var VariableNombre = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Nombre" && u.Flow == "Caseta_Registrar_Visita_Peaton" && u.User == Body.Username).FirstOrDefault();
-                    //Obtenemos el tipo
-                    var VariableTipo = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Tipo" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
+                    //Obtenemos el permiso escaneado, que da el tipo de visita
+                    var VariableCodigo = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Codigo" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
+                    var Permiso = db.T_Permisos.Where(u => u.ID == VariableCodigo.Number).FirstOrDefault();
                     //Obtenemos la ruta de la foto de la identificacion
                     var RouteFinal_Photo_Identification = db.T_Parametros.Where(u => u.Parametro == "IDENTIFICATION_PICTURE_LOCATION_FINAL_PATH").FirstOrDefault();
                     var RouteTemp = RouteTemp_Photo_Identification.Text + "/" + usuario + "/" + Variable.Text;
 
 
                     //Inserto el regstro de ingrso peaton
-                    T_Ingreso_Visitas_Peaton IngresoVisitaVehiculo = new T_Ingreso_Visitas_Peaton { Fecha = DateTime.Now, Casa = Casa.ID, Identificacion = Variable.Text, Nombre = VariableNombre.Text, Tipo_ID = VariableTipo.Number };
+                    T_Ingreso_Visitas_Peaton IngresoVisitaVehiculo = new T_Ingreso_Visitas_Peaton { Fecha = DateTime.Now, Casa = Casa.ID, Identificacion = Variable.Text, Nombre = VariableNombre.Text, Tipo_ID = Permiso.Tipo_ID };
                     db.T_Ingreso_Visitas_Peaton.Add(IngresoVisitaVehiculo);
                     db.SaveChanges();
 
@@ -2687,9 +2687,7 @@ namespace Fraccionamiento.Controllers
                     System.IO.File.Move(RouteTemp, RutaNueva + "/" + Variable.Text);
 
 
-                    //Obtenemos el codigo y lo finalizamos para que no pueda utilizarlo de nuevo
-                    var VariableCodigo = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Codigo" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
-                    var Permiso = db.T_Permisos.Where(u => u.ID == VariableCodigo.Number).FirstOrDefault();
+                    //Finalizamos el codigo para que no pueda utilizarlo de nuevo
                     Permiso.Uso = 1;
                     db.SaveChanges();
 
