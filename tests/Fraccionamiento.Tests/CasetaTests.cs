@@ -10,11 +10,6 @@ public class CasetaTests(ApiFixture api)
 {
     const string User = "caseta";
 
-    /// <summary>Program sets Npgsql's legacy timestamp switch, but the fixture touches Npgsql first (EnsureDeleted),
-    /// so in the test process it would come too late and every DateTime.Now write would fail.</summary>
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void LegacyTimestamps() => AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
-
     static T Add<T>(T row) where T : class
     {
         using var db = new DataDBContext();
