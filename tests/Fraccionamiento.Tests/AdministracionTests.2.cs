@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Fraccionamiento.Models;
 using Xunit;
+using static Fraccionamiento.Tests.ReplyExtensions;
 
 namespace Fraccionamiento.Tests;
 
@@ -13,14 +14,10 @@ public class AdministracionTests2(ApiFixture api)
     /// <summary>House "10" on the street with resident "Ana Perez" (Propietario), one car and one representative.</summary>
     static int Seed(string calle, int? morosidad = 0)
     {
-        using var db = new DataDBContext();
-        var casa = new T_Domicilios { Calle = calle, Casa = "10", Morosidad = morosidad };
-        db.T_Domicilios.Add(casa);
-        db.SaveChanges();
-        db.T_Domicilios_Residentes.Add(new() { Domicilio_ID = casa.ID, Nombre = "Ana Perez", Celular = "3311", Correo = calle + "@x.com", Tipo = "Propietario" });
-        db.T_Domicilios_Vehiculos.Add(new() { Domicilio_ID = casa.ID, Placas = calle + "-P", Modelo = "Versa", Color = "Rojo", Tipo = "Automovil" });
-        db.T_Representantes.Add(new() { Calle = calle, Usuario = calle + "@rep" });
-        db.SaveChanges();
+        var casa = Add(new T_Domicilios { Calle = calle, Casa = "10", Morosidad = morosidad });
+        Add(new T_Domicilios_Residentes { Domicilio_ID = casa.ID, Nombre = "Ana Perez", Celular = "3311", Correo = calle + "@x.com", Tipo = "Propietario" });
+        Add(new T_Domicilios_Vehiculos { Domicilio_ID = casa.ID, Placas = calle + "-P", Modelo = "Versa", Color = "Rojo", Tipo = "Automovil" });
+        Add(new T_Representantes { Calle = calle, Usuario = calle + "@rep" });
         return casa.ID;
     }
 

@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using Fraccionamiento.Models;
 using Xunit;
+using static Fraccionamiento.Tests.ReplyExtensions;
 
 namespace Fraccionamiento.Tests;
 
@@ -13,13 +14,9 @@ public class AdministracionTests(ApiFixture api)
     /// <summary>Seeds house "10" on the street with resident Ana Perez and car ABC-1234; returns its ID.</summary>
     static int House(string calle, int? morosidad = 0)
     {
-        using var db = new DataDBContext();
-        var house = new T_Domicilios { Calle = calle, Casa = "10", Morosidad = morosidad };
-        db.T_Domicilios.Add(house);
-        db.SaveChanges();
-        db.T_Domicilios_Residentes.Add(new T_Domicilios_Residentes { Domicilio_ID = house.ID, Nombre = "Ana Perez", Celular = "3311111111", Correo = "ana@x.com", Tipo = "Propietario" });
-        db.T_Domicilios_Vehiculos.Add(new T_Domicilios_Vehiculos { Domicilio_ID = house.ID, Placas = "ABC-1234", Modelo = "Ford", Color = "Rojo", Tipo = "Automovil" });
-        db.SaveChanges();
+        var house = Add(new T_Domicilios { Calle = calle, Casa = "10", Morosidad = morosidad });
+        Add(new T_Domicilios_Residentes { Domicilio_ID = house.ID, Nombre = "Ana Perez", Celular = "3311111111", Correo = "ana@x.com", Tipo = "Propietario" });
+        Add(new T_Domicilios_Vehiculos { Domicilio_ID = house.ID, Placas = "ABC-1234", Modelo = "Ford", Color = "Rojo", Tipo = "Automovil" });
         return house.ID;
     }
 

@@ -65,6 +65,15 @@ public class ApiCollection : ICollectionFixture<ApiFixture> { }
 
 public static class ReplyExtensions
 {
+    /// <summary>Inserts one seed row and returns it with its ID.</summary>
+    public static T Add<T>(T row) where T : class
+    {
+        using var db = new DataDBContext();
+        db.Add(row);
+        db.SaveChanges();
+        return row;
+    }
+
     public static int Status(this JsonElement reply) => reply.GetProperty("parameters").GetProperty("status").GetInt32();
 
     /// <summary>All answer texts of a reply, joined.</summary>

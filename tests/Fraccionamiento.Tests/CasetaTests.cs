@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Fraccionamiento.Models;
 using Xunit;
+using static Fraccionamiento.Tests.ReplyExtensions;
 
 namespace Fraccionamiento.Tests;
 
@@ -9,14 +10,6 @@ namespace Fraccionamiento.Tests;
 public class CasetaTests(ApiFixture api)
 {
     const string User = "caseta";
-
-    static T Add<T>(T row) where T : class
-    {
-        using var db = new DataDBContext();
-        db.Add(row);
-        db.SaveChanges();
-        return row;
-    }
 
     /// <summary>A house "calle 1" with one resident and one car.</summary>
     static (T_Domicilios House, T_Domicilios_Residentes Resident, T_Domicilios_Vehiculos Car) Seed(string calle)

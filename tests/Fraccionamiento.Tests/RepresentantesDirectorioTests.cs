@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Fraccionamiento.Models;
 using Xunit;
+using static Fraccionamiento.Tests.ReplyExtensions;
 
 namespace Fraccionamiento.Tests;
 
@@ -10,29 +11,14 @@ public class RepresentantesDirectorioTests(ApiFixture api)
     /// <summary>Seeds a house on the street (and, when a user is given, makes them its representative); returns its ID.</summary>
     static int House(string calle, string casa, string rep = null)
     {
-        using var db = new DataDBContext();
-        var house = new T_Domicilios { Calle = calle, Casa = casa, Morosidad = 0 };
-        db.T_Domicilios.Add(house);
-        if (rep != null) db.T_Representantes.Add(new T_Representantes { Calle = calle, Usuario = rep });
-        db.SaveChanges();
-        return house.ID;
+        if (rep != null) Add(new T_Representantes { Calle = calle, Usuario = rep });
+        return Add(new T_Domicilios { Calle = calle, Casa = casa, Morosidad = 0 }).ID;
     }
 
-    static int Category(string nombre, string emoji = "🔨")
-    {
-        using var db = new DataDBContext();
-        var cat = new T_Directorio_Categorias { Nombre = nombre, Emoji = emoji };
-        db.T_Directorio_Categorias.Add(cat);
-        db.SaveChanges();
-        return cat.ID;
-    }
+    static int Category(string nombre, string emoji = "🔨") => Add(new T_Directorio_Categorias { Nombre = nombre, Emoji = emoji }).ID;
 
     static void Contact(int categoria, string nombre)
-    {
-        using var db = new DataDBContext();
-        db.T_Directorio.Add(new T_Directorio { Categoria_Id = categoria, Nombre = nombre, Numero = "3312345678", Whatsapp = "3387654321", Horario = "L-V 9 a 18", Domicilio = "Av Luis 59", Domicilios = "Si" });
-        db.SaveChanges();
-    }
+        => Add(new T_Directorio { Categoria_Id = categoria, Nombre = nombre, Numero = "3312345678", Whatsapp = "3387654321", Horario = "L-V 9 a 18", Domicilio = "Av Luis 59", Domicilios = "Si" });
 
     static List<string> Values(JsonElement reply) => reply.GetProperty("question").GetProperty("list").GetProperty("options")
         .EnumerateArray().Select(o => o.GetProperty("value").GetString()).ToList();

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Fraccionamiento.Models;
 using Xunit;
+using static Fraccionamiento.Tests.ReplyExtensions;
 
 namespace Fraccionamiento.Tests;
 
@@ -13,23 +14,13 @@ public class ResidentesTests(ApiFixture api)
     /// <summary>Seeds a house with one resident whose login is user; returns the house ID.</summary>
     static int House(string calle, string casa, string user, string nombre = "Resid Ana")
     {
-        using var db = new DataDBContext();
-        var house = new T_Domicilios { Calle = calle, Casa = casa, Morosidad = 0 };
-        db.T_Domicilios.Add(house);
-        db.SaveChanges();
-        db.T_Domicilios_Residentes.Add(new T_Domicilios_Residentes { Domicilio_ID = house.ID, Nombre = nombre, Celular = "3300000000", Correo = user, Tipo = "Propietario" });
-        db.SaveChanges();
+        var house = Add(new T_Domicilios { Calle = calle, Casa = casa, Morosidad = 0 });
+        Add(new T_Domicilios_Residentes { Domicilio_ID = house.ID, Nombre = nombre, Celular = "3300000000", Correo = user, Tipo = "Propietario" });
         return house.ID;
     }
 
     static int Type(string nombre, string inicio, string fin)
-    {
-        using var db = new DataDBContext();
-        var tipo = new T_Tipos_Visitas { Nombre = nombre, Horario_Inicio = inicio, Horario_Fin = fin, Dias = "L-D", Permiso = 0, Emoji = "🎉" };
-        db.T_Tipos_Visitas.Add(tipo);
-        db.SaveChanges();
-        return tipo.ID;
-    }
+        => Add(new T_Tipos_Visitas { Nombre = nombre, Horario_Inicio = inicio, Horario_Fin = fin, Dias = "L-D", Permiso = 0, Emoji = "🎉" }).ID;
 
     [Theory]
     [InlineData(false)]
