@@ -28,12 +28,8 @@ public class RepresentantesDirectorioTests(ApiFixture api)
     {
         var id = House("repdir-c1", "10", "repdir-rep1");
         House("repdir-c1x", "1");
-        using (var db = new DataDBContext())
-        {
-            db.T_Domicilios_Residentes.Add(new T_Domicilios_Residentes { Domicilio_ID = id, Nombre = "Ana Perez", Celular = "3311", Correo = "ana@x.com", Tipo = "Propietario" });
-            db.T_Domicilios_Vehiculos.Add(new T_Domicilios_Vehiculos { Domicilio_ID = id, Placas = "ABC-1234", Modelo = "Ford", Color = "Rojo", Tipo = "Automovil" });
-            db.SaveChanges();
-        }
+        Add(new T_Domicilios_Residentes { Domicilio_ID = id, Nombre = "Ana Perez", Celular = "3311", Correo = "ana@x.com", Tipo = "Propietario" });
+        Add(new T_Domicilios_Vehiculos { Domicilio_ID = id, Placas = "ABC-1234", Modelo = "Ford", Color = "Rojo", Tipo = "Automovil" });
         var start = api.Step("Representantes/Consultar_Calle", 0, "", "repdir-cc", "repdir-rep1");
         Assert.Equal(new[] { "repdir-c1" }, Values(start));
         var card = api.Walk("Representantes/Consultar_Calle", "repdir-cc", "repdir-rep1", 1, "repdir-c1", "10");

@@ -67,11 +67,7 @@ public class ResidentesTests(ApiFixture api)
     public void ConsultarDomicilioShowsTheUsersHouse()
     {
         int house = House("residCard", "12", "resid-card", "Resid Carla");
-        using (var db = new DataDBContext())
-        {
-            db.T_Domicilios_Vehiculos.Add(new T_Domicilios_Vehiculos { Domicilio_ID = house, Modelo = "Tsuru", Color = "Rojo", Placas = "RESID12", Tipo = "Automovil" });
-            db.SaveChanges();
-        }
+        Add(new T_Domicilios_Vehiculos { Domicilio_ID = house, Modelo = "Tsuru", Color = "Rojo", Placas = "RESID12", Tipo = "Automovil" });
         var reply = api.Step("Residentes/Consultar_Domicilio", 0, "", "resid-card", "resid-card");
 
         Assert.True(3 == reply.Status(), reply.Texts());
