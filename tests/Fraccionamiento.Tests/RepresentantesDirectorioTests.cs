@@ -143,12 +143,8 @@ public class RepresentantesDirectorioTests(ApiFixture api)
     {
         var calle = $"repdir-{action}{step}";
         var id = House(calle, "1", "repdir-rep5");
-        using (var db = new DataDBContext())
-        {
-            db.T_Domicilios_Residentes.Add(new T_Domicilios_Residentes { Domicilio_ID = id, Nombre = "Ana Perez", Celular = "3311", Correo = "ana@x.com", Tipo = "Propietario" });
-            db.T_Domicilios_Vehiculos.Add(new T_Domicilios_Vehiculos { Domicilio_ID = id, Placas = "ABC-1234", Modelo = "Ford", Color = "Rojo", Tipo = "Automovil" });
-            db.SaveChanges();
-        }
+        Add(new T_Domicilios_Residentes { Domicilio_ID = id, Nombre = "Ana Perez", Celular = "3311", Correo = "ana@x.com", Tipo = "Propietario" });
+        Add(new T_Domicilios_Vehiculos { Domicilio_ID = id, Placas = "ABC-1234", Modelo = "Ford", Color = "Rojo", Tipo = "Automovil" });
         var reply = api.Walk("Representantes/" + action, "repdir-d" + calle, "repdir-rep5", 1, new[] { calle, "1" }.Concat(answers.Split('|')).ToArray());
         Assert.Equal(step, reply.Status());
         Assert.Contains("Ya se encuentra", reply.Texts());
