@@ -26,7 +26,7 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 0)
                 {
 
-                    List<string> Calles = await db.T_Representantes.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                    List<string> Calles = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
                     List<string> Numeros = Calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     List<string> Letras = Calles.Where(item => !int.TryParse(item, out _)).ToList();
                     List<string> Ordenadas = Numeros.Concat(Letras).ToList();
@@ -192,7 +192,7 @@ namespace Fraccionamiento.Controllers
                 {
                     if (Body.Text=="Si")
                     {
-                        List<string> Calles = await db.T_Representantes.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                        List<string> Calles = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
                         List<string> Numeros = Calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         List<string> Letras = Calles.Where(item => !int.TryParse(item, out _)).ToList();
                         List<string> Ordenadas = Numeros.Concat(Letras).ToList();

@@ -24,7 +24,7 @@ namespace Fraccionamiento.Controllers
       {
         if (Body.Status == 0)
         {
-          var info = await db.T_Representantes.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+          var info = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
           var numberItems = info.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
           var nonNumberItems = info.Where(item => !int.TryParse(item, out _)).ToList();
           var sortedItems = numberItems.Concat(nonNumberItems).ToList();
@@ -211,7 +211,7 @@ namespace Fraccionamiento.Controllers
         {
           if (Body.Text == "Si")
           {
-            var info = await db.T_Representantes.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+            var info = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
             var numberItems = info.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
             var nonNumberItems = info.Where(item => !int.TryParse(item, out _)).ToList();
             var sortedItems = numberItems.Concat(nonNumberItems).ToList();

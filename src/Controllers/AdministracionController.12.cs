@@ -23,7 +23,7 @@ namespace Fraccionamiento.Controllers{
             List<Return.Entry._List._Options> Options = new List<Return.Entry._List._Options>();
             try{
                 if(Body.Status == 0){
-                    var ListaCalles = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                    var ListaCalles = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
                     var elementosNumericos = ListaCalles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var elementosNoNumericos = ListaCalles.Where(item => !int.TryParse(item, out _)).ToList();
                     var ListaOrdenada = elementosNumericos.Concat(elementosNoNumericos).ToList();
@@ -65,7 +65,7 @@ namespace Fraccionamiento.Controllers{
 
                     await db.SaveChangesAsync();
 
-                    var ListaCasas = await db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToListAsync();
+                    var ListaCasas = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
                     var elementosNumericosC = ListaCasas.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var elementosNoNumericosC = ListaCasas.Where(item => !int.TryParse(item, out _)).ToList();
                     var ListaOrdenadaC = elementosNumericosC.Concat(elementosNoNumericosC).ToList();
@@ -200,7 +200,7 @@ namespace Fraccionamiento.Controllers{
                 }
                 if(Body.Status == 3){
                     if(Body.Text == "Si"){
-                        var ListaCalles = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                        var ListaCalles = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
                         var elementosNumericos = ListaCalles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         var elementosNoNumericos = ListaCalles.Where(item => !int.TryParse(item, out _)).ToList();
                         var ListaOrdenada = elementosNumericos.Concat(elementosNoNumericos).ToList();

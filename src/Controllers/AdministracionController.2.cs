@@ -42,7 +42,7 @@ namespace Fraccionamiento.Controllers
 
 
                     //CALLES
-                    var items = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                    var items = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                     // Separar los valores numéricos y no numéricos
                     var numericItems = items.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
@@ -143,7 +143,7 @@ namespace Fraccionamiento.Controllers
                     }
                     await db.SaveChangesAsync();
 
-                    var items2 = await db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToListAsync();
+                    var items2 = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
                     // Separar los valores numéricos y no numéricos
                     var numericItems2 = items2.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
@@ -587,7 +587,7 @@ namespace Fraccionamiento.Controllers
                 {
                     if(Body.Text == "Si")
                     {
-                        var items = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                        var items = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                         // Separar los valores numéricos y no numéricos
                         var numericItems = items.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();

@@ -23,7 +23,7 @@ public partial class AdministracionController : ControllerBase
         {
             if (Body.Status == 0)
             {
-                var Calles = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                var Calles = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                 var CallesNumericas = Calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                 var CallesNoNumericas = Calles.Where(item => !int.TryParse(item, out _)).ToList();
@@ -85,7 +85,7 @@ public partial class AdministracionController : ControllerBase
                
                 await db.SaveChangesAsync();
                 
-                var domicilios = await db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToListAsync();
+                var domicilios = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
                 var casasNumericas = domicilios.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                 var casasNoNumericas = domicilios.Where(item => !int.TryParse(item, out _)).ToList();
@@ -250,7 +250,7 @@ public partial class AdministracionController : ControllerBase
             {
                 if (Body.Text == "Si")
                 {
-                    var Calles = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                    var Calles = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                     var CallesNumericas = Calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var CallesNoNumericas = Calles.Where(item => !int.TryParse(item, out _)).ToList();

@@ -18,7 +18,7 @@ namespace Fraccionamiento.Controllers
             {
                 if (Body.Status == 0)
                 {
-                    var Calles = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                    var Calles = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
                     var numerosEnTexto = Calles.Where(item => int.TryParse(item, out _)).ToList();
                     var numerosOrdenados = numerosEnTexto.OrderBy(item => int.Parse(item)).ToList();
                     var noNumeros = Calles.Where(item => !int.TryParse(item, out _)).ToList();
@@ -57,7 +57,7 @@ namespace Fraccionamiento.Controllers
                         Calle.Text = Body.Text;
                     }
                     await db.SaveChangesAsync();
-                    var Casas = await db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToListAsync();
+                    var Casas = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
                     var numerosEnTexto_Casas= Casas.Where(item => int.TryParse(item, out _)).ToList();
                     var numerosOrdenados_Casas = numerosEnTexto_Casas.OrderBy(item => int.Parse(item)).ToList();
                     var noNumeros_Casas= Casas.Where(item => !int.TryParse(item, out _)).ToList();
@@ -394,7 +394,7 @@ namespace Fraccionamiento.Controllers
                 {
                     if (Body.Text == "Si")
                     {
-                        var Calles = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                        var Calles = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
                         var numerosEnTexto = Calles.Where(item => int.TryParse(item, out _)).ToList();
                         var numerosOrdenados = numerosEnTexto.OrderBy(item => int.Parse(item)).ToList();
                         var noNumeros = Calles.Where(item => !int.TryParse(item, out _)).ToList();

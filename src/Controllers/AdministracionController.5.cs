@@ -28,9 +28,9 @@ namespace Fraccionamiento.Controllers
                 {
                     //Obtenemos todas las calles
                     List<string> List = await db.T_Domicilios
-                        .OrderBy(u => u.Calle)
                         .Select(u => u.Calle)
                         .Distinct()
+                        .OrderBy(u => u)
                         .ToListAsync();
 
                     List<string> valoresEnteros = List.Where(item => int.TryParse(item, out _)).ToList();
@@ -103,7 +103,7 @@ namespace Fraccionamiento.Controllers
                     await db.SaveChangesAsync();
 
                     //Obtenemos todas las casas
-                    List<string> List = await db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToListAsync();
+                    List<string> List = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
                     List<string> valoresEnteros = List.Where(item => int.TryParse(item, out _)).ToList();
                     List<string> valoresCadenas = List.Where(item => !int.TryParse(item, out _)).ToList();
@@ -631,9 +631,9 @@ namespace Fraccionamiento.Controllers
                     {
                         //Obtenemos todas las calles
                         List<string> List = await db.T_Domicilios
-                            .OrderBy(u => u.Calle)
                             .Select(u => u.Calle)
                             .Distinct()
+                            .OrderBy(u => u)
                             .ToListAsync();
 
                         List<string> valoresEnteros = List.Where(item => int.TryParse(item, out _)).ToList();

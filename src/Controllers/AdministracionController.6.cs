@@ -30,7 +30,7 @@ namespace Fraccionamiento.Controllers
             {
                 if (Body.Status == 0)
                 {
-                    List<string> Calles_Options = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                    List<string> Calles_Options = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
                     List<string> Current_Numbers = Calles_Options.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     List<string> Non_Numeric = Calles_Options.Where(item => !int.TryParse(item, out _)).ToList();
                     List<string> Current_List = Current_Numbers.Concat(Non_Numeric).ToList();
@@ -80,7 +80,7 @@ namespace Fraccionamiento.Controllers
                         Save_Calle.Text = Body.Text;
                     }
                     await db.SaveChangesAsync();
-                    List<string> Calles_Options = await db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToListAsync();
+                    List<string> Calles_Options = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
                     List<string> Current_Numbers = Calles_Options.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     List<string> Non_Numeric = Calles_Options.Where(item => !int.TryParse(item, out _)).ToList();
                     List<string> Current_List = Current_Numbers.Concat(Non_Numeric).ToList();
@@ -510,7 +510,7 @@ namespace Fraccionamiento.Controllers
                 {
                     if (Body.Text == "Si")
                     {
-                        List<string> Calles_Options = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                        List<string> Calles_Options = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
                         List<string> Current_Numbers = Calles_Options.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         List<string> Non_Numeric = Calles_Options.Where(item => !int.TryParse(item, out _)).ToList();
                         List<string> Current_List = Current_Numbers.Concat(Non_Numeric).ToList();

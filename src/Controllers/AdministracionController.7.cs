@@ -36,7 +36,7 @@ namespace Fraccionamiento.Controllers
 
             if (Body.Status == 0)
             {
-                    List<string> domicilios = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                    List<string> domicilios = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                     // Street names that parse as integers are sorted by number rather than as
                     // text. For example, ["10", "2", "B"] becomes "2", "10", "B". Non-numeric
@@ -121,7 +121,7 @@ namespace Fraccionamiento.Controllers
 
                     // Only houses on the chosen street are listed. The same numeric-first ordering
                     // as for streets is applied, so "3" comes before "12".
-                    var domicilios = await db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToListAsync();
+                    var domicilios = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
                         var CallesNumericas = domicilios.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         var CallesAlfanumericas = domicilios.Where(item => !int.TryParse(item, out _)).ToList();
@@ -692,7 +692,7 @@ namespace Fraccionamiento.Controllers
                     {
                         // Builds the same list as step 0, with numeric streets first in numeric
                         // order and the rest after them.
-                        List<string> domicilios = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                        List<string> domicilios = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                         var CallesNumericas = domicilios.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         var CallesAlfanumericas = domicilios.Where(item => !int.TryParse(item, out _)).ToList();

@@ -26,9 +26,9 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 0)
                 {
                     var LIST = await db.T_Domicilios
-                             .OrderBy(u => u.Calle)
                              .Select(u => u.Calle)
                              .Distinct()
+                             .OrderBy(u => u)
                              .ToListAsync();
 
 
@@ -103,9 +103,9 @@ namespace Fraccionamiento.Controllers
 
                     var LIST2 = await db.T_Domicilios
                                 .Where(u => u.Calle == Body.Text)
-                             .OrderBy(u => u.Casa)
                              .Select(u => u.Casa)
                              .Distinct()
+                             .OrderBy(u => u)
                              .ToListAsync();
 
                     var numericItems2 = LIST2.Where(item => int.TryParse(item, out _)).ToList();
@@ -430,9 +430,9 @@ namespace Fraccionamiento.Controllers
                     if (Body.Text == "Si")
                     {
                         var LIST2 = await db.T_Domicilios
-                             .OrderBy(u => u.Calle)
                              .Select(u => u.Calle)
                              .Distinct()
+                             .OrderBy(u => u)
                              .ToListAsync();
 
 

@@ -42,7 +42,7 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 0)
                 {
 
-                    var CallesAll = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                    var CallesAll = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
                     List<string> CallesNumericas = CallesAll.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     List<string> CallesLetras = CallesAll.Where(item => !int.TryParse(item, out _)).ToList();
                     List<string> CallesOrdenadas = CallesNumericas.Concat(CallesLetras).ToList();
@@ -101,9 +101,9 @@ namespace Fraccionamiento.Controllers
 
                     var CasasAll = await db.T_Domicilios
                                         .Where(u => u.Calle == Body.Text)
-                                        .OrderBy(u => u.Casa)
                                         .Select(u => u.Casa)
                                         .Distinct()
+                                        .OrderBy(u => u)
                                         .ToListAsync();
                     List<string> CasasNumericas = CasasAll.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     List<string> CasasLetras = CasasAll.Where(item => !int.TryParse(item, out _)).ToList();
@@ -373,7 +373,7 @@ namespace Fraccionamiento.Controllers
                 {
                     if (Body.Text == "Si")
                     {
-                        var CallesAll = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                        var CallesAll = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
                         List<string> CallesNumericas = CallesAll.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         List<string> CallesLetras = CallesAll.Where(item => !int.TryParse(item, out _)).ToList();
                         List<string> CallesOrdenadas = CallesNumericas.Concat(CallesLetras).ToList();

@@ -22,7 +22,7 @@ namespace Fraccionamiento.Controllers
                 // finish); -1 ends the flow.
                 if (Body.Status == 0)
                 {
-                    var Calles_Numeros = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                    var Calles_Numeros = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                     // Street names that parse as integers are sorted numerically, so "2" comes
                     // before "10"; a plain string order would put "10" first. Non-numeric names
@@ -135,7 +135,7 @@ namespace Fraccionamiento.Controllers
 
                     // Houses are filtered by the text the user sent as the street; a value not
                     // among the offered streets yields an empty list of options.
-                    var Casas = await db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToListAsync();
+                    var Casas = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
                     // Same ordering as for streets: numeric house values first in numeric order,
                     // e.g. "3", "12", then values such as "12A".
@@ -653,7 +653,7 @@ namespace Fraccionamiento.Controllers
                     // Status 1 just as step 0 does.
                     if (Body.Text == "Si")
                     {
-                        var Calles_Numeros = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                        var Calles_Numeros = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                         // Same numeric-first street ordering as in step 0.
                         var Numeros = Calles_Numeros.Where(item => int.TryParse(item, out int _)).OrderBy(item => int.Parse(item)).ToList();

@@ -47,7 +47,7 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 0)
                 {
                     //Obtendremos todas las calles disponibles
-                    var Calles_Selection = db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToList();
+                    var Calles_Selection = db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToList();
 
                     var numbers = Calles_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var strings = Calles_Selection.Where(item => !int.TryParse(item, out _)).ToList();
@@ -92,7 +92,7 @@ namespace Fraccionamiento.Controllers
 
 
                     //Obtendremos todos los numnmeros de casa disponibles
-                    var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToList();
+                    var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToList();
 
                     var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
@@ -284,7 +284,7 @@ namespace Fraccionamiento.Controllers
                     if (Body.Text == "Si")
                     {
                         //Obtendremos todas las calles disponibles
-                        var Calles_Selection = db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToList();
+                        var Calles_Selection = db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToList();
 
                         var numbers = Calles_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         var strings = Calles_Selection.Where(item => !int.TryParse(item, out _)).ToList();
@@ -364,7 +364,7 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 0)
                 {
                     //Obtendremos todas las calles disponibles
-                    var Calles_Selection = db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToList();
+                    var Calles_Selection = db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToList();
 
                     var numbers = Calles_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var strings = Calles_Selection.Where(item => !int.TryParse(item, out _)).ToList();
@@ -409,7 +409,7 @@ namespace Fraccionamiento.Controllers
 
 
                     //Obtendremos todos los numnmeros de casa disponibles
-                    var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToList();
+                    var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToList();
 
                     var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
@@ -534,7 +534,7 @@ namespace Fraccionamiento.Controllers
                     if (Body.Text == "Si")
                     {
                         //Obtendremos todas las calles disponibles
-                        var Calles_Selection = db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToList();
+                        var Calles_Selection = db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToList();
 
                         var numbers = Calles_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         var strings = Calles_Selection.Where(item => !int.TryParse(item, out _)).ToList();
@@ -614,7 +614,7 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 0)
                 {
                     //Obtendremos todas las calles disponibles
-                    var Calles_Selection = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                    var Calles_Selection = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
                     var numbers = Calles_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var strings = Calles_Selection.Where(item => !int.TryParse(item, out _)).ToList();
                     var Calles_Selection_Contacat = numbers.Concat(strings).ToList();
@@ -658,7 +658,7 @@ namespace Fraccionamiento.Controllers
 
 
                     //Obtendremos todos los numnmeros de casa disponibles
-                    var Casa_Selection = await db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToListAsync();
+                    var Casa_Selection = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
                     var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
                     var Casa_Selection_Contacat = numbers2.Concat(strings2).ToList();
@@ -828,7 +828,7 @@ namespace Fraccionamiento.Controllers
                     if (Body.Text == "Si")
                     {
                         //Obtendremos todas las calles disponibles
-                        var Calles_Selection = await db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToListAsync();
+                        var Calles_Selection = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                         var numbers = Calles_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         var strings = Calles_Selection.Where(item => !int.TryParse(item, out _)).ToList();
@@ -1146,7 +1146,7 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 0)
                 {
                     //Obtendremos todas las calles disponibles
-                    var Calles_Selection = db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToList();
+                    var Calles_Selection = db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToList();
 
                     var numbers = Calles_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var strings = Calles_Selection.Where(item => !int.TryParse(item, out _)).ToList();
@@ -1191,7 +1191,7 @@ namespace Fraccionamiento.Controllers
 
 
                     //Obtendremos todos los numnmeros de casa disponibles
-                    var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).OrderBy(u => u.Casa).Select(u => u.Casa).Distinct().ToList();
+                    var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToList();
 
                     var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
@@ -1743,7 +1743,7 @@ namespace Fraccionamiento.Controllers
                     if (Body.Text == "Si")
                     {
                         //Obtendremos todas las calles disponibles
-                        var Calles_Selection = db.T_Domicilios.OrderBy(u => u.Calle).Select(u => u.Calle).Distinct().ToList();
+                        var Calles_Selection = db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToList();
 
                         var numbers = Calles_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         var strings = Calles_Selection.Where(item => !int.TryParse(item, out _)).ToList();

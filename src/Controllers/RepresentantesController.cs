@@ -35,9 +35,9 @@ namespace Fraccionamiento.Controllers
                 {
                     List<string> NumerosCalles = await db.T_Representantes
                         .Where(u => u.Usuario == Body.Username )
-                        .OrderBy(u => u.Calle)
                         .Select(u => u.Calle)
                         .Distinct()
+                        .OrderBy(u => u)
                         .ToListAsync();
 
                     if (NumerosCalles.Count == 0)
@@ -131,9 +131,9 @@ namespace Fraccionamiento.Controllers
 
                     List<string> NumerosCasas = await db.T_Domicilios
                         .Where(u => u.Calle == Body.Text)
-                        .OrderBy(u => u.Casa)
                         .Select(u => u.Casa)
                         .Distinct()
+                        .OrderBy(u => u)
                         .ToListAsync();
 
 
@@ -327,9 +327,9 @@ namespace Fraccionamiento.Controllers
 
                         List<string> NumerosCalles = await db.T_Representantes
                        .Where(u => u.Usuario == Body.Username)
-                       .OrderBy(u => u.Calle)
                        .Select(u => u.Calle)
                        .Distinct()
+                       .OrderBy(u => u)
                        .ToListAsync();
 
                         if (NumerosCalles.Count == 0)
@@ -489,9 +489,9 @@ namespace Fraccionamiento.Controllers
                 {
                     List<string> NumerosCalles = await db.T_Representantes
                        .Where(u => u.Usuario == Body.Username)
-                       .OrderBy(u => u.Calle)
                        .Select(u => u.Calle)
                        .Distinct()
+                       .OrderBy(u => u)
                        .ToListAsync();
 
                     if (NumerosCalles.Count == 0)
@@ -628,9 +628,9 @@ namespace Fraccionamiento.Controllers
 
                     List<string> NumerosCasas = await db.T_Domicilios
                         .Where(u => u.Calle == Body.Text)
-                        .OrderBy(u => u.Casa)
                         .Select(u => u.Casa)
                         .Distinct()
+                        .OrderBy(u => u)
                         .ToListAsync();
 
 
@@ -1125,9 +1125,9 @@ namespace Fraccionamiento.Controllers
                     {
                         List<string> NumerosCalles = await db.T_Representantes
                        .Where(u => u.Usuario == Body.Username)
-                       .OrderBy(u => u.Calle)
                        .Select(u => u.Calle)
                        .Distinct()
+                       .OrderBy(u => u)
                        .ToListAsync();
 
 
@@ -1272,9 +1272,9 @@ namespace Fraccionamiento.Controllers
                 {
                     List<string> NumerosCalles = await db.T_Representantes
                        .Where(u => u.Usuario == Body.Username)
-                       .OrderBy(u => u.Calle)
                        .Select(u => u.Calle)
                        .Distinct()
+                       .OrderBy(u => u)
                        .ToListAsync();
 
                     if (NumerosCalles.Count == 0)
@@ -1415,9 +1415,9 @@ namespace Fraccionamiento.Controllers
 
                     List<string> NumerosCasas = await db.T_Domicilios
                         .Where(u => u.Calle == Body.Text)
-                        .OrderBy(u => u.Casa)
                         .Select(u => u.Casa)
                         .Distinct()
+                        .OrderBy(u => u)
                         .ToListAsync();
 
 
@@ -1864,9 +1864,9 @@ namespace Fraccionamiento.Controllers
                     {
                         List<string> NumerosCalles = await db.T_Representantes
                        .Where(u => u.Usuario == Body.Username)
-                       .OrderBy(u => u.Calle)
                        .Select(u => u.Calle)
                        .Distinct()
+                       .OrderBy(u => u)
                        .ToListAsync();
 
 
