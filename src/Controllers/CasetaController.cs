@@ -447,7 +447,7 @@ namespace Fraccionamiento.Controllers
                     var Domicilio = db.T_Domicilios.Where(U => U.Calle == VariableCalle.Text && U.Casa == Body.Text).FirstOrDefault();
 
                     //Guardaremos la casa del residente
-                    var Variable = db.T_Variables.Where(u => u.Name == "Casa" && u.Flow == "Caseta_Registrar_Residente_Peaton" && u.User == Body.Username).FirstOrDefault();
+                    var Variable = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Casa" && u.Flow == "Caseta_Registrar_Residente_Peaton" && u.User == Body.Username).FirstOrDefault();
 
                     if (Variable == null)
                     {
@@ -490,7 +490,7 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 3)
                 {
                     //Obtendremos el Id da la casa
-                    var Variable = db.T_Variables.Where(u => u.Name == "Casa" && u.Flow == "Caseta_Registrar_Residente_Peaton" && u.User == Body.Username).FirstOrDefault();
+                    var Variable = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Casa" && u.Flow == "Caseta_Registrar_Residente_Peaton" && u.User == Body.Username).FirstOrDefault();
 
                     //Obtendremos el Id del domicilio a partir 
                     var Domicilio = db.T_Domicilios.Where(U => U.ID == Variable.Number).FirstOrDefault();
