@@ -3,6 +3,7 @@ using Fraccionamiento.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using System.Net;
 
 namespace Fraccionamiento.Controllers
 {
@@ -154,7 +155,7 @@ namespace Fraccionamiento.Controllers
                     //Generaremos la lista de vehiculos separada por options
                     foreach (var vehiculo in Vehiculos)
                     {
-                        Vehiculos_Texto = Vehiculos_Texto + vehiculo.Placas + " (" + vehiculo.Modelo + " color " + vehiculo.Color + ")" + "<br>";
+                        Vehiculos_Texto = Vehiculos_Texto + WebUtility.HtmlEncode(vehiculo.Placas) + " (" + WebUtility.HtmlEncode(vehiculo.Modelo) + " color " + WebUtility.HtmlEncode(vehiculo.Color) + ")" + "<br>";
                         options.Add(new Return.Entry._List._Options { Value = vehiculo.Placas });
                     }
 
@@ -208,7 +209,7 @@ namespace Fraccionamiento.Controllers
                     //Generaremos la lista de residentes 
                     foreach (var residente in Residentes)
                     {
-                        Residentes_Texto = Residentes_Texto + residente.Nombre + " (" + residente.Celular + " " + residente.Tipo + ")" + "<br>";
+                        Residentes_Texto = Residentes_Texto + WebUtility.HtmlEncode(residente.Nombre) + " (" + WebUtility.HtmlEncode(residente.Celular) + " " + WebUtility.HtmlEncode(residente.Tipo) + ")" + "<br>";
                         options.Add(new Return.Entry._List._Options { Value = residente.Nombre });
                     }
 
@@ -468,7 +469,7 @@ namespace Fraccionamiento.Controllers
                     //Generaremos la lista de residentes 
                     foreach (var residente in Residentes)
                     {
-                        Residentes_Texto = Residentes_Texto + residente.Nombre + " (" + residente.Celular + " " + residente.Tipo + ")" + "<br>";
+                        Residentes_Texto = Residentes_Texto + WebUtility.HtmlEncode(residente.Nombre) + " (" + WebUtility.HtmlEncode(residente.Celular) + " " + WebUtility.HtmlEncode(residente.Tipo) + ")" + "<br>";
                         options.Add(new Return.Entry._List._Options { Value = residente.Nombre });
                     }
 
@@ -717,7 +718,7 @@ namespace Fraccionamiento.Controllers
 
                     foreach (var residente in Residentes)
                     {
-                        ResidentesNombres = ResidentesNombres + residente.Nombre + "(<a href=\"tel:" + residente.Celular + "\">" + residente.Celular + "</a>)" + "<br>";
+                        ResidentesNombres = ResidentesNombres + WebUtility.HtmlEncode(residente.Nombre) + "(<a href=\"tel:" + WebUtility.HtmlEncode(residente.Celular) + "\">" + WebUtility.HtmlEncode(residente.Celular) + "</a>)" + "<br>";
                     }
 
 
@@ -731,7 +732,7 @@ namespace Fraccionamiento.Controllers
                         if (vehiculo.Tipo == "Motocicleta") { icon = "🛵"; }
                         if (vehiculo.Tipo == "Automovil") { icon = "🚗"; }
 
-                        VehiculosNombres = VehiculosNombres + icon + " " + vehiculo.Placas + "(" + vehiculo.Modelo + " " + vehiculo.Color + ")" + "<br>";
+                        VehiculosNombres = VehiculosNombres + icon + " " + WebUtility.HtmlEncode(vehiculo.Placas) + "(" + WebUtility.HtmlEncode(vehiculo.Modelo) + " " + WebUtility.HtmlEncode(vehiculo.Color) + ")" + "<br>";
                     }
 
                     //Obtendremos todos los permisos
@@ -746,10 +747,10 @@ namespace Fraccionamiento.Controllers
 
                         if (Permiso.Comentarios.Length > 0)
                         {
-                            Comentario = " (" + Permiso.Comentarios + ")";
+                            Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                         }
 
-                        PermisosNombres = PermisosNombres + TipoNombre.Nombre + ", " + Permiso.Nombre + Comentario + "<br>";
+                        PermisosNombres = PermisosNombres + WebUtility.HtmlEncode(TipoNombre.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
 
                     //Obtendremos todos los permisos temporales
@@ -764,10 +765,10 @@ namespace Fraccionamiento.Controllers
 
                         if (Permiso.Comentarios.Length > 0)
                         {
-                            Comentario = " (" + Permiso.Comentarios + ")";
+                            Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                         }
 
-                        PermisosTemporalesNombres = PermisosTemporalesNombres + TipoNombre.Nombre + ", " + Permiso.Nombre + Comentario + "<br>";
+                        PermisosTemporalesNombres = PermisosTemporalesNombres + WebUtility.HtmlEncode(TipoNombre.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
 
                     //Obtenemos la morosidad
@@ -794,7 +795,7 @@ namespace Fraccionamiento.Controllers
                     if (PermisosTemporalesNombres.Length > 0) { Mensaje_PermisosTemporales = "🎫 Permisos temporales" + "<br>" + PermisosTemporalesNombres + "<br><br>"; }
 
                     var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + Domicilio.Calle + "<br>" + "🏡 Casa: " + Domicilio.Casa + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + ResidentesNombres + "<br>" + "🚙 Vehiculos" + "<br>" + VehiculosNombres + "<br>" + Mensaje_Permisos + Mensaje_PermisosTemporales + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
+                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + ResidentesNombres + "<br>" + "🚙 Vehiculos" + "<br>" + VehiculosNombres + "<br>" + Mensaje_Permisos + Mensaje_PermisosTemporales + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
@@ -991,7 +992,7 @@ namespace Fraccionamiento.Controllers
                     //Generaremos la lista de residentes 
                     foreach (var residente in Residentes)
                     {
-                        Residentes_Texto = Residentes_Texto + residente.Nombre + "(<a href=\"tel:" + residente.Celular + "\">" + residente.Celular + "</a>)" + "<br>";
+                        Residentes_Texto = Residentes_Texto + WebUtility.HtmlEncode(residente.Nombre) + "(<a href=\"tel:" + WebUtility.HtmlEncode(residente.Celular) + "\">" + WebUtility.HtmlEncode(residente.Celular) + "</a>)" + "<br>";
                     }
 
                     //Generaremos la lista de vehiculos
@@ -1002,7 +1003,7 @@ namespace Fraccionamiento.Controllers
                         if (residente.Tipo == "Motocicleta") { icon = "🛵"; }
                         if (residente.Tipo == "Automovil") { icon = "🚗"; }
 
-                        Vehiculos_Texto = Vehiculos_Texto + icon + " " + residente.Placas + "(" + residente.Modelo + " " + residente.Color + ")" + "<br>";
+                        Vehiculos_Texto = Vehiculos_Texto + icon + " " + WebUtility.HtmlEncode(residente.Placas) + "(" + WebUtility.HtmlEncode(residente.Modelo) + " " + WebUtility.HtmlEncode(residente.Color) + ")" + "<br>";
                     }
 
                     //Generaremos la lista de permisos
@@ -1011,8 +1012,8 @@ namespace Fraccionamiento.Controllers
                     {
                         var Tipo = db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefault();
                         var Comentario = "";
-                        if (Permiso.Comentarios.Length > 0) { Comentario = " (" + Permiso.Comentarios + ")"; }
-                        PermisosNombres = PermisosNombres + Tipo.Nombre + ", " + Permiso.Nombre + Comentario + "<br>";
+                        if (Permiso.Comentarios.Length > 0) { Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")"; }
+                        PermisosNombres = PermisosNombres + WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
 
                     //Generaremos la lista de permisos temporales
@@ -1021,8 +1022,8 @@ namespace Fraccionamiento.Controllers
                     {
                         var Tipo = db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefault();
                         var Comentario = "";
-                        if (Permiso.Comentarios.Length > 0) { Comentario = " (" + Permiso.Comentarios + ")"; }
-                        PermisosTemporalesNombres = PermisosTemporalesNombres + Tipo.Nombre + ", " + Permiso.Nombre + Comentario + "<br>";
+                        if (Permiso.Comentarios.Length > 0) { Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")"; }
+                        PermisosTemporalesNombres = PermisosTemporalesNombres + WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
 
 
@@ -1045,7 +1046,7 @@ namespace Fraccionamiento.Controllers
 
 
                     var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + Casa.Calle + "<br>" + "🏡 Casa: " + Casa.Casa + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
+                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Casa.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Casa.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
@@ -1252,7 +1253,7 @@ namespace Fraccionamiento.Controllers
                     //Generaremos la lista de residentes 
                     foreach (var residente in Residentes)
                     {
-                        Residentes_Texto = Residentes_Texto + residente.Nombre + "(<a href=\"tel:" + residente.Celular + "\">" + residente.Celular + "</a>)" + "<br>";
+                        Residentes_Texto = Residentes_Texto + WebUtility.HtmlEncode(residente.Nombre) + "(<a href=\"tel:" + WebUtility.HtmlEncode(residente.Celular) + "\">" + WebUtility.HtmlEncode(residente.Celular) + "</a>)" + "<br>";
                     }
 
 
@@ -1260,14 +1261,14 @@ namespace Fraccionamiento.Controllers
                     foreach (var Permiso in Permisos)
                     {
                         var Tipo = db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefault();
-                        PermisosNombres = PermisosNombres + Tipo.Nombre + " (" + Permiso.Comentarios + ")";
+                        PermisosNombres = PermisosNombres + WebUtility.HtmlEncode(Tipo.Nombre) + " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                     }
 
                     var PermisosTemporales = db.T_Permisos_Temporales.Where(u => u.Fecha_Inicio <= DateTime.Now && u.Fecha_Final >= DateTime.Now && u.Casa_ID == Domicilio.ID).ToList();
                     foreach (var Permiso in PermisosTemporales)
                     {
                         var Tipo = db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefault();
-                        PermisosTemporalesNombres = PermisosTemporalesNombres + Tipo.Nombre + " (" + Permiso.Comentarios + ")";
+                        PermisosTemporalesNombres = PermisosTemporalesNombres + WebUtility.HtmlEncode(Tipo.Nombre) + " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                     }
 
 
@@ -1292,7 +1293,7 @@ namespace Fraccionamiento.Controllers
 
 
                     var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + Domicilio.Calle + "<br>" + "🏡 Casa: " + Domicilio.Casa + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad;
+                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad;
 
 
                     //Generaremos las opciones que introduciran la persona visitante
@@ -1714,7 +1715,7 @@ namespace Fraccionamiento.Controllers
                     {
                         var Residentes = db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Casa.ID).ToList();
                         var Residentes_Texto = "";
-                        foreach (var Residente in Residentes) { Residentes_Texto = Residentes_Texto + "<br>" + Residente.Nombre + "(" + Residente.Celular + ")"; }
+                        foreach (var Residente in Residentes) { Residentes_Texto = Residentes_Texto + "<br>" + WebUtility.HtmlEncode(Residente.Nombre) + "(" + WebUtility.HtmlEncode(Residente.Celular) + ")"; }
                         Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️El domicilio cuenta con morosidad, el residente debera acudir a caseta, puede contactarlo con los siguientes numeros⚠️" + "<br>" + Residentes_Texto } });
                     }
 
@@ -1893,13 +1894,13 @@ namespace Fraccionamiento.Controllers
                     //Generaremos la lista de residentes 
                     foreach (var residente in Residentes)
                     {
-                        Residentes_Texto = Residentes_Texto + residente.Nombre + "(" + residente.Celular + ")" + "<br>";
+                        Residentes_Texto = Residentes_Texto + WebUtility.HtmlEncode(residente.Nombre) + "(" + WebUtility.HtmlEncode(residente.Celular) + ")" + "<br>";
                     }
 
                     //Generaremos la lista de vehiculos
                     foreach (var residente in Vehiculos)
                     {
-                        Vehiculos_Texto = Vehiculos_Texto + residente.Placas + "(" + residente.Modelo + " " + residente.Color + ")" + "<br>";
+                        Vehiculos_Texto = Vehiculos_Texto + WebUtility.HtmlEncode(residente.Placas) + "(" + WebUtility.HtmlEncode(residente.Modelo) + " " + WebUtility.HtmlEncode(residente.Color) + ")" + "<br>";
                     }
 
 
@@ -1908,7 +1909,7 @@ namespace Fraccionamiento.Controllers
                     foreach (var Permiso in Permisos)
                     {
                         var Tipo = db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefault();
-                        PermisosNombres = PermisosNombres + Tipo.Nombre + " (" + Permiso.Comentarios + ")";
+                        PermisosNombres = PermisosNombres + WebUtility.HtmlEncode(Tipo.Nombre) + " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                     }
 
                     //Generaremos la lista de permisos temporales
@@ -1916,7 +1917,7 @@ namespace Fraccionamiento.Controllers
                     foreach (var Permiso in PermisosTemporales)
                     {
                         var Tipo = db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefault();
-                        PermisosTemporalesNombres = PermisosTemporalesNombres + Tipo.Nombre + " (" + Permiso.Comentarios + ")";
+                        PermisosTemporalesNombres = PermisosTemporalesNombres + WebUtility.HtmlEncode(Tipo.Nombre) + " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                     }
 
                     //Obtenemos la morosidad
@@ -1940,7 +1941,7 @@ namespace Fraccionamiento.Controllers
 
 
                     var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + Casa.Calle + "<br>" + "🏡 Casa: " + Casa.Casa + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria escanear otro codigo?";
+                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Casa.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Casa.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria escanear otro codigo?";
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
@@ -2165,8 +2166,8 @@ namespace Fraccionamiento.Controllers
                     var Permisos = "";
                     var Tipo = db.T_Tipos_Visitas.Where(u => u.ID == Code.Tipo_ID).FirstOrDefault();
                     var Comentario = "";
-                    if (Code.Comentarios.Length > 0){ Comentario = " (" + Code.Comentarios + ")"; }
-                    Permisos = Permisos + "-" + Tipo.Nombre + ", " + Code.Nombre + Comentario + "<br>";
+                    if (Code.Comentarios.Length > 0){ Comentario = " (" + WebUtility.HtmlEncode(Code.Comentarios) + ")"; }
+                    Permisos = Permisos + "-" + WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Code.Nombre) + Comentario + "<br>";
 
                     //Obtenemos la morosidad
                     var Morosidad = "";
@@ -2176,7 +2177,7 @@ namespace Fraccionamiento.Controllers
                     if (Permisos.Length > 0) { Permisos = "🎟 Permisos unicos" + "<br>" + Permisos + "<br>"; }
 
                     var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "✅El codigo es valido✅" + "<br>" + "<br>" + "🏠Domicilio: " + Domicilio.Calle + " " + Domicilio.Casa + "<br>" + "<br>" + Permisos + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria registrar el ingreso?";
+                    Mensaje_Informacion = Mensaje_Informacion + "✅El codigo es valido✅" + "<br>" + "<br>" + "🏠Domicilio: " + WebUtility.HtmlEncode(Domicilio.Calle) + " " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + Permisos + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria registrar el ingreso?";
                     
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
@@ -2560,7 +2561,7 @@ namespace Fraccionamiento.Controllers
                     {
                         var Residentes = db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Casa.ID).ToList();
                         var Residentes_Texto = "";
-                        foreach (var Residente in Residentes) { Residentes_Texto = Residentes_Texto + "<br>" + Residente.Nombre + "(<a href=\"tel:+" + Residente.Celular + "\">" + Residente.Celular + "</a>)"; }
+                        foreach (var Residente in Residentes) { Residentes_Texto = Residentes_Texto + "<br>" + WebUtility.HtmlEncode(Residente.Nombre) + "(<a href=\"tel:+" + WebUtility.HtmlEncode(Residente.Celular) + "\">" + WebUtility.HtmlEncode(Residente.Celular) + "</a>)"; }
                         Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️El domicilio cuenta con morosidad, el residente debera acudir a caseta, puede contactarlo con los siguientes numeros⚠️" + "<br>" + Residentes_Texto } });
                     }
 
@@ -2701,7 +2702,7 @@ namespace Fraccionamiento.Controllers
                     {
                         var Residentes = db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Casa.ID).ToList();
                         var Residentes_Texto = "";
-                        foreach (var Residente in Residentes) { Residentes_Texto = Residentes_Texto + "<br>" + Residente.Nombre + "(" + Residente.Celular + ")"; }
+                        foreach (var Residente in Residentes) { Residentes_Texto = Residentes_Texto + "<br>" + WebUtility.HtmlEncode(Residente.Nombre) + "(" + WebUtility.HtmlEncode(Residente.Celular) + ")"; }
                         Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️El domicilio cuenta con morosidad, el residente debera acudir a caseta, puede contactarlo con los siguientes numeros⚠️" + "<br>" + Residentes_Texto } });
                     }
 

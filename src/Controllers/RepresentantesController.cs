@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using System.Net;
 
 namespace Fraccionamiento.Controllers
 {
@@ -17,6 +18,20 @@ namespace Fraccionamiento.Controllers
         public RepresentantesController(DataDBContext context)
         {
             db = context;
+        }
+
+        // The street answered at step 1 must be one of the user's own (T_Representantes); else the flow ends
+        private async Task<ActionResult> CalleNoAsignada(Classes.Message Body)
+        {
+            if (await db.T_Representantes.AnyAsync(u => u.Usuario == Body.Username && u.Calle == Body.Text))
+            {
+                return null;
+            }
+
+            Classes.Return Response_Api = new Classes.Return();
+            Response_Api.Answers = new List<Classes.Return.Message>() { new() { Text = new() { Text = "No cuentas con esa calle asignada, porfavor contacta a tu administrador" } } };
+            Response_Api.Parameters = new Classes.Return.Options() { Status = -1 };
+            return Ok(Response_Api);
         }
 
         //Flows
@@ -109,6 +124,12 @@ namespace Fraccionamiento.Controllers
 
                 if(Body.Status == 1)
                 {
+                    ActionResult Rechazo = await CalleNoAsignada(Body);
+                    if (Rechazo != null)
+                    {
+                        return Rechazo;
+                    }
+
                     T_Variables Variable = await db.T_Variables.FirstOrDefaultAsync(u => u.Chat == Body.Chatusername && u.Name == "Calle" && u.Flow == "Caseta_Consultar_Calle" && u.User == Body.Username);
 
                     if(Variable == null)
@@ -213,7 +234,7 @@ namespace Fraccionamiento.Controllers
                     string ResidentesTexto = "";
                     foreach(T_Domicilios_Residentes Residente in Residentes)
                     {
-                        ResidentesTexto = ResidentesTexto + $"{Residente.Nombre}(<a href=\"tel:{Residente.Celular}\">{Residente.Celular}</a>)<br>";
+                        ResidentesTexto = ResidentesTexto + $"{WebUtility.HtmlEncode(Residente.Nombre)}(<a href=\"tel:{WebUtility.HtmlEncode(Residente.Celular)}\">{WebUtility.HtmlEncode(Residente.Celular)}</a>)<br>";
                     }
 
                     string VehiculosTexto = "";
@@ -229,7 +250,7 @@ namespace Fraccionamiento.Controllers
                         {
                             Tipo = "🚗";
                         }
-                        VehiculosTexto = VehiculosTexto + $"{Tipo} {Vehiculo.Placas}({Vehiculo.Modelo} {Vehiculo.Color})<br>";
+                        VehiculosTexto = VehiculosTexto + $"{Tipo} {WebUtility.HtmlEncode(Vehiculo.Placas)}({WebUtility.HtmlEncode(Vehiculo.Modelo)} {WebUtility.HtmlEncode(Vehiculo.Color)})<br>";
                     }
 
                     List<T_Permisos> Permisos = db.T_Permisos.Where(u => u.Fecha_Inicio <= DateTime.Now && u.Fecha_Final >= DateTime.Now && u.Uso == 0 && u.Casa_ID == Domicilio.ID).ToList();
@@ -240,9 +261,9 @@ namespace Fraccionamiento.Controllers
                         string Comentario = "";
                         if (Permiso.Comentarios.Length > 0)
                         {
-                            Comentario = $" ({Permiso.Comentarios})";
+                            Comentario = $" ({WebUtility.HtmlEncode(Permiso.Comentarios)})";
                         }
-                        PermisosTexto = PermisosTexto + $"{TipoVisita.Nombre}, {Permiso.Nombre}{Comentario}<br>";
+                        PermisosTexto = PermisosTexto + $"{WebUtility.HtmlEncode(TipoVisita.Nombre)}, {WebUtility.HtmlEncode(Permiso.Nombre)}{Comentario}<br>";
                     }
 
                     List<T_Permisos_Temporales> PermisosTemporales = db.T_Permisos_Temporales.Where(u => u.Fecha_Inicio <= DateTime.Now && u.Fecha_Final >= DateTime.Now && u.Casa_ID == Domicilio.ID).ToList();
@@ -253,9 +274,9 @@ namespace Fraccionamiento.Controllers
                         string Comentario = "";
                         if (Permiso.Comentarios.Length > 0)
                         {
-                            Comentario = $" ({Permiso.Comentarios})";
+                            Comentario = $" ({WebUtility.HtmlEncode(Permiso.Comentarios)})";
                         }
-                        PermisosTemporalesTexto = PermisosTemporalesTexto + $"{TipoVisita.Nombre}, {Permiso.Nombre}{Comentario}<br>";
+                        PermisosTemporalesTexto = PermisosTemporalesTexto + $"{WebUtility.HtmlEncode(TipoVisita.Nombre)}, {WebUtility.HtmlEncode(Permiso.Nombre)}{Comentario}<br>";
                     }
 
                     string Mantenimiento = "";
@@ -280,7 +301,7 @@ namespace Fraccionamiento.Controllers
 
 
                     string Texto = "";
-                    Texto = Texto + $"🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: {Domicilio.Calle}<br>🏡 Casa: {Domicilio.Casa}<br><br>🛌 Residentes<br>{ResidentesTexto}<br>🚙 Vehiculos<br>{VehiculosTexto}<br>{PermisosTexto}{PermisosTemporalesTexto}🧰 Mantenimiento: {Mantenimiento}<br><br>Te gustaria consultar otro domicilio?";
+                    Texto = Texto + $"🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: {WebUtility.HtmlEncode(Domicilio.Calle)}<br>🏡 Casa: {WebUtility.HtmlEncode(Domicilio.Casa)}<br><br>🛌 Residentes<br>{ResidentesTexto}<br>🚙 Vehiculos<br>{VehiculosTexto}<br>{PermisosTexto}{PermisosTemporalesTexto}🧰 Mantenimiento: {Mantenimiento}<br><br>Te gustaria consultar otro domicilio?";
 
                     Answers.Add(
                         new Classes.Return.Message()
@@ -604,6 +625,12 @@ namespace Fraccionamiento.Controllers
 
                 if(Body.Status == 1)
                 {
+                    ActionResult Rechazo = await CalleNoAsignada(Body);
+                    if (Rechazo != null)
+                    {
+                        return Rechazo;
+                    }
+
                     T_Variables Variable = await db.T_Variables.FirstOrDefaultAsync(u => u.Chat == Body.Chatusername && u.Flow == "Residente_Crear" && u.Name == "Calle" && u.User == Body.Username);
 
                     if(Variable == null)
@@ -826,7 +853,7 @@ namespace Fraccionamiento.Controllers
 
                     if(CelularResidente != null)
                     {
-                        Answers.Add(new() { Text = new() { Text = "Ya se encuentra el celular registrado para el residente " + CelularResidente.Nombre + ", intente de nuevo porfavor" } });
+                        Answers.Add(new() { Text = new() { Text = "Ya se encuentra el celular registrado para el residente " + WebUtility.HtmlEncode(CelularResidente.Nombre) + ", intente de nuevo porfavor" } });
 
                         Response_Api.Question = new Classes.Return.Entry()
                         {
@@ -905,7 +932,7 @@ namespace Fraccionamiento.Controllers
 
                     if(CorreoResidente != null)
                     {
-                        Answers.Add(new() { Text = new() { Text = "Ya se encuentra el correo registrado para el residente " + CorreoResidente.Nombre + ", intente de nuevo porfavor" } });
+                        Answers.Add(new() { Text = new() { Text = "Ya se encuentra el correo registrado para el residente " + WebUtility.HtmlEncode(CorreoResidente.Nombre) + ", intente de nuevo porfavor" } });
 
                         Response_Api.Question = new Classes.Return.Entry()
                         {
@@ -1006,7 +1033,7 @@ namespace Fraccionamiento.Controllers
                     T_Variables Celular = await db.T_Variables.FirstOrDefaultAsync(u => u.Chat == Body.Chatusername && u.Name == "Celular" && u.Flow == "Residente_Crear" && u.User == Body.Username);
                     T_Variables Correo = await db.T_Variables.FirstOrDefaultAsync(u => u.Chat == Body.Chatusername && u.Name == "Correo" && u.Flow == "Residente_Crear" && u.User == Body.Username);
 
-                    Answers.Add(new() { Text = new() { Text = $"El registro del nuevo residente sera el siguiente<br><br>🛣️Calle: {Domicilio.Calle}<br>🏠Casa: {Domicilio.Casa}<br>🏷️Nombre: {Nombre.Text}<br>📱Celular: {Celular.Text}<br>📧Correo: {Correo.Text}<br>📜Tipo: {Tipo.Text}<br><br>¿Esta seguro de registrar el nuevo {Tipo.Text}?" } });
+                    Answers.Add(new() { Text = new() { Text = $"El registro del nuevo residente sera el siguiente<br><br>🛣️Calle: {WebUtility.HtmlEncode(Domicilio.Calle)}<br>🏠Casa: {WebUtility.HtmlEncode(Domicilio.Casa)}<br>🏷️Nombre: {WebUtility.HtmlEncode(Nombre.Text)}<br>📱Celular: {WebUtility.HtmlEncode(Celular.Text)}<br>📧Correo: {WebUtility.HtmlEncode(Correo.Text)}<br>📜Tipo: {WebUtility.HtmlEncode(Tipo.Text)}<br><br>¿Esta seguro de registrar el nuevo {WebUtility.HtmlEncode(Tipo.Text)}?" } });
 
 
 
@@ -1391,6 +1418,12 @@ namespace Fraccionamiento.Controllers
 
                 if (Body.Status == 1)
                 {
+                    ActionResult Rechazo = await CalleNoAsignada(Body);
+                    if (Rechazo != null)
+                    {
+                        return Rechazo;
+                    }
+
                     T_Variables Variable = await db.T_Variables.FirstOrDefaultAsync(u => u.Chat == Body.Chatusername && u.Flow == "Vehiculos_Crear" && u.Name == "Calle" && u.User == Body.Username);
 
                     if (Variable == null)
@@ -1642,7 +1675,7 @@ namespace Fraccionamiento.Controllers
 
                     if (PlacasVehiculos != null)
                     {
-                        Answers.Add(new() { Text = new() { Text = "Ya se encuentra el vehiculo registrado con placas " + PlacasVehiculos.Placas + ", intente de nuevo porfavor" } });
+                        Answers.Add(new() { Text = new() { Text = "Ya se encuentra el vehiculo registrado con placas " + WebUtility.HtmlEncode(PlacasVehiculos.Placas) + ", intente de nuevo porfavor" } });
 
                         Response_Api.Question = new Classes.Return.Entry()
                         {
@@ -1745,7 +1778,7 @@ namespace Fraccionamiento.Controllers
                     T_Variables Color = await db.T_Variables.FirstOrDefaultAsync(u => u.Chat == Body.Chatusername && u.Name == "Color" && u.Flow == "Vehiculos_Crear" && u.User == Body.Username);
                     T_Variables Placas = await db.T_Variables.FirstOrDefaultAsync(u => u.Chat == Body.Chatusername && u.Name == "Placas" && u.Flow == "Vehiculos_Crear" && u.User == Body.Username);
 
-                    Answers.Add(new() { Text = new() { Text = $"El registro del nuevo vehiculo sera el siguiente<br><br>🛣Calle: {Domicilio.Calle}<br>🏠Casa: {Domicilio.Casa}<br>🛻Marca: {Marca.Text}<br>🎨Color: {Color.Text}<br>🔖Placas: {Placas.Text}<br>📜Tipo: {Tipo.Text}<br><br>¿Esta seguro de registrar el nuevo vehiculo?" } });
+                    Answers.Add(new() { Text = new() { Text = $"El registro del nuevo vehiculo sera el siguiente<br><br>🛣Calle: {WebUtility.HtmlEncode(Domicilio.Calle)}<br>🏠Casa: {WebUtility.HtmlEncode(Domicilio.Casa)}<br>🛻Marca: {WebUtility.HtmlEncode(Marca.Text)}<br>🎨Color: {WebUtility.HtmlEncode(Color.Text)}<br>🔖Placas: {WebUtility.HtmlEncode(Placas.Text)}<br>📜Tipo: {WebUtility.HtmlEncode(Tipo.Text)}<br><br>¿Esta seguro de registrar el nuevo vehiculo?" } });
 
 
 

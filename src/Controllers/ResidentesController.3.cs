@@ -3,6 +3,7 @@ using Fraccionamiento.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.EntityFrameworkCore;
+using System.Net;
 
 namespace Fraccionamiento.Controllers
 {
@@ -43,12 +44,12 @@ namespace Fraccionamiento.Controllers
                         string ResidentesNombres = "";
                         foreach(T_Domicilios_Residentes residente in Residente)
                         {
-                            ResidentesNombres += residente.Nombre +"(<a href=\"tel:"+ residente.Celular + "\">" + residente.Celular + "</a>)<br>";
+                            ResidentesNombres += WebUtility.HtmlEncode(residente.Nombre) +"(<a href=\"tel:"+ WebUtility.HtmlEncode(residente.Celular) + "\">" + WebUtility.HtmlEncode(residente.Celular) + "</a>)<br>";
                         }
                         string VehiculosNombres = "";
                         foreach(T_Domicilios_Vehiculos vehiculo in Vehiculos)
                         {
-                            VehiculosNombres += vehiculo.Placas+"("+vehiculo.Modelo + " " + vehiculo.Color+")<br>";
+                            VehiculosNombres += WebUtility.HtmlEncode(vehiculo.Placas)+"("+WebUtility.HtmlEncode(vehiculo.Modelo) + " " + WebUtility.HtmlEncode(vehiculo.Color)+")<br>";
                         }
                         List<T_Permisos> Permisos = await db.T_Permisos.Where(u => (DateTime.Now >= u.Fecha_Inicio && DateTime.Now <= u.Fecha_Final) && (u.Uso == 0) && u.Casa_ID == Domicilio.ID).ToListAsync();
                         string PermisosNombres = "";
@@ -58,9 +59,9 @@ namespace Fraccionamiento.Controllers
                             string Comentario = "";
                             if(Permiso.Comentarios.Length > 0)
                             {
-                                Comentario = " ("+Permiso.Comentarios+")";
+                                Comentario = " ("+WebUtility.HtmlEncode(Permiso.Comentarios)+")";
                             }
-                            PermisosNombres += Tipo.Nombre + ", " + Permiso.Nombre+ Comentario + "<br>";
+                            PermisosNombres += WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre)+ Comentario + "<br>";
                         }
                         List<T_Permisos_Temporales> PermisosTemporales = await db.T_Permisos_Temporales.Where(u => (DateTime.Now >= u.Fecha_Inicio && DateTime.Now <= u.Fecha_Final) && u.Casa_ID == Domicilio.ID).ToListAsync();
                         string PermisosTemporalesNombres = "";
@@ -70,9 +71,9 @@ namespace Fraccionamiento.Controllers
                             string Comentario = "";
                             if (Permiso.Comentarios.Length > 0)
                             {
-                                Comentario = " (" + Permiso.Comentarios + ")";
+                                Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                             }
-                            PermisosTemporalesNombres += Tipo.Nombre + ", " + Permiso.Nombre + Comentario + "<br>";
+                            PermisosTemporalesNombres += WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                         }
                         string Status = "";
                         if (Domicilio.Morosidad == 0)
@@ -92,7 +93,7 @@ namespace Fraccionamiento.Controllers
                             PermisosTemporalesNombres = "🎫 Permisos temporales<br>" + PermisosTemporalesNombres + "<br><br>";
                         }
                         string Resultado = "";
-                        Resultado += "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + Domicilio.Calle + "<br>🏡 Casa: " + Domicilio.Casa + "<br><br>🛌 Residentes<br>" + ResidentesNombres + "<br>🚙 Vehiculos<br>" + VehiculosNombres + "<br>"+PermisosNombres+PermisosTemporalesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
+                        Resultado += "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br><br>🛌 Residentes<br>" + ResidentesNombres + "<br>🚙 Vehiculos<br>" + VehiculosNombres + "<br>"+PermisosNombres+PermisosTemporalesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
                         Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Resultado } });
                         Response_Api.Question = new Return.Entry { List = new Return.Entry._List { Options = new List<Return.Entry._List._Options> { new Return.Entry._List._Options { Value = "Si" }, new Return.Entry._List._Options { Value = "No" } } } };
                         Response_Api.Parameters = new Return.Options { Status = 3 };
@@ -175,17 +176,24 @@ namespace Fraccionamiento.Controllers
                     await db.SaveChangesAsync();
                     T_Variables Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Reportar_Incidencia" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                     T_Domicilios Domicilio = await db.T_Domicilios.Where(u => u.Casa == Casa.Text && u.Calle == Calle.Text && db.T_Domicilios_Residentes.Any(r => r.Correo == Body.Username && r.Domicilio_ID == u.ID)).FirstOrDefaultAsync();
+                    if (Domicilio == null)
+                    {
+                        Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options { Status = 2 };
+                        return Ok(Response_Api);
+                    }
                     List<T_Domicilios_Vehiculos> Vehiculos = await db.T_Domicilios_Vehiculos.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
                     List<T_Domicilios_Residentes> Residente = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
                     string PermisosTemporalesNombres = "";
                     foreach (T_Domicilios_Residentes residente in Residente)
                     {
-                        PermisosTemporalesNombres += residente.Nombre + "(<a href=\"tel:" + residente.Celular + "\">" + residente.Celular + "</a>)<br>";
+                        PermisosTemporalesNombres += WebUtility.HtmlEncode(residente.Nombre) + "(<a href=\"tel:" + WebUtility.HtmlEncode(residente.Celular) + "\">" + WebUtility.HtmlEncode(residente.Celular) + "</a>)<br>";
                     }
                     string PermisosNombres = "";
                     foreach (T_Domicilios_Vehiculos vehiculo in Vehiculos)
                     {
-                        PermisosNombres += vehiculo.Placas + "(" + vehiculo.Modelo + " " + vehiculo.Color + ")<br>";
+                        PermisosNombres += WebUtility.HtmlEncode(vehiculo.Placas) + "(" + WebUtility.HtmlEncode(vehiculo.Modelo) + " " + WebUtility.HtmlEncode(vehiculo.Color) + ")<br>";
                     }
                     List<T_Permisos> Permisos = await db.T_Permisos.Where(u => (DateTime.Now >= u.Fecha_Inicio && DateTime.Now <= u.Fecha_Final) && (u.Uso == 0) && u.Casa_ID == Domicilio.ID).ToListAsync();
                     string VehiculosNombres = "";
@@ -195,9 +203,9 @@ namespace Fraccionamiento.Controllers
                         string Comentario = "";
                         if (Permiso.Comentarios.Length > 0)
                         {
-                            Comentario = " (" + Permiso.Comentarios + ")";
+                            Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                         }
-                        VehiculosNombres += Tipo.Nombre + ", " + Permiso.Nombre + Comentario + "<br>";
+                        VehiculosNombres += WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
                     List<T_Permisos_Temporales> PermisosTemporales = await db.T_Permisos_Temporales.Where(u => (DateTime.Now >= u.Fecha_Inicio && DateTime.Now <= u.Fecha_Final) && u.Casa_ID == Domicilio.ID).ToListAsync();
                     string ResidentesNombres = "";
@@ -207,9 +215,9 @@ namespace Fraccionamiento.Controllers
                         string Comentario = "";
                         if (Permiso.Comentarios.Length > 0)
                         {
-                            Comentario = " (" + Permiso.Comentarios + ")";
+                            Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                         }
-                        ResidentesNombres += Tipo.Nombre + ", " + Permiso.Nombre + Comentario + "<br>";
+                        ResidentesNombres += WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
                     string Status = "";
                     if (Domicilio.Morosidad == 0)
@@ -229,7 +237,7 @@ namespace Fraccionamiento.Controllers
                         ResidentesNombres = "🎫 Permisos temporales<br>" + ResidentesNombres + "<br><br>";
                     }
                     string Resultado = "";
-                    Resultado += "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + Domicilio.Calle + "<br>🏡 Casa: " + Domicilio.Casa + "<br><br>🛌 Residentes<br>" + PermisosTemporalesNombres + "<br>🚙 Vehiculos<br>"+PermisosNombres+"<br>"+VehiculosNombres + ResidentesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
+                    Resultado += "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br><br>🛌 Residentes<br>" + PermisosTemporalesNombres + "<br>🚙 Vehiculos<br>"+PermisosNombres+"<br>"+VehiculosNombres + ResidentesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Resultado } });
                     Response_Api.Question = new Return.Entry { List = new Return.Entry._List { Options = new List<Return.Entry._List._Options> { new Return.Entry._List._Options { Value = "Si" }, new Return.Entry._List._Options { Value = "No" } } } };
                     Response_Api.Parameters = new Return.Options { Status = 3 };
@@ -256,12 +264,12 @@ namespace Fraccionamiento.Controllers
                             string ResidentesNombres = "";
                             foreach (T_Domicilios_Residentes residente in Residente)
                             {
-                                ResidentesNombres += residente.Nombre + "(<a href=\"tel:" + residente.Celular + "\">" + residente.Celular + "</a>)<br>";
+                                ResidentesNombres += WebUtility.HtmlEncode(residente.Nombre) + "(<a href=\"tel:" + WebUtility.HtmlEncode(residente.Celular) + "\">" + WebUtility.HtmlEncode(residente.Celular) + "</a>)<br>";
                             }
                             string VehiculosNombres = "";
                             foreach (T_Domicilios_Vehiculos vehiculo in Vehiculos)
                             {
-                                VehiculosNombres += vehiculo.Placas + "(" + vehiculo.Modelo + " " + vehiculo.Color + ")<br>";
+                                VehiculosNombres += WebUtility.HtmlEncode(vehiculo.Placas) + "(" + WebUtility.HtmlEncode(vehiculo.Modelo) + " " + WebUtility.HtmlEncode(vehiculo.Color) + ")<br>";
                             }
                             List<T_Permisos> Permisos = await db.T_Permisos.Where(u => (DateTime.Now >= u.Fecha_Inicio && DateTime.Now <= u.Fecha_Final) && (u.Uso == 0) && u.Casa_ID == Domicilio.ID).ToListAsync();
                             string PermisosNombres = "";
@@ -271,9 +279,9 @@ namespace Fraccionamiento.Controllers
                                 string Comentario = "";
                                 if (Permiso.Comentarios.Length > 0)
                                 {
-                                    Comentario = " (" + Permiso.Comentarios + ")";
+                                    Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                                 }
-                                PermisosNombres += Tipo.Nombre + ", " + Permiso.Nombre + Comentario + "<br>";
+                                PermisosNombres += WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                             }
                             List<T_Permisos_Temporales> PermisosTemporales = await db.T_Permisos_Temporales.Where(u => (DateTime.Now >= u.Fecha_Inicio && DateTime.Now <= u.Fecha_Final) && u.Casa_ID == Domicilio.ID).ToListAsync();
                             string PermisosTemporalesNombres = "";
@@ -283,9 +291,9 @@ namespace Fraccionamiento.Controllers
                                 string Comentario = "";
                                 if (Permiso.Comentarios.Length > 0)
                                 {
-                                    Comentario = " (" + Permiso.Comentarios + ")";
+                                    Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                                 }
-                                PermisosTemporalesNombres += Tipo.Nombre + ", " + Permiso.Nombre + Comentario + "<br>";
+                                PermisosTemporalesNombres += WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                             }
                             string Status = "";
                             if (Domicilio.Morosidad == 0)
@@ -305,7 +313,7 @@ namespace Fraccionamiento.Controllers
                                 PermisosTemporalesNombres = "🎫 Permisos temporales<br>" + PermisosTemporalesNombres + "<br><br>";
                             }
                             string Resultado = "";
-                            Resultado += "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + Domicilio.Calle + "<br>🏡 Casa: " + Domicilio.Casa + "<br><br>🛌 Residentes<br>" + ResidentesNombres + "<br>🚙 Vehiculos<br>" + VehiculosNombres + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
+                            Resultado += "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br><br>🛌 Residentes<br>" + ResidentesNombres + "<br>🚙 Vehiculos<br>" + VehiculosNombres + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
                             Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Resultado } });
                             Response_Api.Question = new Return.Entry { List = new Return.Entry._List { Options = new List<Return.Entry._List._Options> { new Return.Entry._List._Options { Value = "Si" }, new Return.Entry._List._Options { Value = "No" } } } };
                             Response_Api.Parameters = new Return.Options { Status = 3 };

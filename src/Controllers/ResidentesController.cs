@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using System.Net;
 using System.Security.Claims;
 using Fraccionamiento.Classes;
 using QRCoder;
@@ -131,6 +132,13 @@ namespace Fraccionamiento.Controllers
                     await db.SaveChangesAsync();
                     T_Variables? Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                     T_Domicilios? Domicilio = await db.T_Domicilios.Where(u => u.Casa == Casa.Text && u.Calle == Calle.Text && db.T_Domicilios_Residentes.Any(r => r.Correo == Body.Username && r.Domicilio_ID == u.ID)).FirstOrDefaultAsync();
+                    if (Domicilio == null)
+                    {
+                        Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options { Status = 2 };
+                        return Ok(Response_Api);
+                    }
                     T_Variables? VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
                     if (VariableDomicilio == null)
                     {
@@ -260,7 +268,7 @@ namespace Fraccionamiento.Controllers
                     T_Variables? VariableNumero = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Numero" && u.User == Body.Username).FirstOrDefaultAsync();
                     T_Variables? VariableFecha = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Fecha" && u.User == Body.Username).FirstOrDefaultAsync();
                     T_Tipos_Visitas? Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == VariableTipo.Number).FirstOrDefaultAsync();
-                    string Notificacion = "La informacion que se registrara es la siguiente<br><br>Tipo: " + Tipo.Nombre + "<br>Nombre: " + VariableNombre.Text + "<br>Numero: " + VariableNumero.Text + "<br>Fecha: " + VariableFecha.Text + "<br><br>Esta seguro de realizar el registro?";
+                    string Notificacion = "La informacion que se registrara es la siguiente<br><br>Tipo: " + WebUtility.HtmlEncode(Tipo.Nombre) + "<br>Nombre: " + WebUtility.HtmlEncode(VariableNombre.Text) + "<br>Numero: " + WebUtility.HtmlEncode(VariableNumero.Text) + "<br>Fecha: " + WebUtility.HtmlEncode(VariableFecha.Text) + "<br><br>Esta seguro de realizar el registro?";
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Notificacion } });
                     Response_Api.Parameters = new Return.Options { Status = 9 };
                     Options.Add(new Return.Entry._List._Options { Value = "Si" });
@@ -280,7 +288,7 @@ namespace Fraccionamiento.Controllers
                     T_Variables? VariableNumero = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Numero" && u.User == Body.Username).FirstOrDefaultAsync();
                     T_Variables? VariableFecha = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Fecha" && u.User == Body.Username).FirstOrDefaultAsync();
                     T_Tipos_Visitas? Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == VariableTipo.Number).FirstOrDefaultAsync();
-                    string Notificacion = "La informacion que se registrara es la siguiente<br><br>Tipo: " + Tipo.Nombre + "<br>Nombre: " + VariableNombre.Text + "<br>Numero: " + VariableNumero.Text + "<br>Fecha: " + VariableFecha.Text + "<br>Indicaciones: " + Body.Text + "<br><br>Esta seguro de realizar el registro?";
+                    string Notificacion = "La informacion que se registrara es la siguiente<br><br>Tipo: " + WebUtility.HtmlEncode(Tipo.Nombre) + "<br>Nombre: " + WebUtility.HtmlEncode(VariableNombre.Text) + "<br>Numero: " + WebUtility.HtmlEncode(VariableNumero.Text) + "<br>Fecha: " + WebUtility.HtmlEncode(VariableFecha.Text) + "<br>Indicaciones: " + WebUtility.HtmlEncode(Body.Text) + "<br><br>Esta seguro de realizar el registro?";
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Notificacion } });
                     Response_Api.Parameters = new Return.Options { Status = 9 };
                     Options.Add(new Return.Entry._List._Options { Value = "Si" });
@@ -311,7 +319,7 @@ namespace Fraccionamiento.Controllers
                         DateTime FechaLimite = new DateTime(FechaAutorizada.Year, FechaAutorizada.Month, FechaAutorizada.Day, HorarioFinHora, HorarioFinMinuto, 0);
                         if (DateTime.Now > FechaLimite)
                         {
-                            Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️El horario para " + Tipo.Nombre + " es hasta las " + Tipo.Horario_Fin + "⚠️, le gustaria generar otro codigo de acceso?" } });
+                            Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️El horario para " + WebUtility.HtmlEncode(Tipo.Nombre) + " es hasta las " + Tipo.Horario_Fin + "⚠️, le gustaria generar otro codigo de acceso?" } });
                             Response_Api.Parameters = new Return.Options { Status = 10 };
                             Options.Add(new Return.Entry._List._Options { Value = "Si" });
                             Options.Add(new Return.Entry._List._Options { Value = "No" });
@@ -323,13 +331,13 @@ namespace Fraccionamiento.Controllers
                         db.T_Permisos.Add(Nuevo);
                         await db.SaveChangesAsync();
                         string Extraer = "Velleza_" + Domicilio.Calle + "_" + Domicilio.Casa + "_" + Nuevo.ID;
-                        QRCodeGenerator qrGenerator = new QRCodeGenerator();
-                        QRCodeData qrCodeData = qrGenerator.CreateQrCode(Extraer, QRCodeGenerator.ECCLevel.Q);
-                        QRCode qrCode = new QRCode(qrCodeData);
+                        using QRCodeGenerator qrGenerator = new QRCodeGenerator();
+                        using QRCodeData qrCodeData = qrGenerator.CreateQrCode(Extraer, QRCodeGenerator.ECCLevel.Q);
+                        using QRCode qrCode = new QRCode(qrCodeData);
                         int size = qrCodeData.ModuleMatrix.Count * 10;
                         int newWidth = size;
                         int newHeight = size + 40;
-                        SKBitmap bitmap = new SKBitmap(newWidth, newHeight);
+                        using SKBitmap bitmap = new SKBitmap(newWidth, newHeight);
                         using (SKCanvas canvas = new SKCanvas(bitmap))
                         {
                             canvas.Clear(SKColors.White);
@@ -343,8 +351,8 @@ namespace Fraccionamiento.Controllers
                                     {
                                         if (qrCodeData.ModuleMatrix[y][x])
                                         {
-                                            float rectX = (size - qrCodeData.ModuleMatrix.Count * 10) / 2 + y * 10;
-                                            float rectY = (size - qrCodeData.ModuleMatrix.Count * 10) / 2 + x * 10;
+                                            float rectX = (size - qrCodeData.ModuleMatrix.Count * 10) / 2 + x * 10;
+                                            float rectY = (size - qrCodeData.ModuleMatrix.Count * 10) / 2 + y * 10;
                                             canvas.DrawRect(new SKRect(rectX, rectY, rectX + 10, rectY + 10), paint); // Ajustar el tamaño del módulo aquí (10)
                                         }
                                     }
@@ -402,6 +410,7 @@ namespace Fraccionamiento.Controllers
                             {
                                 VariableDomicilio.Number = Domicilio.ID;
                             }
+                            await db.SaveChangesAsync();
                             List<T_Tipos_Visitas> Tipos = await db.T_Tipos_Visitas.OrderBy(u => u.Nombre).ToListAsync();
                             foreach (T_Tipos_Visitas Tipo in Tipos.Where(u => u.Permiso == 0).ToList())
                             {

@@ -121,6 +121,10 @@ public class RepresentantesDirectorioTests(ApiFixture api)
         var reply = api.Step("Representantes/" + action, 0, "", "repdir-ns", "repdir-nobody");
         Assert.Equal(-1, reply.Status());
         Assert.Contains("No cuentas con ninguna calle asignada", reply.Texts());
+        House("repdir-ajena", "1", "repdir-rep7");
+        reply = api.Step("Representantes/" + action, 1, "repdir-ajena", "repdir-ns", "repdir-nobody");
+        Assert.Equal(-1, reply.Status());
+        Assert.Contains("No cuentas con esa calle asignada", reply.Texts());
     }
 
     [Fact]

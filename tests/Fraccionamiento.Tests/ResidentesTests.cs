@@ -1,6 +1,8 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Fraccionamiento.Models;
+using QRCoder;
+using SkiaSharp;
 using Xunit;
 using static Fraccionamiento.Tests.ReplyExtensions;
 
@@ -48,6 +50,12 @@ public class ResidentesTests(ApiFixture api)
         Assert.Equal((tipo, 0, "Juan Visita", "Terraza"), (row.Tipo_ID.Value, row.Uso.Value, row.Nombre, row.Comentarios));
         Assert.Equal(new DateTime(2030, 12, 25, 8, 0, 0), row.Fecha_Inicio);
         Assert.Equal(new DateTime(2030, 12, 25, 23, 0, 0), row.Fecha_Final);
+        // Module (x, y) of the permit's QR is drawn at column x, row y
+        using var qr = new QRCodeGenerator().CreateQrCode($"Velleza_{calle}_7A_{row.ID}", QRCodeGenerator.ECCLevel.Q);
+        using var image = SKBitmap.Decode(png);
+        for (int y = 0; y < qr.ModuleMatrix.Count; y++)
+            for (int x = 0; x < qr.ModuleMatrix.Count; x++)
+                Assert.Equal(qr.ModuleMatrix[y][x], image.GetPixel(x * 10 + 5, y * 10 + 5) == SKColors.Black);
     }
 
     [Fact]
@@ -66,13 +74,13 @@ public class ResidentesTests(ApiFixture api)
     [Fact]
     public void ConsultarDomicilioShowsTheUsersHouse()
     {
-        int house = House("residCard", "12", "resid-card", "Resid Carla");
+        int house = House("residCard", "12", "resid-card", "Resid <i>Carla</i>");
         Add(new T_Domicilios_Vehiculos { Domicilio_ID = house, Modelo = "Tsuru", Color = "Rojo", Placas = "RESID12", Tipo = "Automovil" });
         var reply = api.Step("Residentes/Consultar_Domicilio", 0, "", "resid-card", "resid-card");
 
         Assert.True(3 == reply.Status(), reply.Texts());
         var card = reply.Texts();
-        foreach (var part in new[] { "Calle: residCard", "Casa: 12", "Resid Carla", "RESID12(Tsuru Rojo)", "Al corriente" })
+        foreach (var part in new[] { "Calle: residCard", "Casa: 12", "Resid &lt;i&gt;Carla&lt;/i&gt;", "RESID12(Tsuru Rojo)", "Al corriente" })
             Assert.Contains(part, card);
         Assert.Equal(-1, api.Step("Residentes/Consultar_Domicilio", 3, "No", "resid-card", "resid-card").Status());
     }
