@@ -151,6 +151,14 @@ public partial class AdministracionController : ControllerBase
 
                 var Domicilio = await db.T_Domicilios.FirstOrDefaultAsync(U => U.Calle == Calle.Text && U.Casa == Casa.Text);
 
+                if (Domicilio == null)
+                {
+                    Answers.Add(new Return.Message() { Text = new Return.Message._Text() { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                    Response_Api.Answers = Answers;
+                    Response_Api.Parameters = new Return.Options() { Status = 2 };
+                    return Ok(Response_Api);
+                }
+
                 String Status = Domicilio.Morosidad switch
                 {
                     0 => "✅ Al corriente",

@@ -100,6 +100,13 @@ namespace Fraccionamiento.Controllers
                     await db.SaveChangesAsync();
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Asignar_Usuario_Domicilio" && u.Name == "Calle" && u.User==Body.Username).FirstOrDefaultAsync();
                     var Domicilio=await db.T_Domicilios.Where(U=>U.Calle==Calle.Text && U.Casa==Casa.Text).FirstOrDefaultAsync();
+                    if (Domicilio == null)
+                    {
+                        Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options { Status = 2 };
+                        return Ok(Response_Api);
+                    }
                     var Usuarios = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
                     if (Usuarios.Count == 0)
                     {
@@ -159,6 +166,13 @@ namespace Fraccionamiento.Controllers
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Asignar_Usuario_Domicilio" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
                     var Usuario=await db.T_Domicilios_Residentes.Where(u=>u.Domicilio_ID==Domicilio.ID && u.Nombre==Residente.Text).FirstOrDefaultAsync();
+                    if (Usuario == null)
+                    {
+                        Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️No se encontro el residente, selecciona el residente" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options { Status = 3 };
+                        return Ok(Response_Api);
+                    }
                     if (Usuario.Correo == null)
                     {
                         Response_Api.Question = new Return.Entry

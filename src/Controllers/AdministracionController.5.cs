@@ -176,6 +176,14 @@ namespace Fraccionamiento.Controllers
 
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Variable.Text).FirstOrDefaultAsync();
 
+                    if (Domicilio == null)
+                    {
+                        Answers.Add(new Classes.Return.Message() { Text = new Classes.Return.Message._Text() { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Classes.Return.Options() { Status = 2 };
+                        return Ok(Response_Api);
+                    }
+
                     var Residentes = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
 
                     if (Residentes.Count == 0)
@@ -284,6 +292,14 @@ namespace Fraccionamiento.Controllers
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
                     var Residente = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == Variable.Text).FirstOrDefaultAsync();
+
+                    if (Residente == null)
+                    {
+                        Answers.Add(new Classes.Return.Message() { Text = new Classes.Return.Message._Text() { Text = "⚠️No se encontro el residente, selecciona el residente" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Classes.Return.Options() { Status = 3 };
+                        return Ok(Response_Api);
+                    }
 
                     if (Residente.Celular == null)
                     {

@@ -132,6 +132,13 @@ namespace Fraccionamiento.Controllers
 
                     var Take_Domicilio = await db.T_Variables.Where(u => u.Flow == "Actualizar_Nombre_Residente" && u.Chat == Body.Chatusername && u.User == Body.Username && u.Name == "Calle").FirstOrDefaultAsync();
                     var Casa = await db.T_Domicilios.Where(U => U.Calle == Take_Domicilio.Text && U.Casa == Save_Casa.Text).FirstOrDefaultAsync();
+                    if (Casa == null)
+                    {
+                        Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options { Status = 2 };
+                        return Ok(Response_Api);
+                    }
                     
                    // This validation is in case a residents don't be assigned, otherwise the user don't be can continue.
                     var Current_Residents = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Casa.ID).ToListAsync();
@@ -223,6 +230,13 @@ namespace Fraccionamiento.Controllers
                     var Save_Calle = await db.T_Variables.Where(u => u.Flow == "Actualizar_Nombre_Residente" && u.Chat == Body.Chatusername && u.User == Body.Username && u.Name == "Calle").FirstOrDefaultAsync();
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Save_Calle.Text && U.Casa == Save_Casa.Text).FirstOrDefaultAsync();
                     var Residente = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == Save_Residente.Text).FirstOrDefaultAsync();
+                    if (Residente == null)
+                    {
+                        Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️No se encontro el residente, selecciona el residente" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options { Status = 3 };
+                        return Ok(Response_Api);
+                    }
 
                     if (Residente.Nombre == null)
                     {

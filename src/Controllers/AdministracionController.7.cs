@@ -195,6 +195,14 @@ namespace Fraccionamiento.Controllers
                     // from the row saved in step 1. Street and house together pick the address.
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == CasaVariable.Text && U.Casa == Variable.Text).FirstOrDefaultAsync();
 
+                    if (Domicilio == null)
+                    {
+                        Answers.Add(new Fraccionamiento.Classes.Return.Message { Text = new Fraccionamiento.Classes.Return.Message._Text { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options { Status = 2 };
+                        return Ok(Response_Api);
+                    }
+
                     var Residentes = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
 
                     // An address with no residents cannot go on to resident selection. The reply
@@ -312,6 +320,14 @@ namespace Fraccionamiento.Controllers
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == CalleVariable.Text && U.Casa == CasaVariable.Text).FirstOrDefaultAsync();
 
                     var Residente = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == VariableResidente.Text).FirstOrDefaultAsync();
+
+                    if (Residente == null)
+                    {
+                        Answers.Add(new Fraccionamiento.Classes.Return.Message { Text = new Fraccionamiento.Classes.Return.Message._Text { Text = "⚠️No se encontro el residente, selecciona el residente" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options { Status = 3 };
+                        return Ok(Response_Api);
+                    }
 
                     // A null Tipo means the resident has no type yet. In that case the
                     // Actualizar/Eliminar choice is skipped and the flow goes straight to step 5

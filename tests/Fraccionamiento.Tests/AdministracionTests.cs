@@ -150,10 +150,6 @@ public class AdministracionTests(ApiFixture api)
     [Theory]
     [InlineData("CrearResidente", "99|Luis Gomez")]
     [InlineData("CrearVehiculos", "99|Nissan|Azul|XYZ-9")]
-    [InlineData("ActualizarMorosidadDomicilio", "99")]
-    [InlineData("ActualizarUsuarioResidente", "99")]
-    [InlineData("ActualizarCelularResidente", "99")]
-    [InlineData("ActualizarNombreResidente", "99")]
     public void UnknownHouseEndsFlow(string action, string answers)
     {
         var chat = "admin1-none-" + action;
@@ -161,5 +157,22 @@ public class AdministracionTests(ApiFixture api)
         var reply = api.Walk(Admin + action, chat, "admin", 1, answers.Split('|').Prepend(chat).ToArray());
         Assert.Equal(-1, reply.Status());
         Assert.Contains("Ocurrio un error en el flujo", reply.Texts());
+    }
+
+    /// <summary>A house (step 2) or resident (step 3) that isn't there is asked for again; the right answer then goes on.</summary>
+    [Theory]
+    [InlineData("ActualizarMorosidadDomicilio", 2, "99")]
+    [InlineData("ActualizarUsuarioResidente", 2, "99")]
+    [InlineData("ActualizarCelularResidente", 2, "99")]
+    [InlineData("ActualizarNombreResidente", 2, "99")]
+    [InlineData("ActualizarNombreResidente", 3, "10|Nadie")]
+    public void UnknownHouseOrResidentIsAskedAgain(string action, int status, string answers)
+    {
+        var chat = $"admin1-none-{action}-{status}";
+        House(chat);
+        var reply = api.Walk(Admin + action, chat, "admin", 1, answers.Split('|').Prepend(chat).ToArray());
+        Assert.Equal(status, reply.Status());
+        Assert.Contains(status == 2 ? "No se encontro el domicilio" : "No se encontro el residente", reply.Texts());
+        Assert.Equal(status + 1, api.Step(Admin + action, status, status == 2 ? "10" : "Ana Perez", chat).Status());
     }
 }
