@@ -104,6 +104,13 @@ namespace Fraccionamiento.Controllers
         {
           var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Representante" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
           var Representante = await db.T_Representantes.Where(u => u.Calle == Calle.Text && u.Usuario == Body.Text).FirstOrDefaultAsync();
+          if (Representante == null)
+          {
+            Answers.Add(new Return.Message() { Text = new Return.Message._Text() { Text = "⚠️No se encontro el usuario, selecciona el usuario" } });
+            Response_Api.Answers = Answers;
+            Response_Api.Parameters = new Return.Options() { Status = 2 };
+            return Ok(Response_Api);
+          }
 
           var variable = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Representante" && u.Name == "Representante" && u.User == Body.Username).FirstOrDefaultAsync();
           if (variable == null)

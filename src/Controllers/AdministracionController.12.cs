@@ -93,6 +93,12 @@ namespace Fraccionamiento.Controllers{
                 if(Body.Status == 2){
                     var VariableCalle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Calle" && u.Flow == "Caseta_Consultar_Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == VariableCalle.Text && U.Casa == Body.Text).FirstOrDefaultAsync();
+                    if(Domicilio == null){
+                        Answers.Add(new Return.Message(){ Text = new Return.Message._Text(){ Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options(){ Status = 2 };
+                        return Ok(Response_Api);
+                    }
                     var Residentes = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
                     var Vehiculos = await db.T_Domicilios_Vehiculos.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
                     

@@ -181,6 +181,14 @@ namespace Fraccionamiento.Controllers
 
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle!.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
+                    if (Domicilio == null)
+                    {
+                        Answers.Add(new Return.Message() { Text = new Return.Message._Text() { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options() { Status = 2 };
+                        return Ok(Response_Api);
+                    }
+
                     var ListR = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
 
                     if (ListR.Count == 0)
@@ -287,6 +295,13 @@ namespace Fraccionamiento.Controllers
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle!.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
                     var ResidenteSelect = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio!.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
+                    if (ResidenteSelect == null)
+                    {
+                        Answers.Add(new Return.Message() { Text = new Return.Message._Text() { Text = "⚠️No se encontro el residente, selecciona el residente" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options() { Status = 3 };
+                        return Ok(Response_Api);
+                    }
 
 
                     Response_Api.Question = new Return.Entry()

@@ -163,6 +163,13 @@ namespace Fraccionamiento.Controllers
 
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Vehiculo" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
+                    if (Domicilio == null)
+                    {
+                        Answers.Add(new Classes.Return.Message { Text = new Classes.Return.Message._Text { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Classes.Return.Options { Status = 2 };
+                        return Ok(Response_Api);
+                    }
 
                     var Domicilios_Vehiculos = await db.T_Domicilios_Vehiculos.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
 
@@ -259,6 +266,13 @@ namespace Fraccionamiento.Controllers
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Vehiculo" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
                     var Domicilios_Vehiculos = await db.T_Domicilios_Vehiculos.Where(u => u.Domicilio_ID == Domicilio.ID && u.Placas == Vehiculo.Text).FirstOrDefaultAsync();
+                    if (Domicilios_Vehiculos == null)
+                    {
+                        Answers.Add(new Classes.Return.Message { Text = new Classes.Return.Message._Text { Text = "⚠️No se encontro el vehiculo, selecciona el vehiculo" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Classes.Return.Options { Status = 3 };
+                        return Ok(Response_Api);
+                    }
 
                     Response_Api.Question = new Classes.Return.Entry
                     {

@@ -121,11 +121,11 @@ public class AdministracionTests2(ApiFixture api)
     }
 
     [Fact]
-    public void MissingHouseEndsFlowWithError()
+    public void MissingHouseIsAskedAgain()
     {
         Seed("admin2-nohouse");
         var reply = Walk("EliminarResidente", "admin2-nohouse", "99");
-        Assert.Equal(-1, reply.Status());
-        Assert.Contains("Ocurrio un error en el flujo", reply.Texts());
+        Assert.Equal(2, reply.Status());
+        Assert.Contains("No se encontro el domicilio", reply.Texts());
     }
 }
