@@ -241,6 +241,13 @@ namespace Fraccionamiento.Controllers
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Vehiculos_Crear" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                     var Casa = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Vehiculos_Crear" && u.Name == "Casa" && u.User == Body.Username).FirstOrDefaultAsync();
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
+                    if (Domicilio == null)
+                    {
+                        Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new Return.Options { Status = 2 };
+                        return Ok(Response_Api);
+                    }
 
 
                     var Marca = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Marca" && u.Flow == "Vehiculos_Crear" && u.User == Body.Username).FirstOrDefaultAsync();

@@ -229,8 +229,15 @@ namespace Fraccionamiento.Controllers
                     // The address is rebuilt from the stored street and house text. If either
                     // variable row is absent, Calle or Casa is null and the property access
                     // throws, which the catch turns into the end of the flow; if no address
-                    // matches, Domicilio is null and Domicilio.ID throws the same way.
+                    // matches, the house is asked for again (Status 2).
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
+                    if (Domicilio == null)
+                    {
+                        Answers.Add(new() { Text = new() { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
+                        Response_Api.Answers = Answers;
+                        Response_Api.Parameters = new() { Status = 2 };
+                        return Ok(Response_Api);
+                    }
 
                     // A resident name is a duplicate only within the same address; the same name
                     // may exist at another house.

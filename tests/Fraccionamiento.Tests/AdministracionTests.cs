@@ -147,20 +147,10 @@ public class AdministracionTests(ApiFixture api)
         Assert.Equal(5, api.Step(route, 4, "Actualizar", chat).Status());
     }
 
+    /// <summary>A house or a resident that isn't there is asked for again (Crear* notice the house at step 3); the right answer then goes on.</summary>
     [Theory]
-    [InlineData("CrearResidente", "99|Luis Gomez")]
-    [InlineData("CrearVehiculos", "99|Nissan|Azul|XYZ-9")]
-    public void UnknownHouseEndsFlow(string action, string answers)
-    {
-        var chat = "admin1-none-" + action;
-        House(chat);
-        var reply = api.Walk(Admin + action, chat, "admin", 1, answers.Split('|').Prepend(chat).ToArray());
-        Assert.Equal(-1, reply.Status());
-        Assert.Contains("Ocurrio un error en el flujo", reply.Texts());
-    }
-
-    /// <summary>A house (step 2) or resident (step 3) that isn't there is asked for again; the right answer then goes on.</summary>
-    [Theory]
+    [InlineData("CrearResidente", 2, "99|Luis Gomez")]
+    [InlineData("CrearVehiculos", 2, "99|Nissan")]
     [InlineData("ActualizarMorosidadDomicilio", 2, "99")]
     [InlineData("ActualizarUsuarioResidente", 2, "99")]
     [InlineData("ActualizarCelularResidente", 2, "99")]
