@@ -84,7 +84,7 @@ namespace Fraccionamiento.Controllers
                     string Usuarios = "";
                     foreach (T_Representantes item in Existentes)
                     {
-                        Usuarios = Usuarios + item.Usuario + "<br>";
+                        Usuarios = Usuarios + System.Net.WebUtility.HtmlEncode(item.Usuario) + "<br>";
                     }
 
                     Response_Api.Question = new Return.Entry()
@@ -124,7 +124,7 @@ namespace Fraccionamiento.Controllers
                         string Usuarios = "";
                         foreach (T_Representantes item in Existentes)
                         {
-                            Usuarios = Usuarios + item.Usuario + "<br>";
+                            Usuarios = Usuarios + System.Net.WebUtility.HtmlEncode(item.Usuario) + "<br>";
                         }
 
                         Response_Api.Question = new Return.Entry()

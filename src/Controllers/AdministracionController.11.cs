@@ -147,7 +147,7 @@ namespace Fraccionamiento.Controllers
               } }
             }
           };
-          Answers.Add(new Return.Message() { Text = new Return.Message._Text() { Text = $"⚠️Esta seguro de eliminar el usuario {Body.Text} de la calle {Calle.Text}?" } });
+          Answers.Add(new Return.Message() { Text = new Return.Message._Text() { Text = $"⚠️Esta seguro de eliminar el usuario {System.Net.WebUtility.HtmlEncode(Body.Text)} de la calle {System.Net.WebUtility.HtmlEncode(Calle.Text)}?" } });
           Response_Api.Answers = Answers;
           Response_Api.Parameters = new Return.Options()
           {

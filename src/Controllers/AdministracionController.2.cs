@@ -365,7 +365,7 @@ namespace Fraccionamiento.Controllers
                         {
                             Text = new Return.Message._Text
                             {
-                                Text = "Ya se encuentra el vehiculo registrado con placas "+ Placas_Check.Placas+ ", intente de nuevo porfavor"
+                                Text = "Ya se encuentra el vehiculo registrado con placas "+ System.Net.WebUtility.HtmlEncode(Placas_Check.Placas)+ ", intente de nuevo porfavor"
                             }
 
                         });
@@ -473,12 +473,12 @@ namespace Fraccionamiento.Controllers
                         Text = new Return.Message._Text
                         {
                             Text = "El registro del nuevo vehiculo sera el siguiente"
-                            + "<br><br>🛣Calle: " + Domicilio.Calle
-                            + "<br>🏠Casa: " + Domicilio.Casa
-                            + "<br>🛻Marca: " + Marca.Text
-                            + "<br>🎨Color: " + Color.Text
-                            + "<br>🔖Placas: " + Placas.Text
-                            + "<br>📜Tipo: " + Tipo.Text
+                            + "<br><br>🛣Calle: " + System.Net.WebUtility.HtmlEncode(Domicilio.Calle)
+                            + "<br>🏠Casa: " + System.Net.WebUtility.HtmlEncode(Domicilio.Casa)
+                            + "<br>🛻Marca: " + System.Net.WebUtility.HtmlEncode(Marca.Text)
+                            + "<br>🎨Color: " + System.Net.WebUtility.HtmlEncode(Color.Text)
+                            + "<br>🔖Placas: " + System.Net.WebUtility.HtmlEncode(Placas.Text)
+                            + "<br>📜Tipo: " + System.Net.WebUtility.HtmlEncode(Tipo.Text)
                             + "<br><br>¿Esta seguro de registrar el nuevo vehiculo?"
                         }
 

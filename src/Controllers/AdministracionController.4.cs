@@ -200,7 +200,7 @@ namespace Fraccionamiento.Controllers
                     new Return.Entry._List._Options { Value="Eliminar",
                     Text="🗑️Eliminar"}
                 }} };
-                    Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "Actualmente tiene este usuario "+ Usuario.Correo +", que opcion te interesa" } });
+                    Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "Actualmente tiene este usuario "+ System.Net.WebUtility.HtmlEncode(Usuario.Correo) +", que opcion te interesa" } });
                     Response_Api.Answers = Answers;
                     Response_Api.Parameters = new Return.Options
                     {

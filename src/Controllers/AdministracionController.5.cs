@@ -360,7 +360,7 @@ namespace Fraccionamiento.Controllers
                     {
                         Text = new Classes.Return.Message._Text()
                         {
-                            Text = "Actualmente tiene este numero " + Residente.Celular + ", que opcion te interesa"
+                            Text = "Actualmente tiene este numero " + System.Net.WebUtility.HtmlEncode(Residente.Celular) + ", que opcion te interesa"
                         }
                     });
 

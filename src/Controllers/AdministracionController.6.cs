@@ -289,7 +289,7 @@ namespace Fraccionamiento.Controllers
                     {
                         Text = new Return.Message._Text
                         {
-                            Text = $"Actualmente tiene este nombre {Residente.Nombre}, que opcion te interesa"
+                            Text = $"Actualmente tiene este nombre {System.Net.WebUtility.HtmlEncode(Residente.Nombre)}, que opcion te interesa"
                         }
                     });
                     Response_Api.Answers = Answers;

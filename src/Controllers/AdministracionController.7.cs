@@ -398,7 +398,7 @@ namespace Fraccionamiento.Controllers
                     {
                         Text = new Fraccionamiento.Classes.Return.Message._Text
                         {
-                            Text = "Actualmente tiene este tipo " + Residente.Tipo + ", que opcion te interesa"
+                            Text = "Actualmente tiene este tipo " + System.Net.WebUtility.HtmlEncode(Residente.Tipo) + ", que opcion te interesa"
                         },
                     });
 

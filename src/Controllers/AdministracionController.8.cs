@@ -328,7 +328,7 @@ namespace Fraccionamiento.Controllers
                     {
                         Text = new Return.Message._Text()
                         {
-                            Text = $"Esta seguro de eliminar el residente {ResidenteSelect!.Nombre}, que opcion te interesa"
+                            Text = $"Esta seguro de eliminar el residente {System.Net.WebUtility.HtmlEncode(ResidenteSelect!.Nombre)}, que opcion te interesa"
                         }
                     });
                     Response_Api.Answers = Answers;

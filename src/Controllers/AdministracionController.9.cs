@@ -295,7 +295,7 @@ namespace Fraccionamiento.Controllers
                     {
                         Text = new Classes.Return.Message._Text
                         {
-                            Text = $"Esta seguro de eliminar el vehiculo {Domicilios_Vehiculos.Placas} {Domicilios_Vehiculos.Tipo} {Domicilios_Vehiculos.Modelo} {Domicilios_Vehiculos.Color}?, que opcion te interesa"
+                            Text = $"Esta seguro de eliminar el vehiculo {System.Net.WebUtility.HtmlEncode(Domicilios_Vehiculos.Placas)} {System.Net.WebUtility.HtmlEncode(Domicilios_Vehiculos.Tipo)} {System.Net.WebUtility.HtmlEncode(Domicilios_Vehiculos.Modelo)} {System.Net.WebUtility.HtmlEncode(Domicilios_Vehiculos.Color)}?, que opcion te interesa"
                         }
                     });
                     Response_Api.Answers = Answers;
