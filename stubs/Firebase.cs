@@ -1,5 +1,5 @@
 // Stand-in for the Firebase push service (FireBaseManager) and its message store (FirebaseDBHelper),
-// which can't be reached here. Only the members ResidentesController.2 calls. A push is written as
+// which can't be reached here. Only the members Residentes/Reportar_Incidencia calls. A push is written as
 // a text file to the folder "Outbox" under the working directory; the store is kept in memory.
 using System.Collections.Concurrent;
 using Fraccionamiento.Classes;

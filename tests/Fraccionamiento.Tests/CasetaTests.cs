@@ -5,7 +5,7 @@ using static Fraccionamiento.Tests.ReplyExtensions;
 
 namespace Fraccionamiento.Tests;
 
-/// <summary>The guard-house flows (JOBS 14-20), each on houses, types and permits it seeds itself.</summary>
+/// <summary>The guard-house flows, each on houses, types and permits it seeds itself.</summary>
 [Collection("api")]
 public class CasetaTests(ApiFixture api)
 {

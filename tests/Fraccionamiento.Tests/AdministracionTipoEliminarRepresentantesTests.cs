@@ -5,11 +5,11 @@ using static Fraccionamiento.Tests.ReplyExtensions;
 
 namespace Fraccionamiento.Tests;
 
-/// <summary>AdministracionController.7 to .12: resident type, deletions, representatives, house card.</summary>
+/// <summary>Resident type, deletions, representatives and the house card.</summary>
 [Collection("api")]
-public class AdministracionTests2(ApiFixture api)
+public class AdministracionTipoEliminarRepresentantesTests(ApiFixture api)
 {
-    const string A = "Administracion/";
+    const string Admin = "Administracion/";
 
     /// <summary>House "10" on the street with resident "Ana Perez" (Propietario), one car and one representative.</summary>
     static int Seed(string calle, int? morosidad = 0)
@@ -30,7 +30,7 @@ public class AdministracionTests2(ApiFixture api)
     }
 
     /// <summary>Walks a flow from step 0 in the chat named after the street.</summary>
-    JsonElement Walk(string action, string calle, params string[] texts) => api.Walk(A + action, calle, "admin", 0, [null, calle, .. texts]);
+    JsonElement Walk(string action, string calle, params string[] texts) => api.Walk(Admin + action, calle, "admin", 0, [null, calle, .. texts]);
 
     [Fact]
     public void ActualizarTipoResidenteUpdatesThenClearsType()
@@ -38,9 +38,9 @@ public class AdministracionTests2(ApiFixture api)
         var casa = Seed("admin2-tipo");
         Assert.Equal(7, Walk("ActualizarTipoResidente", "admin2-tipo", "10", "Ana Perez", "Actualizar", "Inquilino").Status());
         Assert.Equal("Inquilino", Tipo(casa));
-        var confirm = api.Walk(A + "ActualizarTipoResidente", "admin2-tipo", "admin", 7, "Si", "admin2-tipo", "10", "Ana Perez", "Eliminar");
+        var confirm = api.Walk(Admin + "ActualizarTipoResidente", "admin2-tipo", "admin", 7, "Si", "admin2-tipo", "10", "Ana Perez", "Eliminar");
         var si = confirm.GetProperty("question").GetProperty("list").GetProperty("options")[0].GetProperty("value").GetString();
-        Assert.Equal(7, api.Step(A + "ActualizarTipoResidente", 6, si, "admin2-tipo").Status());
+        Assert.Equal(7, api.Step(Admin + "ActualizarTipoResidente", 6, si, "admin2-tipo").Status());
         Assert.Null(Tipo(casa));
     }
 
@@ -66,7 +66,7 @@ public class AdministracionTests2(ApiFixture api)
         var again = Walk("AsignarRepresentante", "admin2-asig", "admin2-asig@rep");
         Assert.Equal(2, again.Status());
         Assert.Equal(JsonValueKind.Object, again.GetProperty("question").GetProperty("input").ValueKind);
-        Assert.Equal(3, api.Step(A + "AsignarRepresentante", 2, "nuevo@x.com", "admin2-asig").Status());
+        Assert.Equal(3, api.Step(Admin + "AsignarRepresentante", 2, "nuevo@x.com", "admin2-asig").Status());
         using var db = new DataDBContext();
         Assert.Equal(["admin2-asig@rep", "nuevo@x.com"], db.T_Representantes.Where(r => r.Calle == "admin2-asig").Select(r => r.Usuario).OrderBy(u => u).ToList());
     }
