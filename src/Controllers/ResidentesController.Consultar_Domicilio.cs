@@ -40,9 +40,9 @@ namespace Fraccionamiento.Controllers
                     {
                         T_Domicilios Domicilio = await db.T_Domicilios.Where(u => u.ID == Residentes.FirstOrDefault().Domicilio_ID).FirstOrDefaultAsync();
                         List<T_Domicilios_Vehiculos> Vehiculos = await db.T_Domicilios_Vehiculos.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
-                        List<T_Domicilios_Residentes> Residente = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
+                        List<T_Domicilios_Residentes> ResidentesDomicilio = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
                         string ResidentesNombres = "";
-                        foreach(T_Domicilios_Residentes residente in Residente)
+                        foreach(T_Domicilios_Residentes residente in ResidentesDomicilio)
                         {
                             ResidentesNombres += WebUtility.HtmlEncode(residente.Nombre) +"(<a href=\"tel:"+ WebUtility.HtmlEncode(residente.Celular) + "\">" + WebUtility.HtmlEncode(residente.Celular) + "</a>)<br>";
                         }
@@ -92,8 +92,7 @@ namespace Fraccionamiento.Controllers
                         {
                             PermisosTemporalesNombres = "🎫 Permisos temporales<br>" + PermisosTemporalesNombres + "<br><br>";
                         }
-                        string Resultado = "";
-                        Resultado += "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br><br>🛌 Residentes<br>" + ResidentesNombres + "<br>🚙 Vehiculos<br>" + VehiculosNombres + "<br>"+PermisosNombres+PermisosTemporalesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
+                        string Resultado = "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br><br>🛌 Residentes<br>" + ResidentesNombres + "<br>🚙 Vehiculos<br>" + VehiculosNombres + "<br>"+PermisosNombres+PermisosTemporalesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
                         Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Resultado } });
                         Response_Api.Question = new Return.Entry { List = new Return.Entry._List { Options = new List<Return.Entry._List._Options> { new Return.Entry._List._Options { Value = "Si" }, new Return.Entry._List._Options { Value = "No" } } } };
                         Response_Api.Parameters = new Return.Options { Status = 3 };
@@ -133,21 +132,21 @@ namespace Fraccionamiento.Controllers
                     }
                     await db.SaveChangesAsync();
                     List<T_Domicilios_Residentes> Residentes = await db.T_Domicilios_Residentes.Where(u => u.Correo == Body.Username).ToListAsync();
-                    List<string> ListadoCalles = new List<string>();
+                    List<string> ListadoCasas = new List<string>();
                     foreach (var item in Residentes)
                     {
                         T_Domicilios Domicilio = await db.T_Domicilios.Where(u => u.ID == item.Domicilio_ID && u.Calle == Body.Text).FirstOrDefaultAsync();
                         if (Domicilio != null)
                         {
-                            ListadoCalles.Add(Domicilio.Casa);
+                            ListadoCasas.Add(Domicilio.Casa);
                         }
                     }
-                    var listaCasasNumericas = ListadoCalles
+                    var listaCasasNumericas = ListadoCasas
                         .Where(item => int.TryParse(item, out _)) // Filtra solo los elementos que pueden convertirse a entero
                         .OrderBy(item => int.Parse(item)) // Ordena ascendentemente los elementos numericos
                         .ToList();
 
-                    var listaCasasAlfabeticas = ListadoCalles
+                    var listaCasasAlfabeticas = ListadoCasas
                         .Where(item => !int.TryParse(item, out _)) // Filtra los elementos que no pueden convertirse a entero
                         .ToList();
 
@@ -184,19 +183,19 @@ namespace Fraccionamiento.Controllers
                         return Ok(Response_Api);
                     }
                     List<T_Domicilios_Vehiculos> Vehiculos = await db.T_Domicilios_Vehiculos.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
-                    List<T_Domicilios_Residentes> Residente = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
-                    string PermisosTemporalesNombres = "";
-                    foreach (T_Domicilios_Residentes residente in Residente)
+                    List<T_Domicilios_Residentes> ResidentesDomicilio = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
+                    string ResidentesNombres = "";
+                    foreach (T_Domicilios_Residentes residente in ResidentesDomicilio)
                     {
-                        PermisosTemporalesNombres += WebUtility.HtmlEncode(residente.Nombre) + "(<a href=\"tel:" + WebUtility.HtmlEncode(residente.Celular) + "\">" + WebUtility.HtmlEncode(residente.Celular) + "</a>)<br>";
+                        ResidentesNombres += WebUtility.HtmlEncode(residente.Nombre) + "(<a href=\"tel:" + WebUtility.HtmlEncode(residente.Celular) + "\">" + WebUtility.HtmlEncode(residente.Celular) + "</a>)<br>";
                     }
-                    string PermisosNombres = "";
+                    string VehiculosNombres = "";
                     foreach (T_Domicilios_Vehiculos vehiculo in Vehiculos)
                     {
-                        PermisosNombres += WebUtility.HtmlEncode(vehiculo.Placas) + "(" + WebUtility.HtmlEncode(vehiculo.Modelo) + " " + WebUtility.HtmlEncode(vehiculo.Color) + ")<br>";
+                        VehiculosNombres += WebUtility.HtmlEncode(vehiculo.Placas) + "(" + WebUtility.HtmlEncode(vehiculo.Modelo) + " " + WebUtility.HtmlEncode(vehiculo.Color) + ")<br>";
                     }
                     List<T_Permisos> Permisos = await db.T_Permisos.Where(u => (DateTime.Now >= u.Fecha_Inicio && DateTime.Now <= u.Fecha_Final) && (u.Uso == 0) && u.Casa_ID == Domicilio.ID).ToListAsync();
-                    string VehiculosNombres = "";
+                    string PermisosNombres = "";
                     foreach (T_Permisos Permiso in Permisos)
                     {
                         T_Tipos_Visitas Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefaultAsync();
@@ -205,10 +204,10 @@ namespace Fraccionamiento.Controllers
                         {
                             Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                         }
-                        VehiculosNombres += WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
+                        PermisosNombres += WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
                     List<T_Permisos_Temporales> PermisosTemporales = await db.T_Permisos_Temporales.Where(u => (DateTime.Now >= u.Fecha_Inicio && DateTime.Now <= u.Fecha_Final) && u.Casa_ID == Domicilio.ID).ToListAsync();
-                    string ResidentesNombres = "";
+                    string PermisosTemporalesNombres = "";
                     foreach (T_Permisos_Temporales Permiso in PermisosTemporales)
                     {
                         T_Tipos_Visitas Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefaultAsync();
@@ -217,7 +216,7 @@ namespace Fraccionamiento.Controllers
                         {
                             Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                         }
-                        ResidentesNombres += WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
+                        PermisosTemporalesNombres += WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
                     string Status = "";
                     if (Domicilio.Morosidad == 0)
@@ -228,16 +227,15 @@ namespace Fraccionamiento.Controllers
                     {
                         Status = "❌ Moroso ❌";
                     }
-                    if (VehiculosNombres.Length > 0)
+                    if (PermisosNombres.Length > 0)
                     {
-                        VehiculosNombres = "🎟 Permisos unicos<br>" + VehiculosNombres + "<br><br>";
+                        PermisosNombres = "🎟 Permisos unicos<br>" + PermisosNombres + "<br><br>";
                     }
-                    if (ResidentesNombres.Length > 0)
+                    if (PermisosTemporalesNombres.Length > 0)
                     {
-                        ResidentesNombres = "🎫 Permisos temporales<br>" + ResidentesNombres + "<br><br>";
+                        PermisosTemporalesNombres = "🎫 Permisos temporales<br>" + PermisosTemporalesNombres + "<br><br>";
                     }
-                    string Resultado = "";
-                    Resultado += "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br><br>🛌 Residentes<br>" + PermisosTemporalesNombres + "<br>🚙 Vehiculos<br>"+PermisosNombres+"<br>"+VehiculosNombres + ResidentesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
+                    string Resultado = "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br><br>🛌 Residentes<br>" + ResidentesNombres + "<br>🚙 Vehiculos<br>"+VehiculosNombres+"<br>"+PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Resultado } });
                     Response_Api.Question = new Return.Entry { List = new Return.Entry._List { Options = new List<Return.Entry._List._Options> { new Return.Entry._List._Options { Value = "Si" }, new Return.Entry._List._Options { Value = "No" } } } };
                     Response_Api.Parameters = new Return.Options { Status = 3 };
@@ -260,9 +258,9 @@ namespace Fraccionamiento.Controllers
                         {
                             T_Domicilios Domicilio = await db.T_Domicilios.Where(u => u.ID == Residentes.FirstOrDefault().Domicilio_ID).FirstOrDefaultAsync();
                             List<T_Domicilios_Vehiculos> Vehiculos = await db.T_Domicilios_Vehiculos.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
-                            List<T_Domicilios_Residentes> Residente = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
+                            List<T_Domicilios_Residentes> ResidentesDomicilio = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
                             string ResidentesNombres = "";
-                            foreach (T_Domicilios_Residentes residente in Residente)
+                            foreach (T_Domicilios_Residentes residente in ResidentesDomicilio)
                             {
                                 ResidentesNombres += WebUtility.HtmlEncode(residente.Nombre) + "(<a href=\"tel:" + WebUtility.HtmlEncode(residente.Celular) + "\">" + WebUtility.HtmlEncode(residente.Celular) + "</a>)<br>";
                             }
@@ -312,8 +310,7 @@ namespace Fraccionamiento.Controllers
                             {
                                 PermisosTemporalesNombres = "🎫 Permisos temporales<br>" + PermisosTemporalesNombres + "<br><br>";
                             }
-                            string Resultado = "";
-                            Resultado += "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br><br>🛌 Residentes<br>" + ResidentesNombres + "<br>🚙 Vehiculos<br>" + VehiculosNombres + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
+                            string Resultado = "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br><br>🛌 Residentes<br>" + ResidentesNombres + "<br>🚙 Vehiculos<br>" + VehiculosNombres + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Status + "<br><br>Te gustaria consultar de nuevo?";
                             Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Resultado } });
                             Response_Api.Question = new Return.Entry { List = new Return.Entry._List { Options = new List<Return.Entry._List._Options> { new Return.Entry._List._Options { Value = "Si" }, new Return.Entry._List._Options { Value = "No" } } } };
                             Response_Api.Parameters = new Return.Options { Status = 3 };
