@@ -38,8 +38,8 @@ namespace Fraccionamiento.Controllers
                     }
                     else if (Residentes.Count == 1)
                     {
-                        T_Domicilios? Domicilio = await db.T_Domicilios.Where(u => u.ID == Residentes.FirstOrDefault().Domicilio_ID).FirstOrDefaultAsync();
-                        T_Variables? VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
+                        T_Domicilios Domicilio = await db.T_Domicilios.Where(u => u.ID == Residentes.FirstOrDefault().Domicilio_ID).FirstOrDefaultAsync();
+                        T_Variables VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
                         if (VariableDomicilio == null)
                         {
                             VariableDomicilio = new T_Variables { Chat = Body.Chatusername, Flow = "Residentes_Generar_Permiso_Temporal", Name = "Domicilio", User = Body.Username, Number = Domicilio.ID };
@@ -67,8 +67,8 @@ namespace Fraccionamiento.Controllers
                     List<string> ListadoCalles = new List<string>();
                     foreach (var item in Residentes)
                     {
-                        T_Domicilios? Cosas = await db.T_Domicilios.Where(u => u.ID == item.Domicilio_ID).FirstOrDefaultAsync();
-                        ListadoCalles.Add(Cosas.Calle);
+                        T_Domicilios Domicilio = await db.T_Domicilios.Where(u => u.ID == item.Domicilio_ID).FirstOrDefaultAsync();
+                        ListadoCalles.Add(Domicilio.Calle);
                     }
                     foreach (var item in ListadoCalles.Distinct())
                     {
@@ -83,7 +83,7 @@ namespace Fraccionamiento.Controllers
                 }
                 else if (Body.Status == 1)
                 {
-                    T_Variables? VariableCalle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableCalle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                     if (VariableCalle == null)
                     {
                         VariableCalle = new T_Variables { Chat = Body.Chatusername, Flow = "Residentes_Generar_Permiso_Temporal", Name = "Calle", User = Body.Username, Text = Body.Text };
@@ -95,19 +95,19 @@ namespace Fraccionamiento.Controllers
                     }
                     await db.SaveChangesAsync();
                     List<T_Domicilios_Residentes> Residentes = await db.T_Domicilios_Residentes.Where(u => u.Correo == Body.Username).ToListAsync();
-                    List<string> ListadoCalles = new List<string>();
+                    List<string> ListadoCasas = new List<string>();
                     foreach (var item in Residentes)
                     {
-                        T_Domicilios? Domicilio = await db.T_Domicilios.Where(u => u.ID == item.Domicilio_ID && u.Calle == Body.Text).FirstOrDefaultAsync();
+                        T_Domicilios Domicilio = await db.T_Domicilios.Where(u => u.ID == item.Domicilio_ID && u.Calle == Body.Text).FirstOrDefaultAsync();
                         if (Domicilio != null)
                         {
-                            ListadoCalles.Add(Domicilio.Casa);
+                            ListadoCasas.Add(Domicilio.Casa);
                         }
                     }
-                    List<string> CallesNumericas = ListadoCalles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    List<string> CallesAlfanumericas = ListadoCalles.Where(item => !int.TryParse(item, out _)).ToList();
-                    List<string> Todoen1 = CallesNumericas.Concat(CallesAlfanumericas).ToList();
-                    foreach (var item in Todoen1)
+                    List<string> CasasNumericas = ListadoCasas.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    List<string> CasasAlfanumericas = ListadoCasas.Where(item => !int.TryParse(item, out _)).ToList();
+                    List<string> CasasOrdenadas = CasasNumericas.Concat(CasasAlfanumericas).ToList();
+                    foreach (var item in CasasOrdenadas)
                     {
                         Options.Add(new Return.Entry._List._Options { Value = item });
                     }
@@ -119,7 +119,7 @@ namespace Fraccionamiento.Controllers
                 }
                 else if (Body.Status == 2)
                 {
-                    T_Variables? Casa = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Casa" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables Casa = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Casa" && u.User == Body.Username).FirstOrDefaultAsync();
                     if (Casa == null)
                     {
                         Casa = new T_Variables { Chat = Body.Chatusername, Flow = "Residentes_Generar_Permiso_Temporal", Name = "Casa", User = Body.Username, Text = Body.Text };
@@ -130,8 +130,8 @@ namespace Fraccionamiento.Controllers
                         Casa.Text = Body.Text;
                     }
                     await db.SaveChangesAsync();
-                    T_Variables? Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
-                    T_Domicilios? Domicilio = await db.T_Domicilios.Where(u => u.Casa == Casa.Text && u.Calle == Calle.Text && db.T_Domicilios_Residentes.Any(r => r.Correo == Body.Username && r.Domicilio_ID == u.ID)).FirstOrDefaultAsync();
+                    T_Variables Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Domicilios Domicilio = await db.T_Domicilios.Where(u => u.Casa == Casa.Text && u.Calle == Calle.Text && db.T_Domicilios_Residentes.Any(r => r.Correo == Body.Username && r.Domicilio_ID == u.ID)).FirstOrDefaultAsync();
                     if (Domicilio == null)
                     {
                         Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
@@ -139,7 +139,7 @@ namespace Fraccionamiento.Controllers
                         Response_Api.Parameters = new Return.Options { Status = 2 };
                         return Ok(Response_Api);
                     }
-                    T_Variables? VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
                     if (VariableDomicilio == null)
                     {
                         VariableDomicilio = new T_Variables { Chat = Body.Chatusername, Flow = "Residentes_Generar_Permiso_Temporal", Name = "Domicilio", User = Body.Username, Number = Domicilio.ID };
@@ -164,7 +164,7 @@ namespace Fraccionamiento.Controllers
                 else if (Body.Status == 3)
                 {
                     T_Tipos_Visitas Tipo = await db.T_Tipos_Visitas.Where(u => u.Nombre == Body.Text).FirstOrDefaultAsync();
-                    T_Variables? VariableTipo = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Tipo" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableTipo = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Tipo" && u.User == Body.Username).FirstOrDefaultAsync();
                     if (VariableTipo == null)
                     {
                         VariableTipo = new T_Variables { Chat = Body.Chatusername, Flow = "Residentes_Generar_Permiso_Temporal", Name = "Tipo", User = Body.Username, Number = Tipo.ID };
@@ -183,7 +183,7 @@ namespace Fraccionamiento.Controllers
                 }
                 else if (Body.Status == 4)
                 {
-                    T_Variables? VariableNombre = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Nombre" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableNombre = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Nombre" && u.User == Body.Username).FirstOrDefaultAsync();
                     if (VariableNombre == null)
                     {
                         VariableNombre = new T_Variables { Chat = Body.Chatusername, Flow = "Residentes_Generar_Permiso_Temporal", Name = "Nombre", User = Body.Username, Text = Body.Text };
@@ -202,7 +202,7 @@ namespace Fraccionamiento.Controllers
                 }
                 else if (Body.Status == 5)
                 {
-                    T_Variables? VariableNumero = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Numero" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableNumero = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Numero" && u.User == Body.Username).FirstOrDefaultAsync();
                     if (VariableNumero == null)
                     {
                         VariableNumero = new T_Variables { Chat = Body.Chatusername, Flow = "Residentes_Generar_Permiso_Temporal", Name = "Numero", User = Body.Username, Text = Body.Text };
@@ -222,7 +222,7 @@ namespace Fraccionamiento.Controllers
                 }
                 else if (Body.Status == 6)
                 {
-                    T_Variables? VariableFecha = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Fecha" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableFecha = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Fecha" && u.User == Body.Username).FirstOrDefaultAsync();
                     if (VariableFecha == null)
                     {
                         VariableFecha = new T_Variables { Chat = Body.Chatusername, Flow = "Residentes_Generar_Permiso_Temporal", Name = "Fecha", User = Body.Username, Text = Body.Text };
@@ -243,7 +243,7 @@ namespace Fraccionamiento.Controllers
                 }
                 else if (Body.Status == 7)
                 {
-                    T_Variables? VariableIndicaciones = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Indicaciones" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableIndicaciones = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Indicaciones" && u.User == Body.Username).FirstOrDefaultAsync();
                     if (VariableIndicaciones == null)
                     {
                         VariableIndicaciones = new T_Variables { Chat = Body.Chatusername, Flow = "Residentes_Generar_Permiso_Temporal", Name = "Indicaciones", User = Body.Username, Text = "" };
@@ -262,12 +262,12 @@ namespace Fraccionamiento.Controllers
                         Response_Api.Answers = Answers;
                         return Ok(Response_Api);
                     }
-                    T_Variables? VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
-                    T_Variables? VariableTipo = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Tipo" && u.User == Body.Username).FirstOrDefaultAsync();
-                    T_Variables? VariableNombre = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Nombre" && u.User == Body.Username).FirstOrDefaultAsync();
-                    T_Variables? VariableNumero = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Numero" && u.User == Body.Username).FirstOrDefaultAsync();
-                    T_Variables? VariableFecha = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Fecha" && u.User == Body.Username).FirstOrDefaultAsync();
-                    T_Tipos_Visitas? Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == VariableTipo.Number).FirstOrDefaultAsync();
+                    T_Variables VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableTipo = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Tipo" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableNombre = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Nombre" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableNumero = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Numero" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableFecha = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Fecha" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Tipos_Visitas Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == VariableTipo.Number).FirstOrDefaultAsync();
                     string Notificacion = "La informacion que se registrara es la siguiente<br><br>Tipo: " + WebUtility.HtmlEncode(Tipo.Nombre) + "<br>Nombre: " + WebUtility.HtmlEncode(VariableNombre.Text) + "<br>Numero: " + WebUtility.HtmlEncode(VariableNumero.Text) + "<br>Fecha: " + WebUtility.HtmlEncode(VariableFecha.Text) + "<br><br>Esta seguro de realizar el registro?";
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Notificacion } });
                     Response_Api.Parameters = new Return.Options { Status = 9 };
@@ -279,15 +279,15 @@ namespace Fraccionamiento.Controllers
                 }
                 else if (Body.Status == 8)
                 {
-                    T_Variables? VariableIndicaciones = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Indicaciones" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableIndicaciones = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Indicaciones" && u.User == Body.Username).FirstOrDefaultAsync();
                     VariableIndicaciones.Text = Body.Text;
                     await db.SaveChangesAsync();
-                    T_Variables? VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
-                    T_Variables? VariableTipo = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Tipo" && u.User == Body.Username).FirstOrDefaultAsync();
-                    T_Variables? VariableNombre = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Nombre" && u.User == Body.Username).FirstOrDefaultAsync();
-                    T_Variables? VariableNumero = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Numero" && u.User == Body.Username).FirstOrDefaultAsync();
-                    T_Variables? VariableFecha = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Fecha" && u.User == Body.Username).FirstOrDefaultAsync();
-                    T_Tipos_Visitas? Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == VariableTipo.Number).FirstOrDefaultAsync();
+                    T_Variables VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableTipo = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Tipo" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableNombre = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Nombre" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableNumero = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Numero" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Variables VariableFecha = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Fecha" && u.User == Body.Username).FirstOrDefaultAsync();
+                    T_Tipos_Visitas Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == VariableTipo.Number).FirstOrDefaultAsync();
                     string Notificacion = "La informacion que se registrara es la siguiente<br><br>Tipo: " + WebUtility.HtmlEncode(Tipo.Nombre) + "<br>Nombre: " + WebUtility.HtmlEncode(VariableNombre.Text) + "<br>Numero: " + WebUtility.HtmlEncode(VariableNumero.Text) + "<br>Fecha: " + WebUtility.HtmlEncode(VariableFecha.Text) + "<br>Indicaciones: " + WebUtility.HtmlEncode(Body.Text) + "<br><br>Esta seguro de realizar el registro?";
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Notificacion } });
                     Response_Api.Parameters = new Return.Options { Status = 9 };
@@ -301,14 +301,14 @@ namespace Fraccionamiento.Controllers
                 {
                     if (Body.Text == "Si")
                     {
-                        T_Variables? VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
-                        T_Variables? VariableTipo = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Tipo" && u.User == Body.Username).FirstOrDefaultAsync();
-                        T_Variables? VariableNombre = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Nombre" && u.User == Body.Username).FirstOrDefaultAsync();
-                        T_Variables? VariableNumero = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Numero" && u.User == Body.Username).FirstOrDefaultAsync();
-                        T_Variables? VariableIndicaciones = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Indicaciones" && u.User == Body.Username).FirstOrDefaultAsync();
-                        T_Variables? VariableFecha = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Fecha" && u.User == Body.Username).FirstOrDefaultAsync();
-                        T_Tipos_Visitas? Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == VariableTipo.Number).FirstOrDefaultAsync();
-                        T_Domicilios? Domicilio = await db.T_Domicilios.Where(u => u.ID == VariableDomicilio.Number).FirstOrDefaultAsync();
+                        T_Variables VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
+                        T_Variables VariableTipo = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Tipo" && u.User == Body.Username).FirstOrDefaultAsync();
+                        T_Variables VariableNombre = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Nombre" && u.User == Body.Username).FirstOrDefaultAsync();
+                        T_Variables VariableNumero = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Numero" && u.User == Body.Username).FirstOrDefaultAsync();
+                        T_Variables VariableIndicaciones = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Indicaciones" && u.User == Body.Username).FirstOrDefaultAsync();
+                        T_Variables VariableFecha = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Fecha" && u.User == Body.Username).FirstOrDefaultAsync();
+                        T_Tipos_Visitas Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == VariableTipo.Number).FirstOrDefaultAsync();
+                        T_Domicilios Domicilio = await db.T_Domicilios.Where(u => u.ID == VariableDomicilio.Number).FirstOrDefaultAsync();
                         string[] partes = VariableFecha.Text.Split("/");
                         DateTime FechaAutorizada = new DateTime(Convert.ToInt32(partes[2]), Convert.ToInt32(partes[1]), Convert.ToInt32(partes[0]));
                         int HorarioInicioHora = Convert.ToInt32(Tipo.Horario_Inicio.Split(":")[0]);
@@ -330,14 +330,13 @@ namespace Fraccionamiento.Controllers
                         T_Permisos Nuevo = new T_Permisos { Casa_ID = VariableDomicilio.Number, Comentarios = VariableIndicaciones.Text, Fecha_Inicio = FechaAutorizada, Fecha_Final = FechaLimite, Tipo_ID = Tipo.ID, Uso = 0, Nombre = VariableNombre.Text };
                         db.T_Permisos.Add(Nuevo);
                         await db.SaveChangesAsync();
-                        string Extraer = "Velleza_" + Domicilio.Calle + "_" + Domicilio.Casa + "_" + Nuevo.ID;
+                        string ContenidoQr = "Velleza_" + Domicilio.Calle + "_" + Domicilio.Casa + "_" + Nuevo.ID;
                         using QRCodeGenerator qrGenerator = new QRCodeGenerator();
-                        using QRCodeData qrCodeData = qrGenerator.CreateQrCode(Extraer, QRCodeGenerator.ECCLevel.Q);
+                        using QRCodeData qrCodeData = qrGenerator.CreateQrCode(ContenidoQr, QRCodeGenerator.ECCLevel.Q);
                         using QRCode qrCode = new QRCode(qrCodeData);
                         int size = qrCodeData.ModuleMatrix.Count * 10;
-                        int newWidth = size;
                         int newHeight = size + 40;
-                        using SKBitmap bitmap = new SKBitmap(newWidth, newHeight);
+                        using SKBitmap bitmap = new SKBitmap(size, newHeight);
                         using (SKCanvas canvas = new SKCanvas(bitmap))
                         {
                             canvas.Clear(SKColors.White);
@@ -399,8 +398,8 @@ namespace Fraccionamiento.Controllers
                         }
                         else if (Residentes.Count == 1)
                         {
-                            T_Domicilios? Domicilio = await db.T_Domicilios.Where(u => u.ID == Residentes.FirstOrDefault().Domicilio_ID).FirstOrDefaultAsync();
-                            T_Variables? VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
+                            T_Domicilios Domicilio = await db.T_Domicilios.Where(u => u.ID == Residentes.FirstOrDefault().Domicilio_ID).FirstOrDefaultAsync();
+                            T_Variables VariableDomicilio = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Residentes_Generar_Permiso_Temporal" && u.Name == "Domicilio" && u.User == Body.Username).FirstOrDefaultAsync();
                             if (VariableDomicilio == null)
                             {
                                 VariableDomicilio = new T_Variables { Chat = Body.Chatusername, Flow = "Residentes_Generar_Permiso_Temporal", Name = "Domicilio", User = Body.Username, Number = Domicilio.ID };
@@ -426,8 +425,8 @@ namespace Fraccionamiento.Controllers
                         List<string> ListadoCalles = new List<string>();
                         foreach (var item in Residentes)
                         {
-                            T_Domicilios? Cosas = await db.T_Domicilios.Where(u => u.ID == item.Domicilio_ID).FirstOrDefaultAsync();
-                            ListadoCalles.Add(Cosas.Calle);
+                            T_Domicilios Domicilio = await db.T_Domicilios.Where(u => u.ID == item.Domicilio_ID).FirstOrDefaultAsync();
+                            ListadoCalles.Add(Domicilio.Calle);
                         }
                         foreach (var item in ListadoCalles.Distinct())
                         {
