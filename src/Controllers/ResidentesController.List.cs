@@ -33,7 +33,7 @@ namespace Fraccionamiento.Controllers
                         // Non-numeric pieces are dropped rather than failing the request. For
                         // example "4,x,12" yields [4, 12]. If every piece is invalid the list
                         // stays empty and no home filter applies.
-                        GLDomicilios = Element.Value.Split(",").ToList().Where(item => int.TryParse(item, out _)).Select(item => int.Parse(item)).ToList();
+                        GLDomicilios = Element.Value.Split(",").Where(item => int.TryParse(item, out _)).Select(item => int.Parse(item)).ToList();
                     }
 
                     // Once a non-empty "GeneralListDomicilios" filter has been read, any later

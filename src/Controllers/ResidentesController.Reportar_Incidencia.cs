@@ -21,15 +21,15 @@ namespace Fraccionamiento.Controllers
         {
             try
             {
-                string body = "";
-                body+=Environment.NewLine + "Numero Caseta :" + Body.Message_Source.aditionalInfo.numero_Caseta;
-                body+=Environment.NewLine + "Numero Casa :" + Body.Message_Source.aditionalInfo.numero_Casa;
+                string Detalle = "";
+                Detalle+=Environment.NewLine + "Numero Caseta :" + Body.Message_Source.aditionalInfo.numero_Caseta;
+                Detalle+=Environment.NewLine + "Numero Casa :" + Body.Message_Source.aditionalInfo.numero_Casa;
                 Message FinalMessage_MessageAlert = new()
                 {
                     Message_Source = new()
                     {
                         expediteTime = DateTime.Now,
-                        Message = Body.Message_Source.Message + body,
+                        Message = Body.Message_Source.Message + Detalle,
                         Message_Tittle = Body.Message_Source.Message_Tittle,
                         aditionalInfo = new()
                         {
