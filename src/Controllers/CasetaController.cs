@@ -996,14 +996,14 @@ namespace Fraccionamiento.Controllers
                     }
 
                     //Generaremos la lista de vehiculos
-                    foreach (var residente in Vehiculos)
+                    foreach (var vehiculo in Vehiculos)
                     {
                         var icon = "";
 
-                        if (residente.Tipo == "Motocicleta") { icon = "🛵"; }
-                        if (residente.Tipo == "Automovil") { icon = "🚗"; }
+                        if (vehiculo.Tipo == "Motocicleta") { icon = "🛵"; }
+                        if (vehiculo.Tipo == "Automovil") { icon = "🚗"; }
 
-                        Vehiculos_Texto = Vehiculos_Texto + icon + " " + WebUtility.HtmlEncode(residente.Placas) + "(" + WebUtility.HtmlEncode(residente.Modelo) + " " + WebUtility.HtmlEncode(residente.Color) + ")" + "<br>";
+                        Vehiculos_Texto = Vehiculos_Texto + icon + " " + WebUtility.HtmlEncode(vehiculo.Placas) + "(" + WebUtility.HtmlEncode(vehiculo.Modelo) + " " + WebUtility.HtmlEncode(vehiculo.Color) + ")" + "<br>";
                     }
 
                     //Generaremos la lista de permisos
@@ -1898,9 +1898,9 @@ namespace Fraccionamiento.Controllers
                     }
 
                     //Generaremos la lista de vehiculos
-                    foreach (var residente in Vehiculos)
+                    foreach (var vehiculo in Vehiculos)
                     {
-                        Vehiculos_Texto = Vehiculos_Texto + WebUtility.HtmlEncode(residente.Placas) + "(" + WebUtility.HtmlEncode(residente.Modelo) + " " + WebUtility.HtmlEncode(residente.Color) + ")" + "<br>";
+                        Vehiculos_Texto = Vehiculos_Texto + WebUtility.HtmlEncode(vehiculo.Placas) + "(" + WebUtility.HtmlEncode(vehiculo.Modelo) + " " + WebUtility.HtmlEncode(vehiculo.Color) + ")" + "<br>";
                     }
 
 
@@ -2672,13 +2672,13 @@ namespace Fraccionamiento.Controllers
 
 
                     //Inserto el regstro de ingrso peaton
-                    T_Ingreso_Visitas_Peaton IngresoVisitaVehiculo = new T_Ingreso_Visitas_Peaton { Fecha = DateTime.Now, Casa = Casa.ID, Identificacion = Variable.Text, Nombre = VariableNombre.Text, Tipo_ID = Permiso.Tipo_ID };
-                    db.T_Ingreso_Visitas_Peaton.Add(IngresoVisitaVehiculo);
+                    T_Ingreso_Visitas_Peaton IngresoVisitaPeaton = new T_Ingreso_Visitas_Peaton { Fecha = DateTime.Now, Casa = Casa.ID, Identificacion = Variable.Text, Nombre = VariableNombre.Text, Tipo_ID = Permiso.Tipo_ID };
+                    db.T_Ingreso_Visitas_Peaton.Add(IngresoVisitaPeaton);
                     db.SaveChanges();
 
 
                     // Creamos la nueva ruta
-                    var RutaNueva = RouteFinal_Photo_Identification.Text + "/" + usuario + "/" + IngresoVisitaVehiculo.ID;
+                    var RutaNueva = RouteFinal_Photo_Identification.Text + "/" + usuario + "/" + IngresoVisitaPeaton.ID;
                     if (!Path.Exists(RutaNueva))
                     {
                         Directory.CreateDirectory(RutaNueva);
