@@ -742,7 +742,7 @@ namespace Fraccionamiento.Controllers
 
                     foreach (var Permiso in Permisos)
                     {
-                        var TipoNombre = await db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefaultAsync();
+                        var Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefaultAsync();
                         var Comentario = "";
 
                         if (Permiso.Comentarios.Length > 0)
@@ -750,7 +750,7 @@ namespace Fraccionamiento.Controllers
                             Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                         }
 
-                        PermisosNombres = PermisosNombres + WebUtility.HtmlEncode(TipoNombre.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
+                        PermisosNombres = PermisosNombres + WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
 
                     //Obtendremos todos los permisos temporales
@@ -760,7 +760,7 @@ namespace Fraccionamiento.Controllers
 
                     foreach (var Permiso in PermisosCasasTemporales)
                     {
-                        var TipoNombre = await db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefaultAsync();
+                        var Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefaultAsync();
                         var Comentario = "";
 
                         if (Permiso.Comentarios.Length > 0)
@@ -768,7 +768,7 @@ namespace Fraccionamiento.Controllers
                             Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                         }
 
-                        PermisosTemporalesNombres = PermisosTemporalesNombres + WebUtility.HtmlEncode(TipoNombre.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
+                        PermisosTemporalesNombres = PermisosTemporalesNombres + WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
 
                     //Obtenemos la morosidad
@@ -2125,15 +2125,15 @@ namespace Fraccionamiento.Controllers
 
 
                     //Guardaremos la casa de la persona en variables
-                    var Variable2 = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Casa" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
+                    var VariableCasa = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Casa" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
 
-                    if (Variable2 == null)
+                    if (VariableCasa == null)
                     {
                         db.T_Variables.Add(new T_Variables { Flow = "Caseta_Registrar_Visita_Vehiculo", User = Body.Username, Name = "Casa", Number = Domicilio.ID, Chat = Body.Chatusername });
                     }
                     else
                     {
-                        Variable2.Number = Domicilio.ID;
+                        VariableCasa.Number = Domicilio.ID;
                     }
 
                     db.SaveChanges();
