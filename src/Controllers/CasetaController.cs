@@ -95,9 +95,9 @@ namespace Fraccionamiento.Controllers
                     //Obtendremos todos los numnmeros de casa disponibles
                     var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToList();
 
-                    var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
-                    var Casa_Selection_Contacat = numbers2.Concat(strings2).ToList();
+                    var numbers = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var strings = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
+                    var Casa_Selection_Contacat = numbers.Concat(strings).ToList();
 
                     //Estas casa las mostraremos mediante options asi sera mas facil para un click en vez de un escribe manual
                     foreach (var casa in Casa_Selection_Contacat)
@@ -412,14 +412,14 @@ namespace Fraccionamiento.Controllers
                     //Obtendremos todos los numnmeros de casa disponibles
                     var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToList();
 
-                    var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
-                    var Casa_Selection_Contacat = numbers2.Concat(strings2).ToList();
+                    var numbers = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var strings = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
+                    var Casa_Selection_Contacat = numbers.Concat(strings).ToList();
 
                     //Estas casa las mostraremos mediante options asi sera mas facil para un click en vez de un escribe manual
                     foreach (var casa in Casa_Selection_Contacat)
                     {
-                        options.Add(new Return.Entry._List._Options { Value = casa.ToString() });
+                        options.Add(new Return.Entry._List._Options { Value = casa });
                     }
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
@@ -660,9 +660,9 @@ namespace Fraccionamiento.Controllers
 
                     //Obtendremos todos los numnmeros de casa disponibles
                     var Casa_Selection = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
-                    var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
-                    var Casa_Selection_Contacat = numbers2.Concat(strings2).ToList();
+                    var numbers = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var strings = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
+                    var Casa_Selection_Contacat = numbers.Concat(strings).ToList();
 
                     //Estas casa las mostraremos mediante options asi sera mas facil para un click en vez de un escribe manual
                     foreach (var casa in Casa_Selection_Contacat)
@@ -1194,14 +1194,14 @@ namespace Fraccionamiento.Controllers
                     //Obtendremos todos los numnmeros de casa disponibles
                     var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToList();
 
-                    var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
-                    var Casa_Selection_Contacat = numbers2.Concat(strings2).ToList();
+                    var numbers = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var strings = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
+                    var Casa_Selection_Contacat = numbers.Concat(strings).ToList();
 
                     //Estas casa las mostraremos mediante options asi sera mas facil para un click en vez de un escribe manual
                     foreach (var casa in Casa_Selection_Contacat)
                     {
-                        options.Add(new Return.Entry._List._Options { Value = casa.ToString() });
+                        options.Add(new Return.Entry._List._Options { Value = casa });
                     }
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
