@@ -794,8 +794,7 @@ namespace Fraccionamiento.Controllers
                     if (PermisosNombres.Length > 0) { Mensaje_Permisos = "🎟 Permisos unicos" + "<br>" + PermisosNombres + "<br><br>"; }
                     if (PermisosTemporalesNombres.Length > 0) { Mensaje_PermisosTemporales = "🎫 Permisos temporales" + "<br>" + PermisosTemporalesNombres + "<br><br>"; }
 
-                    var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + ResidentesNombres + "<br>" + "🚙 Vehiculos" + "<br>" + VehiculosNombres + "<br>" + Mensaje_Permisos + Mensaje_PermisosTemporales + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
+                    var Mensaje_Informacion = "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + ResidentesNombres + "<br>" + "🚙 Vehiculos" + "<br>" + VehiculosNombres + "<br>" + Mensaje_Permisos + Mensaje_PermisosTemporales + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
@@ -1045,8 +1044,7 @@ namespace Fraccionamiento.Controllers
                     if (PermisosTemporalesNombres.Length > 0) { PermisosTemporalesNombres = "🎫 Permisos temporales" + "<br>" + PermisosTemporalesNombres + "<br><br>"; }
 
 
-                    var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Casa.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Casa.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
+                    var Mensaje_Informacion = "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Casa.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Casa.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
@@ -1292,8 +1290,7 @@ namespace Fraccionamiento.Controllers
                     if (PermisosTemporalesNombres.Length > 0) { PermisosTemporalesNombres = "🎫 Permisos temporales" + "<br>" + PermisosTemporalesNombres + "<br>"; }
 
 
-                    var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad;
+                    var Mensaje_Informacion = "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad;
 
 
                     //Generaremos las opciones que introduciran la persona visitante
@@ -1940,8 +1937,7 @@ namespace Fraccionamiento.Controllers
                     if (PermisosTemporalesNombres.Length > 0) { PermisosTemporalesNombres = "🎫 Permisos temporales" + "<br>" + PermisosTemporalesNombres + "<br>"; }
 
 
-                    var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Casa.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Casa.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria escanear otro codigo?";
+                    var Mensaje_Informacion = "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Casa.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Casa.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria escanear otro codigo?";
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
@@ -2176,8 +2172,7 @@ namespace Fraccionamiento.Controllers
                     //Agregar los permisos unicos
                     if (Permisos.Length > 0) { Permisos = "🎟 Permisos unicos" + "<br>" + Permisos + "<br>"; }
 
-                    var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "✅El codigo es valido✅" + "<br>" + "<br>" + "🏠Domicilio: " + WebUtility.HtmlEncode(Domicilio.Calle) + " " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + Permisos + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria registrar el ingreso?";
+                    var Mensaje_Informacion = "✅El codigo es valido✅" + "<br>" + "<br>" + "🏠Domicilio: " + WebUtility.HtmlEncode(Domicilio.Calle) + " " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + Permisos + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria registrar el ingreso?";
                     
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
