@@ -178,7 +178,7 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 3)
                 {
 
-                    //Antes de continuar guardaremos la casa del residente a la que la persona entro
+                    //Antes de continuar guardaremos el vehiculo del residente
                     //Obtendremos el Id da la casa
                     var Variable = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Casa" && u.Flow == "Caseta_Registrar_Residente_Vehiculo" && u.User == Body.Username).FirstOrDefault();
 
