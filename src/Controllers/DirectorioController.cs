@@ -89,7 +89,7 @@ namespace Fraccionamiento.Controllers
                     Options.Add(new Return.Entry._List._Options { Value = "Si" });
                     Options.Add(new Return.Entry._List._Options { Value = "No" });
                     Response_Api.Question = new Return.Entry { List = new Return.Entry._List { Options = Options } };
-                    Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = $"{Mensaje}" + "<br><br>" + $"Te gustaria consultar otro contacto?" } });
+                    Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje + "<br><br>" + "Te gustaria consultar otro contacto?" } });
                     Response_Api.Answers = Answers;
                     Response_Api.Parameters = new Return.Options { Status = 3 };
                     return Ok(Response_Api);
@@ -208,7 +208,7 @@ namespace Fraccionamiento.Controllers
                         new Return.Entry._List._Options { Value = "No" }
                     };
                     Response_Api.Question = new Return.Entry { List = new Return.Entry._List { Options = Options } };
-                    Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = $"{Mensaje}" } });
+                    Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje } });
                     Response_Api.Answers = Answers;
                     Response_Api.Parameters = new Return.Options { Status = 3 };
                     return Ok(Response_Api);
@@ -222,12 +222,12 @@ namespace Fraccionamiento.Controllers
                         var existe = await db.T_Directorio_Categorias.Where(u => u.Nombre == VariableCategoria.Text).FirstOrDefaultAsync();
                         if (existe != null)
                         {
-                            List<Return.Entry._List._Options> Opti = new List<Return.Entry._List._Options>
+                            List<Return.Entry._List._Options> OpcionesSiNo = new List<Return.Entry._List._Options>
                             {
                                 new Return.Entry._List._Options { Value = "Si" },
                                 new Return.Entry._List._Options { Value = "No" }
                             };
-                            Response_Api.Question = new Return.Entry { List = new Return.Entry._List { Options = Opti } };
+                            Response_Api.Question = new Return.Entry { List = new Return.Entry._List { Options = OpcionesSiNo } };
                             Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = $"La categoria ya existe, le gustaria intentar registrar otra categoria?" } });
                             Response_Api.Answers = Answers;
                             Response_Api.Parameters = new Return.Options { Status = 4 };
@@ -235,11 +235,10 @@ namespace Fraccionamiento.Controllers
                         }
 
 
-                        string emoji = System.Text.Encoding.UTF8.GetString(Variable.Generic);
                         T_Directorio_Categorias Categoria = new T_Directorio_Categorias()
                         {
                             Nombre = VariableCategoria.Text,
-                            Emoji =emoji
+                            Emoji = System.Text.Encoding.UTF8.GetString(Variable.Generic)
                             
                         };
                         db.T_Directorio_Categorias.Add(Categoria);
