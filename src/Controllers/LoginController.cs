@@ -41,7 +41,7 @@ namespace Fraccionamiento.Controllers
 
             // The token carries no user claims, only issuer, audience and an expiry 24 hours from
             // the UTC issue time.
-            var jwtTokenSettings = new JwtSecurityToken(
+            var jwtToken = new JwtSecurityToken(
                 Issuer,
                 Audience,
                 expires: DateTime.UtcNow.AddHours(24),
@@ -49,7 +49,7 @@ namespace Fraccionamiento.Controllers
                 );
 
             var tokenHandler = new JwtSecurityTokenHandler();
-            var tokenString = tokenHandler.WriteToken(jwtTokenSettings);
+            var tokenString = tokenHandler.WriteToken(jwtToken);
 
             // The body is the bare compact token string, not a JSON object.
             return Ok(tokenString);
