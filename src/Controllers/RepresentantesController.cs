@@ -300,8 +300,7 @@ namespace Fraccionamiento.Controllers
                     }
 
 
-                    string Texto = "";
-                    Texto = Texto + $"🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: {WebUtility.HtmlEncode(Domicilio.Calle)}<br>🏡 Casa: {WebUtility.HtmlEncode(Domicilio.Casa)}<br><br>🛌 Residentes<br>{ResidentesTexto}<br>🚙 Vehiculos<br>{VehiculosTexto}<br>{PermisosTexto}{PermisosTemporalesTexto}🧰 Mantenimiento: {Mantenimiento}<br><br>Te gustaria consultar otro domicilio?";
+                    string Texto = $"🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: {WebUtility.HtmlEncode(Domicilio.Calle)}<br>🏡 Casa: {WebUtility.HtmlEncode(Domicilio.Casa)}<br><br>🛌 Residentes<br>{ResidentesTexto}<br>🚙 Vehiculos<br>{VehiculosTexto}<br>{PermisosTexto}{PermisosTemporalesTexto}🧰 Mantenimiento: {Mantenimiento}<br><br>Te gustaria consultar otro domicilio?";
 
                     Answers.Add(
                         new Classes.Return.Message()
