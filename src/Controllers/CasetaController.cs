@@ -95,9 +95,9 @@ namespace Fraccionamiento.Controllers
                     //Obtendremos todos los numnmeros de casa disponibles
                     var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToList();
 
-                    var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
-                    var Casa_Selection_Contacat = numbers2.Concat(strings2).ToList();
+                    var numbers = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var strings = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
+                    var Casa_Selection_Contacat = numbers.Concat(strings).ToList();
 
                     //Estas casa las mostraremos mediante options asi sera mas facil para un click en vez de un escribe manual
                     foreach (var casa in Casa_Selection_Contacat)
@@ -178,7 +178,7 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 3)
                 {
 
-                    //Antes de continuar guardaremos la casa del residente a la que la persona entro
+                    //Antes de continuar guardaremos el vehiculo del residente
                     //Obtendremos el Id da la casa
                     var Variable = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Casa" && u.Flow == "Caseta_Registrar_Residente_Vehiculo" && u.User == Body.Username).FirstOrDefault();
 
@@ -412,14 +412,14 @@ namespace Fraccionamiento.Controllers
                     //Obtendremos todos los numnmeros de casa disponibles
                     var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToList();
 
-                    var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
-                    var Casa_Selection_Contacat = numbers2.Concat(strings2).ToList();
+                    var numbers = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var strings = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
+                    var Casa_Selection_Contacat = numbers.Concat(strings).ToList();
 
                     //Estas casa las mostraremos mediante options asi sera mas facil para un click en vez de un escribe manual
                     foreach (var casa in Casa_Selection_Contacat)
                     {
-                        options.Add(new Return.Entry._List._Options { Value = casa.ToString() });
+                        options.Add(new Return.Entry._List._Options { Value = casa });
                     }
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
@@ -660,9 +660,9 @@ namespace Fraccionamiento.Controllers
 
                     //Obtendremos todos los numnmeros de casa disponibles
                     var Casa_Selection = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
-                    var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
-                    var Casa_Selection_Contacat = numbers2.Concat(strings2).ToList();
+                    var numbers = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var strings = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
+                    var Casa_Selection_Contacat = numbers.Concat(strings).ToList();
 
                     //Estas casa las mostraremos mediante options asi sera mas facil para un click en vez de un escribe manual
                     foreach (var casa in Casa_Selection_Contacat)
@@ -742,7 +742,7 @@ namespace Fraccionamiento.Controllers
 
                     foreach (var Permiso in Permisos)
                     {
-                        var TipoNombre = await db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefaultAsync();
+                        var Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefaultAsync();
                         var Comentario = "";
 
                         if (Permiso.Comentarios.Length > 0)
@@ -750,7 +750,7 @@ namespace Fraccionamiento.Controllers
                             Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                         }
 
-                        PermisosNombres = PermisosNombres + WebUtility.HtmlEncode(TipoNombre.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
+                        PermisosNombres = PermisosNombres + WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
 
                     //Obtendremos todos los permisos temporales
@@ -760,7 +760,7 @@ namespace Fraccionamiento.Controllers
 
                     foreach (var Permiso in PermisosCasasTemporales)
                     {
-                        var TipoNombre = await db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefaultAsync();
+                        var Tipo = await db.T_Tipos_Visitas.Where(u => u.ID == Permiso.Tipo_ID).FirstOrDefaultAsync();
                         var Comentario = "";
 
                         if (Permiso.Comentarios.Length > 0)
@@ -768,7 +768,7 @@ namespace Fraccionamiento.Controllers
                             Comentario = " (" + WebUtility.HtmlEncode(Permiso.Comentarios) + ")";
                         }
 
-                        PermisosTemporalesNombres = PermisosTemporalesNombres + WebUtility.HtmlEncode(TipoNombre.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
+                        PermisosTemporalesNombres = PermisosTemporalesNombres + WebUtility.HtmlEncode(Tipo.Nombre) + ", " + WebUtility.HtmlEncode(Permiso.Nombre) + Comentario + "<br>";
                     }
 
                     //Obtenemos la morosidad
@@ -794,8 +794,7 @@ namespace Fraccionamiento.Controllers
                     if (PermisosNombres.Length > 0) { Mensaje_Permisos = "🎟 Permisos unicos" + "<br>" + PermisosNombres + "<br><br>"; }
                     if (PermisosTemporalesNombres.Length > 0) { Mensaje_PermisosTemporales = "🎫 Permisos temporales" + "<br>" + PermisosTemporalesNombres + "<br><br>"; }
 
-                    var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + ResidentesNombres + "<br>" + "🚙 Vehiculos" + "<br>" + VehiculosNombres + "<br>" + Mensaje_Permisos + Mensaje_PermisosTemporales + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
+                    var Mensaje_Informacion = "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + ResidentesNombres + "<br>" + "🚙 Vehiculos" + "<br>" + VehiculosNombres + "<br>" + Mensaje_Permisos + Mensaje_PermisosTemporales + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
@@ -996,14 +995,14 @@ namespace Fraccionamiento.Controllers
                     }
 
                     //Generaremos la lista de vehiculos
-                    foreach (var residente in Vehiculos)
+                    foreach (var vehiculo in Vehiculos)
                     {
                         var icon = "";
 
-                        if (residente.Tipo == "Motocicleta") { icon = "🛵"; }
-                        if (residente.Tipo == "Automovil") { icon = "🚗"; }
+                        if (vehiculo.Tipo == "Motocicleta") { icon = "🛵"; }
+                        if (vehiculo.Tipo == "Automovil") { icon = "🚗"; }
 
-                        Vehiculos_Texto = Vehiculos_Texto + icon + " " + WebUtility.HtmlEncode(residente.Placas) + "(" + WebUtility.HtmlEncode(residente.Modelo) + " " + WebUtility.HtmlEncode(residente.Color) + ")" + "<br>";
+                        Vehiculos_Texto = Vehiculos_Texto + icon + " " + WebUtility.HtmlEncode(vehiculo.Placas) + "(" + WebUtility.HtmlEncode(vehiculo.Modelo) + " " + WebUtility.HtmlEncode(vehiculo.Color) + ")" + "<br>";
                     }
 
                     //Generaremos la lista de permisos
@@ -1045,8 +1044,7 @@ namespace Fraccionamiento.Controllers
                     if (PermisosTemporalesNombres.Length > 0) { PermisosTemporalesNombres = "🎫 Permisos temporales" + "<br>" + PermisosTemporalesNombres + "<br><br>"; }
 
 
-                    var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Casa.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Casa.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
+                    var Mensaje_Informacion = "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Casa.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Casa.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria consultar otro domicilio?";
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
@@ -1194,14 +1192,14 @@ namespace Fraccionamiento.Controllers
                     //Obtendremos todos los numnmeros de casa disponibles
                     var Casa_Selection = db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToList();
 
-                    var numbers2 = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var strings2 = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
-                    var Casa_Selection_Contacat = numbers2.Concat(strings2).ToList();
+                    var numbers = Casa_Selection.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var strings = Casa_Selection.Where(item => !int.TryParse(item, out _)).ToList();
+                    var Casa_Selection_Contacat = numbers.Concat(strings).ToList();
 
                     //Estas casa las mostraremos mediante options asi sera mas facil para un click en vez de un escribe manual
                     foreach (var casa in Casa_Selection_Contacat)
                     {
-                        options.Add(new Return.Entry._List._Options { Value = casa.ToString() });
+                        options.Add(new Return.Entry._List._Options { Value = casa });
                     }
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
@@ -1292,8 +1290,7 @@ namespace Fraccionamiento.Controllers
                     if (PermisosTemporalesNombres.Length > 0) { PermisosTemporalesNombres = "🎫 Permisos temporales" + "<br>" + PermisosTemporalesNombres + "<br>"; }
 
 
-                    var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad;
+                    var Mensaje_Informacion = "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Domicilio.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad;
 
 
                     //Generaremos las opciones que introduciran la persona visitante
@@ -1898,9 +1895,9 @@ namespace Fraccionamiento.Controllers
                     }
 
                     //Generaremos la lista de vehiculos
-                    foreach (var residente in Vehiculos)
+                    foreach (var vehiculo in Vehiculos)
                     {
-                        Vehiculos_Texto = Vehiculos_Texto + WebUtility.HtmlEncode(residente.Placas) + "(" + WebUtility.HtmlEncode(residente.Modelo) + " " + WebUtility.HtmlEncode(residente.Color) + ")" + "<br>";
+                        Vehiculos_Texto = Vehiculos_Texto + WebUtility.HtmlEncode(vehiculo.Placas) + "(" + WebUtility.HtmlEncode(vehiculo.Modelo) + " " + WebUtility.HtmlEncode(vehiculo.Color) + ")" + "<br>";
                     }
 
 
@@ -1940,8 +1937,7 @@ namespace Fraccionamiento.Controllers
                     if (PermisosTemporalesNombres.Length > 0) { PermisosTemporalesNombres = "🎫 Permisos temporales" + "<br>" + PermisosTemporalesNombres + "<br>"; }
 
 
-                    var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Casa.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Casa.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria escanear otro codigo?";
+                    var Mensaje_Informacion = "🏠 Informacion del domicilio" + "<br>" + "<br>" + "📍 Ubicacion" + "<br>" + "🛣 Calle: " + WebUtility.HtmlEncode(Casa.Calle) + "<br>" + "🏡 Casa: " + WebUtility.HtmlEncode(Casa.Casa) + "<br>" + "<br>" + "🛌 Residentes" + "<br>" + Residentes_Texto + "<br>" + "🚙 Vehiculos" + "<br>" + Vehiculos_Texto + "<br>" + PermisosNombres + PermisosTemporalesNombres + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria escanear otro codigo?";
 
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
@@ -2125,15 +2121,15 @@ namespace Fraccionamiento.Controllers
 
 
                     //Guardaremos la casa de la persona en variables
-                    var Variable2 = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Casa" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
+                    var VariableCasa = db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Casa" && u.Flow == "Caseta_Registrar_Visita_Vehiculo" && u.User == Body.Username).FirstOrDefault();
 
-                    if (Variable2 == null)
+                    if (VariableCasa == null)
                     {
                         db.T_Variables.Add(new T_Variables { Flow = "Caseta_Registrar_Visita_Vehiculo", User = Body.Username, Name = "Casa", Number = Domicilio.ID, Chat = Body.Chatusername });
                     }
                     else
                     {
-                        Variable2.Number = Domicilio.ID;
+                        VariableCasa.Number = Domicilio.ID;
                     }
 
                     db.SaveChanges();
@@ -2176,8 +2172,7 @@ namespace Fraccionamiento.Controllers
                     //Agregar los permisos unicos
                     if (Permisos.Length > 0) { Permisos = "🎟 Permisos unicos" + "<br>" + Permisos + "<br>"; }
 
-                    var Mensaje_Informacion = "";
-                    Mensaje_Informacion = Mensaje_Informacion + "✅El codigo es valido✅" + "<br>" + "<br>" + "🏠Domicilio: " + WebUtility.HtmlEncode(Domicilio.Calle) + " " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + Permisos + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria registrar el ingreso?";
+                    var Mensaje_Informacion = "✅El codigo es valido✅" + "<br>" + "<br>" + "🏠Domicilio: " + WebUtility.HtmlEncode(Domicilio.Calle) + " " + WebUtility.HtmlEncode(Domicilio.Casa) + "<br>" + "<br>" + Permisos + "🧰 Mantenimiento: " + Morosidad + "<br>" + "<br>" + "Te gustaria registrar el ingreso?";
                     
                     //Agregaremos un mensaje a la lista de options que enviaremos a telegram 
                     Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = Mensaje_Informacion } });
@@ -2672,13 +2667,13 @@ namespace Fraccionamiento.Controllers
 
 
                     //Inserto el regstro de ingrso peaton
-                    T_Ingreso_Visitas_Peaton IngresoVisitaVehiculo = new T_Ingreso_Visitas_Peaton { Fecha = DateTime.Now, Casa = Casa.ID, Identificacion = Variable.Text, Nombre = VariableNombre.Text, Tipo_ID = Permiso.Tipo_ID };
-                    db.T_Ingreso_Visitas_Peaton.Add(IngresoVisitaVehiculo);
+                    T_Ingreso_Visitas_Peaton IngresoVisitaPeaton = new T_Ingreso_Visitas_Peaton { Fecha = DateTime.Now, Casa = Casa.ID, Identificacion = Variable.Text, Nombre = VariableNombre.Text, Tipo_ID = Permiso.Tipo_ID };
+                    db.T_Ingreso_Visitas_Peaton.Add(IngresoVisitaPeaton);
                     db.SaveChanges();
 
 
                     // Creamos la nueva ruta
-                    var RutaNueva = RouteFinal_Photo_Identification.Text + "/" + usuario + "/" + IngresoVisitaVehiculo.ID;
+                    var RutaNueva = RouteFinal_Photo_Identification.Text + "/" + usuario + "/" + IngresoVisitaPeaton.ID;
                     if (!Path.Exists(RutaNueva))
                     {
                         Directory.CreateDirectory(RutaNueva);
