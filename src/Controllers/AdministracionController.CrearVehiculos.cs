@@ -42,16 +42,16 @@ namespace Fraccionamiento.Controllers
 
 
                     //CALLES
-                    var items = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
+                    var calles = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                     // Separar los valores numéricos y no numéricos
-                    var numericItems = items.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var nonNumericItems = items.Where(item => !int.TryParse(item, out _)).ToList();
+                    var callesNumericas = calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var callesNoNumericas = calles.Where(item => !int.TryParse(item, out _)).ToList();
 
                     // Combinar los valores: primero los numéricos en orden, luego los no numéricos
-                    var sortedItems = numericItems.Concat(nonNumericItems).ToList();
+                    var callesOrdenadas = callesNumericas.Concat(callesNoNumericas).ToList();
 
-                    foreach (string item in sortedItems)
+                    foreach (string item in callesOrdenadas)
                     {
                         Options.Add(new Return.Entry._List._Options { Value = item });
                     }
@@ -143,17 +143,17 @@ namespace Fraccionamiento.Controllers
                     }
                     await db.SaveChangesAsync();
 
-                    var items2 = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
+                    var casas = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
                     // Separar los valores numéricos y no numéricos
-                    var numericItems2 = items2.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var nonNumericItems2 = items2.Where(item => !int.TryParse(item, out _)).ToList();
+                    var casasNumericas = casas.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var casasNoNumericas = casas.Where(item => !int.TryParse(item, out _)).ToList();
 
                     // Combinar los valores: primero los numéricos en orden, luego los no numéricos
-                    var sortedItems2 = numericItems2.Concat(nonNumericItems2).ToList();
+                    var casasOrdenadas = casasNumericas.Concat(casasNoNumericas).ToList();
 
 
-                    foreach (string item in sortedItems2)
+                    foreach (string item in casasOrdenadas)
                     {
                         Options.Add(new Return.Entry._List._Options { Value = item });
                     }
@@ -594,16 +594,16 @@ namespace Fraccionamiento.Controllers
                 {
                     if(Body.Text == "Si")
                     {
-                        var items = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
+                        var calles = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                         // Separar los valores numéricos y no numéricos
-                        var numericItems = items.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                        var nonNumericItems = items.Where(item => !int.TryParse(item, out _)).ToList();
+                        var callesNumericas = calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                        var callesNoNumericas = calles.Where(item => !int.TryParse(item, out _)).ToList();
 
                         // Combinar los valores: primero los numéricos en orden, luego los no numéricos
-                        var sortedItems = numericItems.Concat(nonNumericItems).ToList();
+                        var callesOrdenadas = callesNumericas.Concat(callesNoNumericas).ToList();
 
-                        foreach (string item in sortedItems)
+                        foreach (string item in callesOrdenadas)
                         {
                             Options.Add(new Return.Entry._List._Options { Value = item });
                         }
