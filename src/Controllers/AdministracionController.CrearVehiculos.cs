@@ -514,14 +514,14 @@ namespace Fraccionamiento.Controllers
                         var Marca = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Marca" && u.Flow == "Vehiculos_Crear" && u.User == Body.Username).FirstOrDefaultAsync();
                         var Color = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Color" && u.Flow == "Vehiculos_Crear" && u.User == Body.Username).FirstOrDefaultAsync();
                         var Placas = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Placas" && u.Flow == "Vehiculos_Crear" && u.User == Body.Username).FirstOrDefaultAsync();
-                        var TipoN = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Tipo" && u.Flow == "Vehiculos_Crear" && u.User == Body.Username).FirstOrDefaultAsync();
+                        var Tipo = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Name == "Tipo" && u.Flow == "Vehiculos_Crear" && u.User == Body.Username).FirstOrDefaultAsync();
 
                         var Vehiculo = new T_Domicilios_Vehiculos
                         {
                             Modelo = Marca.Text,
                             Color = Color.Text,
                             Placas = Placas.Text,
-                            Tipo = TipoN.Text,
+                            Tipo = Tipo.Text,
                             Domicilio_ID = Domicilio.ID
                         };
                         db.T_Domicilios_Vehiculos.Add(Vehiculo);
