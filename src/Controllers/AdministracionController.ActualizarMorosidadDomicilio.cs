@@ -85,10 +85,10 @@ public partial class AdministracionController : ControllerBase
                
                 await db.SaveChangesAsync();
                 
-                var domicilios = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
+                var casas = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
-                var casasNumericas = domicilios.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                var casasNoNumericas = domicilios.Where(item => !int.TryParse(item, out _)).ToList();
+                var casasNumericas = casas.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                var casasNoNumericas = casas.Where(item => !int.TryParse(item, out _)).ToList();
 
                 List<string> casasOrdenadas = casasNumericas.Concat(casasNoNumericas).ToList();
 
