@@ -30,11 +30,11 @@ public partial class AdministracionController : ControllerBase
 
                 List<string> CallesOrdenadas = CallesNumericas.Concat(CallesNoNumericas).ToList();
 
-                foreach (var call in CallesOrdenadas)
+                foreach (var calle in CallesOrdenadas)
                 {
                     Options.Add(new Return.Entry._List._Options()
                     {
-                        Value = call
+                        Value = calle
                     });
                 }
                 
@@ -265,11 +265,11 @@ public partial class AdministracionController : ControllerBase
 
                     List<string> CallesOrdenadas = CallesNumericas.Concat(CallesNoNumericas).ToList();
                     
-                    foreach (var call in CallesOrdenadas)
+                    foreach (var calle in CallesOrdenadas)
                     {
                         Options.Add(new Return.Entry._List._Options()
                         {
-                            Value = call
+                            Value = calle
                         });
                     }
                 
