@@ -159,7 +159,7 @@ public partial class AdministracionController : ControllerBase
                     return Ok(Response_Api);
                 }
 
-                String Status = Domicilio.Morosidad switch
+                String EstatusActual = Domicilio.Morosidad switch
                 {
                     0 => "✅ Al corriente",
                     1 => "❌ Moroso",
@@ -190,7 +190,7 @@ public partial class AdministracionController : ControllerBase
                 {
                     Text = new Return.Message._Text()
                     {
-                        Text = "Actualmente tiene este estatus " + Status + ", Selecciona el nuevo estatus"
+                        Text = "Actualmente tiene este estatus " + EstatusActual + ", Selecciona el nuevo estatus"
                     }
                 });
                 Response_Api.Answers = Answers;
