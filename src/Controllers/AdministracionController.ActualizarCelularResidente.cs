@@ -27,14 +27,14 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 0)
                 {
                     //Obtenemos todas las calles
-                    List<string> List = await db.T_Domicilios
+                    List<string> Calles = await db.T_Domicilios
                         .Select(u => u.Calle)
                         .Distinct()
                         .OrderBy(u => u)
                         .ToListAsync();
 
-                    List<string> valoresEnteros = List.Where(item => int.TryParse(item, out _)).ToList();
-                    List<string> valoresCadenas = List.Where(item => !int.TryParse(item, out _)).ToList();
+                    List<string> valoresEnteros = Calles.Where(item => int.TryParse(item, out _)).ToList();
+                    List<string> valoresCadenas = Calles.Where(item => !int.TryParse(item, out _)).ToList();
 
                     valoresEnteros = valoresEnteros.OrderBy(item => int.Parse(item)).ToList();
 
@@ -103,10 +103,10 @@ namespace Fraccionamiento.Controllers
                     await db.SaveChangesAsync();
 
                     //Obtenemos todas las casas
-                    List<string> List = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
+                    List<string> Casas = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
-                    List<string> valoresEnteros = List.Where(item => int.TryParse(item, out _)).ToList();
-                    List<string> valoresCadenas = List.Where(item => !int.TryParse(item, out _)).ToList();
+                    List<string> valoresEnteros = Casas.Where(item => int.TryParse(item, out _)).ToList();
+                    List<string> valoresCadenas = Casas.Where(item => !int.TryParse(item, out _)).ToList();
 
                     valoresEnteros = valoresEnteros.OrderBy(item => int.Parse(item)).ToList();
 
@@ -646,14 +646,14 @@ namespace Fraccionamiento.Controllers
                     if (Body.Text == "Si")
                     {
                         //Obtenemos todas las calles
-                        List<string> List = await db.T_Domicilios
+                        List<string> Calles = await db.T_Domicilios
                             .Select(u => u.Calle)
                             .Distinct()
                             .OrderBy(u => u)
                             .ToListAsync();
 
-                        List<string> valoresEnteros = List.Where(item => int.TryParse(item, out _)).ToList();
-                        List<string> valoresCadenas = List.Where(item => !int.TryParse(item, out _)).ToList();
+                        List<string> valoresEnteros = Calles.Where(item => int.TryParse(item, out _)).ToList();
+                        List<string> valoresCadenas = Calles.Where(item => !int.TryParse(item, out _)).ToList();
 
                         valoresEnteros = valoresEnteros.OrderBy(item => int.Parse(item)).ToList();
 
