@@ -493,16 +493,16 @@ namespace Fraccionamiento.Controllers
                 }
                 else if (Body.Status == 5)
                 {
-                    var Residente = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Residente" && u.User == Body.Username).FirstOrDefaultAsync();
+                    var ResidenteVariable = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Residente" && u.User == Body.Username).FirstOrDefaultAsync();
                     var Casa = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Casa" && u.User == Body.Username).FirstOrDefaultAsync();
 
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
 
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
-                    var Resid = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
+                    var Residente = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == ResidenteVariable.Text).FirstOrDefaultAsync();
 
-                    Resid.Celular = Body.Text;
+                    Residente.Celular = Body.Text;
 
                     await db.SaveChangesAsync();
 
@@ -554,11 +554,11 @@ namespace Fraccionamiento.Controllers
 
                         var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
-                        var Residente = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Residente" && u.User == Body.Username).FirstOrDefaultAsync();
+                        var ResidenteVariable = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Residente" && u.User == Body.Username).FirstOrDefaultAsync();
 
-                        var Resid = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
+                        var Residente = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == ResidenteVariable.Text).FirstOrDefaultAsync();
 
-                        Resid.Celular = null;
+                        Residente.Celular = null;
 
                         await db.SaveChangesAsync();
 
