@@ -80,9 +80,9 @@ namespace Fraccionamiento.Controllers
                         Save_Calle.Text = Body.Text;
                     }
                     await db.SaveChangesAsync();
-                    List<string> Calles_Options = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
-                    List<string> Current_Numbers = Calles_Options.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    List<string> Non_Numeric = Calles_Options.Where(item => !int.TryParse(item, out _)).ToList();
+                    List<string> Casas_Options = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
+                    List<string> Current_Numbers = Casas_Options.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    List<string> Non_Numeric = Casas_Options.Where(item => !int.TryParse(item, out _)).ToList();
                     List<string> Current_List = Current_Numbers.Concat(Non_Numeric).ToList();
                     foreach (string item in Current_List)
                     {
