@@ -130,8 +130,8 @@ namespace Fraccionamiento.Controllers
                     }
                     await db.SaveChangesAsync();
 
-                    var Take_Domicilio = await db.T_Variables.Where(u => u.Flow == "Actualizar_Nombre_Residente" && u.Chat == Body.Chatusername && u.User == Body.Username && u.Name == "Calle").FirstOrDefaultAsync();
-                    var Casa = await db.T_Domicilios.Where(U => U.Calle == Take_Domicilio.Text && U.Casa == Save_Casa.Text).FirstOrDefaultAsync();
+                    var Save_Calle = await db.T_Variables.Where(u => u.Flow == "Actualizar_Nombre_Residente" && u.Chat == Body.Chatusername && u.User == Body.Username && u.Name == "Calle").FirstOrDefaultAsync();
+                    var Casa = await db.T_Domicilios.Where(U => U.Calle == Save_Calle.Text && U.Casa == Save_Casa.Text).FirstOrDefaultAsync();
                     if (Casa == null)
                     {
                         Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
