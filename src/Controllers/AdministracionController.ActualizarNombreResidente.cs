@@ -131,8 +131,8 @@ namespace Fraccionamiento.Controllers
                     await db.SaveChangesAsync();
 
                     var Save_Calle = await db.T_Variables.Where(u => u.Flow == "Actualizar_Nombre_Residente" && u.Chat == Body.Chatusername && u.User == Body.Username && u.Name == "Calle").FirstOrDefaultAsync();
-                    var Casa = await db.T_Domicilios.Where(U => U.Calle == Save_Calle.Text && U.Casa == Save_Casa.Text).FirstOrDefaultAsync();
-                    if (Casa == null)
+                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Save_Calle.Text && U.Casa == Save_Casa.Text).FirstOrDefaultAsync();
+                    if (Domicilio == null)
                     {
                         Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
                         Response_Api.Answers = Answers;
@@ -141,7 +141,7 @@ namespace Fraccionamiento.Controllers
                     }
                     
                    // This validation is in case a residents don't be assigned, otherwise the user don't be can continue.
-                    var Current_Residents = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Casa.ID).ToListAsync();
+                    var Current_Residents = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
                     if (Current_Residents.Count == 0)
                     {
                         Response_Api.Question = new Entry
