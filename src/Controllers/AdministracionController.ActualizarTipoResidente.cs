@@ -36,21 +36,21 @@ namespace Fraccionamiento.Controllers
 
             if (Body.Status == 0)
             {
-                    List<string> domicilios = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
+                    List<string> callesConsulta = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                     // Street names that parse as integers are sorted by number rather than as
                     // text. For example, ["10", "2", "B"] becomes "2", "10", "B". Non-numeric
                     // names follow after them, in the order the query returned them.
-                    var CallesNumericas = domicilios.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var CallesAlfanumericas = domicilios.Where(item => !int.TryParse(item, out _)).ToList();
+                    var CallesNumericas = callesConsulta.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var CallesAlfanumericas = callesConsulta.Where(item => !int.TryParse(item, out _)).ToList();
 
                         List<string> Calles = CallesNumericas.Concat(CallesAlfanumericas).ToList();
 
-                    foreach (var Domicilio in Calles)
+                    foreach (var Calle in Calles)
                     {
                         Options.Add(new Return.Entry._List._Options
                         {
-                            Value = Domicilio
+                            Value = Calle
                         });
                     }
 
@@ -708,18 +708,18 @@ namespace Fraccionamiento.Controllers
                     {
                         // Builds the same list as step 0, with numeric streets first in numeric
                         // order and the rest after them.
-                        List<string> domicilios = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
+                        List<string> callesConsulta = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
-                        var CallesNumericas = domicilios.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                        var CallesAlfanumericas = domicilios.Where(item => !int.TryParse(item, out _)).ToList();
+                        var CallesNumericas = callesConsulta.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                        var CallesAlfanumericas = callesConsulta.Where(item => !int.TryParse(item, out _)).ToList();
 
                         List<string> Calles = CallesNumericas.Concat(CallesAlfanumericas).ToList();
 
-                        foreach (var Domicilio in Calles)
+                        foreach (var Calle in Calles)
                         {
                             Options.Add(new Return.Entry._List._Options
                             {
-                                Value = Domicilio
+                                Value = Calle
                             });
                         }
 
