@@ -121,18 +121,18 @@ namespace Fraccionamiento.Controllers
 
                     // Only houses on the chosen street are listed. The same numeric-first ordering
                     // as for streets is applied, so "3" comes before "12".
-                    var domicilios = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
+                    var casasConsulta = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
-                        var CallesNumericas = domicilios.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                        var CallesAlfanumericas = domicilios.Where(item => !int.TryParse(item, out _)).ToList();
+                        var CasasNumericas = casasConsulta.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                        var CasasAlfanumericas = casasConsulta.Where(item => !int.TryParse(item, out _)).ToList();
 
-                        List<string> Casas = CallesNumericas.Concat(CallesAlfanumericas).ToList();
+                        List<string> Casas = CasasNumericas.Concat(CasasAlfanumericas).ToList();
 
-                        foreach (var Domicilio in Casas)
+                        foreach (var Casa in Casas)
                     {
                         Options.Add(new Return.Entry._List._Options
                         {
-                            Value = Domicilio
+                            Value = Casa
                         });
                     }
 
