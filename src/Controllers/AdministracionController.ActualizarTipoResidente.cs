@@ -189,11 +189,11 @@ namespace Fraccionamiento.Controllers
 
                     await db.SaveChangesAsync();
 
-                    var CasaVariable = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Tipo_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
+                    var CalleVariable = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Tipo_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
 
                     // The request only carries the current answer (the house), so the street comes
                     // from the row saved in step 1. Street and house together pick the address.
-                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == CasaVariable.Text && U.Casa == Variable.Text).FirstOrDefaultAsync();
+                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == CalleVariable.Text && U.Casa == Variable.Text).FirstOrDefaultAsync();
 
                     if (Domicilio == null)
                     {
