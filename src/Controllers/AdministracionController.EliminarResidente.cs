@@ -25,19 +25,19 @@ namespace Fraccionamiento.Controllers
                 #region Status 0
                 if (Body.Status == 0)
                 {
-                    var LIST = await db.T_Domicilios
+                    var Calles = await db.T_Domicilios
                              .Select(u => u.Calle)
                              .Distinct()
                              .OrderBy(u => u)
                              .ToListAsync();
 
 
-                    var numericItems = LIST.Where(item => int.TryParse(item, out _)).ToList();
+                    var numericItems = Calles.Where(item => int.TryParse(item, out _)).ToList();
                     numericItems = numericItems.OrderBy(item => int.Parse(item)).ToList();
 
 
                     // Filtrar elementos no numéricos
-                    var nonNumericItems = LIST.Where(item => !int.TryParse(item, out _)).ToList();
+                    var nonNumericItems = Calles.Where(item => !int.TryParse(item, out _)).ToList();
 
 
                     List<string> MergedList = numericItems.Concat(nonNumericItems).ToList();
@@ -101,19 +101,19 @@ namespace Fraccionamiento.Controllers
 
                     await db.SaveChangesAsync();
 
-                    var LIST2 = await db.T_Domicilios
+                    var Casas = await db.T_Domicilios
                                 .Where(u => u.Calle == Body.Text)
                              .Select(u => u.Casa)
                              .Distinct()
                              .OrderBy(u => u)
                              .ToListAsync();
 
-                    var numericItems2 = LIST2.Where(item => int.TryParse(item, out _)).ToList();
+                    var numericItems2 = Casas.Where(item => int.TryParse(item, out _)).ToList();
                     numericItems2 = numericItems2.OrderBy(item => int.Parse(item)).ToList();
 
 
                     // Filtrar elementos no numéricos
-                    var nonNumericItems2 = LIST2.Where(item => !int.TryParse(item, out _)).ToList();
+                    var nonNumericItems2 = Casas.Where(item => !int.TryParse(item, out _)).ToList();
 
 
                     List<string> MergedList = numericItems2.Concat(nonNumericItems2).ToList();
@@ -444,19 +444,19 @@ namespace Fraccionamiento.Controllers
                 {
                     if (Body.Text == "Si")
                     {
-                        var LIST2 = await db.T_Domicilios
+                        var Calles = await db.T_Domicilios
                              .Select(u => u.Calle)
                              .Distinct()
                              .OrderBy(u => u)
                              .ToListAsync();
 
 
-                        var numericItems2 = LIST2.Where(item => int.TryParse(item, out _)).ToList();
+                        var numericItems2 = Calles.Where(item => int.TryParse(item, out _)).ToList();
                         numericItems2 = numericItems2.OrderBy(item => int.Parse(item)).ToList();
 
 
                         // Filtrar elementos no numéricos
-                        var nonNumericItems2 = LIST2.Where(item => !int.TryParse(item, out _)).ToList();
+                        var nonNumericItems2 = Calles.Where(item => !int.TryParse(item, out _)).ToList();
 
 
                         List<string> MergedList = numericItems2.Concat(nonNumericItems2).ToList();
