@@ -451,15 +451,15 @@ namespace Fraccionamiento.Controllers
                              .ToListAsync();
 
 
-                        var numericItems2 = Calles.Where(item => int.TryParse(item, out _)).ToList();
-                        numericItems2 = numericItems2.OrderBy(item => int.Parse(item)).ToList();
+                        var numericItems = Calles.Where(item => int.TryParse(item, out _)).ToList();
+                        numericItems = numericItems.OrderBy(item => int.Parse(item)).ToList();
 
 
                         // Filtrar elementos no numéricos
-                        var nonNumericItems2 = Calles.Where(item => !int.TryParse(item, out _)).ToList();
+                        var nonNumericItems = Calles.Where(item => !int.TryParse(item, out _)).ToList();
 
 
-                        List<string> MergedList = numericItems2.Concat(nonNumericItems2).ToList();
+                        List<string> MergedList = numericItems.Concat(nonNumericItems).ToList();
 
 
                         foreach (var item in MergedList)
