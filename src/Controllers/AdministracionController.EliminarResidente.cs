@@ -189,9 +189,9 @@ namespace Fraccionamiento.Controllers
                         return Ok(Response_Api);
                     }
 
-                    var ListR = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
+                    var Residentes = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
 
-                    if (ListR.Count == 0)
+                    if (Residentes.Count == 0)
                     {
                         Response_Api.Question = new Return.Entry()
                         {
@@ -231,7 +231,7 @@ namespace Fraccionamiento.Controllers
                     }
 
 
-                    foreach (var item in ListR)
+                    foreach (var item in Residentes)
                     {
                         Options.Add(new Return.Entry._List._Options() { Value = item.Nombre });
                     }
