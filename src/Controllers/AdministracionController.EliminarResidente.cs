@@ -179,7 +179,7 @@ namespace Fraccionamiento.Controllers
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
 
 
-                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle!.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
+                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
                     if (Domicilio == null)
                     {
@@ -292,9 +292,9 @@ namespace Fraccionamiento.Controllers
 
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
 
-                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle!.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
+                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
-                    var ResidenteSelect = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio!.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
+                    var ResidenteSelect = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
                     if (ResidenteSelect == null)
                     {
                         Answers.Add(new Return.Message() { Text = new Return.Message._Text() { Text = "⚠️No se encontro el residente, selecciona el residente" } });
@@ -328,7 +328,7 @@ namespace Fraccionamiento.Controllers
                     {
                         Text = new Return.Message._Text()
                         {
-                            Text = $"Esta seguro de eliminar el residente {System.Net.WebUtility.HtmlEncode(ResidenteSelect!.Nombre)}, que opcion te interesa"
+                            Text = $"Esta seguro de eliminar el residente {System.Net.WebUtility.HtmlEncode(ResidenteSelect.Nombre)}, que opcion te interesa"
                         }
                     });
                     Response_Api.Answers = Answers;
@@ -350,15 +350,15 @@ namespace Fraccionamiento.Controllers
 
                         var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
 
-                        var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle!.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
+                        var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
                         var Residente = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Residente" && u.Name == "Residente" && u.User == Body.Username).FirstOrDefaultAsync();
 
 
-                        var ResidenteSel = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio!.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
+                        var ResidenteSel = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
 
 
-                        db.T_Domicilios_Residentes.Remove(ResidenteSel!);
+                        db.T_Domicilios_Residentes.Remove(ResidenteSel);
 
                         await db.SaveChangesAsync();
 
