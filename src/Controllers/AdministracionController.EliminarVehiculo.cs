@@ -47,11 +47,11 @@ namespace Fraccionamiento.Controllers
                     List<string> CallesLetras = CallesAll.Where(item => !int.TryParse(item, out _)).ToList();
                     List<string> CallesOrdenadas = CallesNumericas.Concat(CallesLetras).ToList();
 
-                    foreach (var arq in CallesOrdenadas)
+                    foreach (var calle in CallesOrdenadas)
                     {
                         Options.Add(new Classes.Return.Entry._List._Options
                         {
-                            Value = arq
+                            Value = calle
                         });
                     }
 
@@ -109,11 +109,11 @@ namespace Fraccionamiento.Controllers
                     List<string> CasasLetras = CasasAll.Where(item => !int.TryParse(item, out _)).ToList();
                     List<string> CasasOrdenadas = CasasNumericas.Concat(CasasLetras).ToList();
 
-                    foreach (var arq in CasasOrdenadas)
+                    foreach (var casa in CasasOrdenadas)
                     {
                         Options.Add(new Classes.Return.Entry._List._Options
                         {
-                            Value = arq
+                            Value = casa
                         });
                     }
 
@@ -208,12 +208,12 @@ namespace Fraccionamiento.Controllers
                     }
                     else
                     {
-                        foreach (var arq in Domicilios_Vehiculos)
+                        foreach (var vehiculo in Domicilios_Vehiculos)
                         {
                             Options.Add(new Classes.Return.Entry._List._Options
                             {
-                                Text = arq.Placas + " " + arq.Tipo + " " + arq.Modelo + " " + arq.Color,
-                                Value = arq.Placas
+                                Text = vehiculo.Placas + " " + vehiculo.Tipo + " " + vehiculo.Modelo + " " + vehiculo.Color,
+                                Value = vehiculo.Placas
                             });
                         }
 
@@ -392,11 +392,11 @@ namespace Fraccionamiento.Controllers
                         List<string> CallesLetras = CallesAll.Where(item => !int.TryParse(item, out _)).ToList();
                         List<string> CallesOrdenadas = CallesNumericas.Concat(CallesLetras).ToList();
 
-                        foreach (var arq in CallesOrdenadas)
+                        foreach (var calle in CallesOrdenadas)
                         {
                             Options.Add(new Classes.Return.Entry._List._Options
                             {
-                                Value = arq
+                                Value = calle
                             });
                         }
 
