@@ -265,8 +265,8 @@ namespace Fraccionamiento.Controllers
                     var Casa = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Vehiculo" && u.Name == "Casa" && u.User == Body.Username).FirstOrDefaultAsync();
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Vehiculo" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
-                    var Domicilios_Vehiculos = await db.T_Domicilios_Vehiculos.Where(u => u.Domicilio_ID == Domicilio.ID && u.Placas == Vehiculo.Text).FirstOrDefaultAsync();
-                    if (Domicilios_Vehiculos == null)
+                    var VehiculoRegistrado = await db.T_Domicilios_Vehiculos.Where(u => u.Domicilio_ID == Domicilio.ID && u.Placas == Vehiculo.Text).FirstOrDefaultAsync();
+                    if (VehiculoRegistrado == null)
                     {
                         Answers.Add(new Classes.Return.Message { Text = new Classes.Return.Message._Text { Text = "⚠️No se encontro el vehiculo, selecciona el vehiculo" } });
                         Response_Api.Answers = Answers;
@@ -295,7 +295,7 @@ namespace Fraccionamiento.Controllers
                     {
                         Text = new Classes.Return.Message._Text
                         {
-                            Text = $"Esta seguro de eliminar el vehiculo {System.Net.WebUtility.HtmlEncode(Domicilios_Vehiculos.Placas)} {System.Net.WebUtility.HtmlEncode(Domicilios_Vehiculos.Tipo)} {System.Net.WebUtility.HtmlEncode(Domicilios_Vehiculos.Modelo)} {System.Net.WebUtility.HtmlEncode(Domicilios_Vehiculos.Color)}?, que opcion te interesa"
+                            Text = $"Esta seguro de eliminar el vehiculo {System.Net.WebUtility.HtmlEncode(VehiculoRegistrado.Placas)} {System.Net.WebUtility.HtmlEncode(VehiculoRegistrado.Tipo)} {System.Net.WebUtility.HtmlEncode(VehiculoRegistrado.Modelo)} {System.Net.WebUtility.HtmlEncode(VehiculoRegistrado.Color)}?, que opcion te interesa"
                         }
                     });
                     Response_Api.Answers = Answers;
@@ -313,9 +313,9 @@ namespace Fraccionamiento.Controllers
                         var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Vehiculo" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                         var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
                         var Vehiculo = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Vehiculo" && u.Name == "Vehiculo" && u.User == Body.Username).FirstOrDefaultAsync();
-                        var Domicilios_Vehiculos = await db.T_Domicilios_Vehiculos.Where(u => u.Domicilio_ID == Domicilio.ID && u.Placas == Vehiculo.Text).FirstOrDefaultAsync();
+                        var VehiculoRegistrado = await db.T_Domicilios_Vehiculos.Where(u => u.Domicilio_ID == Domicilio.ID && u.Placas == Vehiculo.Text).FirstOrDefaultAsync();
 
-                        db.T_Domicilios_Vehiculos.Remove(Domicilios_Vehiculos);
+                        db.T_Domicilios_Vehiculos.Remove(VehiculoRegistrado);
                         await db.SaveChangesAsync();
 
                         Response_Api.Question = new Classes.Return.Entry
