@@ -30,11 +30,11 @@ namespace Fraccionamiento.Controllers
                     List<string> Numeros = Calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     List<string> Letras = Calles.Where(item => !int.TryParse(item, out _)).ToList();
                     List<string> Ordenadas = Numeros.Concat(Letras).ToList();
-                    foreach (string arq in Ordenadas)
+                    foreach (string calle in Ordenadas)
                     {
                         Options.Add(new Return.Entry._List._Options()
                         {
-                            Value = arq
+                            Value = calle
                         });
                     }
 
@@ -196,11 +196,11 @@ namespace Fraccionamiento.Controllers
                         List<string> Numeros = Calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         List<string> Letras = Calles.Where(item => !int.TryParse(item, out _)).ToList();
                         List<string> Ordenadas = Numeros.Concat(Letras).ToList();
-                        foreach (string arq in Ordenadas)
+                        foreach (string calle in Ordenadas)
                         {
                             Options.Add(new Return.Entry._List._Options()
                             {
-                                Value = arq
+                                Value = calle
                             });
                         }
 
