@@ -115,7 +115,7 @@ namespace Fraccionamiento.Controllers
                 {
                     T_Variables Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Asignar_Representante" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                     //se valida si el usuario ya existe asignado a la calle
-                    T_Representantes ? Existente = await db.T_Representantes.Where(u => u.Calle == Calle.Text && u.Usuario == Body.Text).FirstOrDefaultAsync();
+                    T_Representantes Existente = await db.T_Representantes.Where(u => u.Calle == Calle.Text && u.Usuario == Body.Text).FirstOrDefaultAsync();
                     if (Existente != null)
                     {
                         //Se generan los usuario existentes
