@@ -24,9 +24,9 @@ namespace Fraccionamiento.Controllers
       {
         if (Body.Status == 0)
         {
-          var info = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
-          var numberItems = info.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-          var nonNumberItems = info.Where(item => !int.TryParse(item, out _)).ToList();
+          var calles = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
+          var numberItems = calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+          var nonNumberItems = calles.Where(item => !int.TryParse(item, out _)).ToList();
           var sortedItems = numberItems.Concat(nonNumberItems).ToList();
 
           foreach (var arq in sortedItems)
@@ -218,9 +218,9 @@ namespace Fraccionamiento.Controllers
         {
           if (Body.Text == "Si")
           {
-            var info = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
-            var numberItems = info.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-            var nonNumberItems = info.Where(item => !int.TryParse(item, out _)).ToList();
+            var calles = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
+            var numberItems = calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+            var nonNumberItems = calles.Where(item => !int.TryParse(item, out _)).ToList();
             var sortedItems = numberItems.Concat(nonNumberItems).ToList();
 
             foreach (var arq in sortedItems)
