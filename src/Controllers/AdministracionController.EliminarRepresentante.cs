@@ -29,11 +29,11 @@ namespace Fraccionamiento.Controllers
           var nonNumberItems = calles.Where(item => !int.TryParse(item, out _)).ToList();
           var sortedItems = numberItems.Concat(nonNumberItems).ToList();
 
-          foreach (var arq in sortedItems)
+          foreach (var calle in sortedItems)
           {
             Options.Add(new Return.Entry._List._Options()
             {
-              Value = arq
+              Value = calle
             });
           }
 
@@ -223,11 +223,11 @@ namespace Fraccionamiento.Controllers
             var nonNumberItems = calles.Where(item => !int.TryParse(item, out _)).ToList();
             var sortedItems = numberItems.Concat(nonNumberItems).ToList();
 
-            foreach (var arq in sortedItems)
+            foreach (var calle in sortedItems)
             {
               Options.Add(new Return.Entry._List._Options()
               {
-                Value = arq
+                Value = calle
               });
             }
             Response_Api.Question = new Return.Entry()
