@@ -75,12 +75,12 @@ namespace Fraccionamiento.Controllers
 
           await db.SaveChangesAsync();
 
-          var representanteCalle = await db.T_Representantes.Where(u => u.Calle == Body.Text).ToListAsync();
-          foreach (var u in representanteCalle)
+          var representantes = await db.T_Representantes.Where(u => u.Calle == Body.Text).ToListAsync();
+          foreach (var representante in representantes)
           {
             Options.Add(new Return.Entry._List._Options()
             {
-              Value = u.Usuario
+              Value = representante.Usuario
             });
           }
 
