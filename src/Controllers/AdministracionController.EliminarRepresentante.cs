@@ -161,10 +161,10 @@ namespace Fraccionamiento.Controllers
           if (Body.Text == "Si")
           {
             var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Representante" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
-            var Representante = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Representante" && u.Name == "Representante" && u.User == Body.Username).FirstOrDefaultAsync();
-            var T_Representante = await db.T_Representantes.Where(u => u.Calle == Calle.Text && u.Usuario == Representante.Text).FirstOrDefaultAsync();
+            var RepresentanteVariable = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Representante" && u.Name == "Representante" && u.User == Body.Username).FirstOrDefaultAsync();
+            var Representante = await db.T_Representantes.Where(u => u.Calle == Calle.Text && u.Usuario == RepresentanteVariable.Text).FirstOrDefaultAsync();
 
-            db.T_Representantes.Remove(T_Representante);
+            db.T_Representantes.Remove(Representante);
             await db.SaveChangesAsync();
 
             Response_Api.Question = new Return.Entry()
