@@ -27,9 +27,9 @@ namespace Fraccionamiento.Controllers{
                     var elementosNumericos = ListaCalles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var elementosNoNumericos = ListaCalles.Where(item => !int.TryParse(item, out _)).ToList();
                     var ListaOrdenada = elementosNumericos.Concat(elementosNoNumericos).ToList();
-                    foreach(var Arq in ListaOrdenada){
+                    foreach(var calle in ListaOrdenada){
                         Options.Add(new Return.Entry._List._Options {
-                            Value = Arq
+                            Value = calle
                         });
                     }
                     Response_Api.Question = new Return.Entry(){
@@ -69,9 +69,9 @@ namespace Fraccionamiento.Controllers{
                     var elementosNumericosC = ListaCasas.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var elementosNoNumericosC = ListaCasas.Where(item => !int.TryParse(item, out _)).ToList();
                     var ListaOrdenadaC = elementosNumericosC.Concat(elementosNoNumericosC).ToList();
-                    foreach(var Arq in ListaOrdenadaC){
+                    foreach(var casa in ListaOrdenadaC){
                         Options.Add(new Return.Entry._List._Options {
-                            Value = Arq
+                            Value = casa
                         });
                     }
                     Response_Api.Question = new Return.Entry(){
@@ -210,9 +210,9 @@ namespace Fraccionamiento.Controllers{
                         var elementosNumericos = ListaCalles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         var elementosNoNumericos = ListaCalles.Where(item => !int.TryParse(item, out _)).ToList();
                         var ListaOrdenada = elementosNumericos.Concat(elementosNoNumericos).ToList();
-                        foreach(var Arq in ListaOrdenada){
+                        foreach(var calle in ListaOrdenada){
                             Options.Add(new Return.Entry._List._Options {
-                                Value = Arq
+                                Value = calle
                             });
                         }
                         Response_Api.Question = new Return.Entry(){
