@@ -175,8 +175,7 @@ namespace Fraccionamiento.Controllers{
                         PermisosTemporalesNombres = "🎫 Permisos temporales<br>"+PermisosTemporalesNombres+"<br><br>";
                     }
 
-                    string Respuesta = "";
-                    Respuesta = Respuesta+"🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: "+WebUtility.HtmlEncode(Domicilio.Calle)+"<br>🏡 Casa: "+WebUtility.HtmlEncode(Domicilio.Casa)+"<br><br>🛌 Residentes<br>"+ResidentesNombres+"<br>🚙 Vehiculos<br>"+VehiculosNombres+"<br>"+PermisosNombres+""+PermisosTemporalesNombres+"🧰 Mantenimiento: "+Morosidad+"<br><br>Te gustaria consultar otro domicilio?";
+                    string Respuesta = "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: "+WebUtility.HtmlEncode(Domicilio.Calle)+"<br>🏡 Casa: "+WebUtility.HtmlEncode(Domicilio.Casa)+"<br><br>🛌 Residentes<br>"+ResidentesNombres+"<br>🚙 Vehiculos<br>"+VehiculosNombres+"<br>"+PermisosNombres+""+PermisosTemporalesNombres+"🧰 Mantenimiento: "+Morosidad+"<br><br>Te gustaria consultar otro domicilio?";
 
 
 
