@@ -27,14 +27,14 @@ namespace Fraccionamiento.Controllers
                 if (Body.Status == 0)
                 {
                     //Obtenemos todas las calles
-                    List<string> List = await db.T_Domicilios
+                    List<string> Calles = await db.T_Domicilios
                         .Select(u => u.Calle)
                         .Distinct()
                         .OrderBy(u => u)
                         .ToListAsync();
 
-                    List<string> valoresEnteros = List.Where(item => int.TryParse(item, out _)).ToList();
-                    List<string> valoresCadenas = List.Where(item => !int.TryParse(item, out _)).ToList();
+                    List<string> valoresEnteros = Calles.Where(item => int.TryParse(item, out _)).ToList();
+                    List<string> valoresCadenas = Calles.Where(item => !int.TryParse(item, out _)).ToList();
 
                     valoresEnteros = valoresEnteros.OrderBy(item => int.Parse(item)).ToList();
 
@@ -103,10 +103,10 @@ namespace Fraccionamiento.Controllers
                     await db.SaveChangesAsync();
 
                     //Obtenemos todas las casas
-                    List<string> List = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
+                    List<string> Casas = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
-                    List<string> valoresEnteros = List.Where(item => int.TryParse(item, out _)).ToList();
-                    List<string> valoresCadenas = List.Where(item => !int.TryParse(item, out _)).ToList();
+                    List<string> valoresEnteros = Casas.Where(item => int.TryParse(item, out _)).ToList();
+                    List<string> valoresCadenas = Casas.Where(item => !int.TryParse(item, out _)).ToList();
 
                     valoresEnteros = valoresEnteros.OrderBy(item => int.Parse(item)).ToList();
 
@@ -493,16 +493,16 @@ namespace Fraccionamiento.Controllers
                 }
                 else if (Body.Status == 5)
                 {
-                    var Residente = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Residente" && u.User == Body.Username).FirstOrDefaultAsync();
+                    var ResidenteVariable = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Residente" && u.User == Body.Username).FirstOrDefaultAsync();
                     var Casa = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Casa" && u.User == Body.Username).FirstOrDefaultAsync();
 
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
 
                     var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
-                    var Resid = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
+                    var Residente = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == ResidenteVariable.Text).FirstOrDefaultAsync();
 
-                    Resid.Celular = Body.Text;
+                    Residente.Celular = Body.Text;
 
                     await db.SaveChangesAsync();
 
@@ -554,11 +554,11 @@ namespace Fraccionamiento.Controllers
 
                         var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
-                        var Residente = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Residente" && u.User == Body.Username).FirstOrDefaultAsync();
+                        var ResidenteVariable = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Celular_Residente" && u.Name == "Residente" && u.User == Body.Username).FirstOrDefaultAsync();
 
-                        var Resid = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
+                        var Residente = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == ResidenteVariable.Text).FirstOrDefaultAsync();
 
-                        Resid.Celular = null;
+                        Residente.Celular = null;
 
                         await db.SaveChangesAsync();
 
@@ -646,14 +646,14 @@ namespace Fraccionamiento.Controllers
                     if (Body.Text == "Si")
                     {
                         //Obtenemos todas las calles
-                        List<string> List = await db.T_Domicilios
+                        List<string> Calles = await db.T_Domicilios
                             .Select(u => u.Calle)
                             .Distinct()
                             .OrderBy(u => u)
                             .ToListAsync();
 
-                        List<string> valoresEnteros = List.Where(item => int.TryParse(item, out _)).ToList();
-                        List<string> valoresCadenas = List.Where(item => !int.TryParse(item, out _)).ToList();
+                        List<string> valoresEnteros = Calles.Where(item => int.TryParse(item, out _)).ToList();
+                        List<string> valoresCadenas = Calles.Where(item => !int.TryParse(item, out _)).ToList();
 
                         valoresEnteros = valoresEnteros.OrderBy(item => int.Parse(item)).ToList();
 

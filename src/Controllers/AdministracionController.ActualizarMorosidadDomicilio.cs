@@ -30,11 +30,11 @@ public partial class AdministracionController : ControllerBase
 
                 List<string> CallesOrdenadas = CallesNumericas.Concat(CallesNoNumericas).ToList();
 
-                foreach (var call in CallesOrdenadas)
+                foreach (var calle in CallesOrdenadas)
                 {
                     Options.Add(new Return.Entry._List._Options()
                     {
-                        Value = call
+                        Value = calle
                     });
                 }
                 
@@ -85,10 +85,10 @@ public partial class AdministracionController : ControllerBase
                
                 await db.SaveChangesAsync();
                 
-                var domicilios = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
+                var casas = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
-                var casasNumericas = domicilios.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                var casasNoNumericas = domicilios.Where(item => !int.TryParse(item, out _)).ToList();
+                var casasNumericas = casas.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                var casasNoNumericas = casas.Where(item => !int.TryParse(item, out _)).ToList();
 
                 List<string> casasOrdenadas = casasNumericas.Concat(casasNoNumericas).ToList();
 
@@ -159,7 +159,7 @@ public partial class AdministracionController : ControllerBase
                     return Ok(Response_Api);
                 }
 
-                String Status = Domicilio.Morosidad switch
+                String EstatusActual = Domicilio.Morosidad switch
                 {
                     0 => "✅ Al corriente",
                     1 => "❌ Moroso",
@@ -190,7 +190,7 @@ public partial class AdministracionController : ControllerBase
                 {
                     Text = new Return.Message._Text()
                     {
-                        Text = "Actualmente tiene este estatus " + Status + ", Selecciona el nuevo estatus"
+                        Text = "Actualmente tiene este estatus " + EstatusActual + ", Selecciona el nuevo estatus"
                     }
                 });
                 Response_Api.Answers = Answers;
@@ -265,11 +265,11 @@ public partial class AdministracionController : ControllerBase
 
                     List<string> CallesOrdenadas = CallesNumericas.Concat(CallesNoNumericas).ToList();
                     
-                    foreach (var call in CallesOrdenadas)
+                    foreach (var calle in CallesOrdenadas)
                     {
                         Options.Add(new Return.Entry._List._Options()
                         {
-                            Value = call
+                            Value = calle
                         });
                     }
                 

@@ -80,9 +80,9 @@ namespace Fraccionamiento.Controllers
                         Save_Calle.Text = Body.Text;
                     }
                     await db.SaveChangesAsync();
-                    List<string> Calles_Options = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
-                    List<string> Current_Numbers = Calles_Options.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    List<string> Non_Numeric = Calles_Options.Where(item => !int.TryParse(item, out _)).ToList();
+                    List<string> Casas_Options = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
+                    List<string> Current_Numbers = Casas_Options.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    List<string> Non_Numeric = Casas_Options.Where(item => !int.TryParse(item, out _)).ToList();
                     List<string> Current_List = Current_Numbers.Concat(Non_Numeric).ToList();
                     foreach (string item in Current_List)
                     {
@@ -130,9 +130,9 @@ namespace Fraccionamiento.Controllers
                     }
                     await db.SaveChangesAsync();
 
-                    var Take_Domicilio = await db.T_Variables.Where(u => u.Flow == "Actualizar_Nombre_Residente" && u.Chat == Body.Chatusername && u.User == Body.Username && u.Name == "Calle").FirstOrDefaultAsync();
-                    var Casa = await db.T_Domicilios.Where(U => U.Calle == Take_Domicilio.Text && U.Casa == Save_Casa.Text).FirstOrDefaultAsync();
-                    if (Casa == null)
+                    var Save_Calle = await db.T_Variables.Where(u => u.Flow == "Actualizar_Nombre_Residente" && u.Chat == Body.Chatusername && u.User == Body.Username && u.Name == "Calle").FirstOrDefaultAsync();
+                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Save_Calle.Text && U.Casa == Save_Casa.Text).FirstOrDefaultAsync();
+                    if (Domicilio == null)
                     {
                         Answers.Add(new Return.Message { Text = new Return.Message._Text { Text = "⚠️No se encontro el domicilio, selecciona el domicilio" } });
                         Response_Api.Answers = Answers;
@@ -141,7 +141,7 @@ namespace Fraccionamiento.Controllers
                     }
                     
                    // This validation is in case a residents don't be assigned, otherwise the user don't be can continue.
-                    var Current_Residents = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Casa.ID).ToListAsync();
+                    var Current_Residents = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
                     if (Current_Residents.Count == 0)
                     {
                         Response_Api.Question = new Entry

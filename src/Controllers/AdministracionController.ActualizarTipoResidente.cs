@@ -36,21 +36,21 @@ namespace Fraccionamiento.Controllers
 
             if (Body.Status == 0)
             {
-                    List<string> domicilios = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
+                    List<string> callesConsulta = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
                     // Street names that parse as integers are sorted by number rather than as
                     // text. For example, ["10", "2", "B"] becomes "2", "10", "B". Non-numeric
                     // names follow after them, in the order the query returned them.
-                    var CallesNumericas = domicilios.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                    var CallesAlfanumericas = domicilios.Where(item => !int.TryParse(item, out _)).ToList();
+                    var CallesNumericas = callesConsulta.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                    var CallesAlfanumericas = callesConsulta.Where(item => !int.TryParse(item, out _)).ToList();
 
                         List<string> Calles = CallesNumericas.Concat(CallesAlfanumericas).ToList();
 
-                    foreach (var Domicilio in Calles)
+                    foreach (var Calle in Calles)
                     {
                         Options.Add(new Return.Entry._List._Options
                         {
-                            Value = Domicilio
+                            Value = Calle
                         });
                     }
 
@@ -121,18 +121,18 @@ namespace Fraccionamiento.Controllers
 
                     // Only houses on the chosen street are listed. The same numeric-first ordering
                     // as for streets is applied, so "3" comes before "12".
-                    var domicilios = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
+                    var casasConsulta = await db.T_Domicilios.Where(u => u.Calle == Body.Text).Select(u => u.Casa).Distinct().OrderBy(u => u).ToListAsync();
 
-                        var CallesNumericas = domicilios.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                        var CallesAlfanumericas = domicilios.Where(item => !int.TryParse(item, out _)).ToList();
+                        var CasasNumericas = casasConsulta.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                        var CasasAlfanumericas = casasConsulta.Where(item => !int.TryParse(item, out _)).ToList();
 
-                        List<string> Casas = CallesNumericas.Concat(CallesAlfanumericas).ToList();
+                        List<string> Casas = CasasNumericas.Concat(CasasAlfanumericas).ToList();
 
-                        foreach (var Domicilio in Casas)
+                        foreach (var Casa in Casas)
                     {
                         Options.Add(new Return.Entry._List._Options
                         {
-                            Value = Domicilio
+                            Value = Casa
                         });
                     }
 
@@ -189,11 +189,11 @@ namespace Fraccionamiento.Controllers
 
                     await db.SaveChangesAsync();
 
-                    var CasaVariable = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Tipo_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
+                    var CalleVariable = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Actualizar_Tipo_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
 
                     // The request only carries the current answer (the house), so the street comes
                     // from the row saved in step 1. Street and house together pick the address.
-                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == CasaVariable.Text && U.Casa == Variable.Text).FirstOrDefaultAsync();
+                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == CalleVariable.Text && U.Casa == Variable.Text).FirstOrDefaultAsync();
 
                     if (Domicilio == null)
                     {
@@ -708,18 +708,18 @@ namespace Fraccionamiento.Controllers
                     {
                         // Builds the same list as step 0, with numeric streets first in numeric
                         // order and the rest after them.
-                        List<string> domicilios = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
+                        List<string> callesConsulta = await db.T_Domicilios.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
 
-                        var CallesNumericas = domicilios.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-                        var CallesAlfanumericas = domicilios.Where(item => !int.TryParse(item, out _)).ToList();
+                        var CallesNumericas = callesConsulta.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+                        var CallesAlfanumericas = callesConsulta.Where(item => !int.TryParse(item, out _)).ToList();
 
                         List<string> Calles = CallesNumericas.Concat(CallesAlfanumericas).ToList();
 
-                        foreach (var Domicilio in Calles)
+                        foreach (var Calle in Calles)
                         {
                             Options.Add(new Return.Entry._List._Options
                             {
-                                Value = Domicilio
+                                Value = Calle
                             });
                         }
 

@@ -30,11 +30,11 @@ namespace Fraccionamiento.Controllers
                     List<string> Numeros = Calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     List<string> Letras = Calles.Where(item => !int.TryParse(item, out _)).ToList();
                     List<string> Ordenadas = Numeros.Concat(Letras).ToList();
-                    foreach (string arq in Ordenadas)
+                    foreach (string calle in Ordenadas)
                     {
                         Options.Add(new Return.Entry._List._Options()
                         {
-                            Value = arq
+                            Value = calle
                         });
                     }
 
@@ -115,7 +115,7 @@ namespace Fraccionamiento.Controllers
                 {
                     T_Variables Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Asignar_Representante" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
                     //se valida si el usuario ya existe asignado a la calle
-                    T_Representantes ? Existente = await db.T_Representantes.Where(u => u.Calle == Calle.Text && u.Usuario == Body.Text).FirstOrDefaultAsync();
+                    T_Representantes Existente = await db.T_Representantes.Where(u => u.Calle == Calle.Text && u.Usuario == Body.Text).FirstOrDefaultAsync();
                     if (Existente != null)
                     {
                         //Se generan los usuario existentes
@@ -196,11 +196,11 @@ namespace Fraccionamiento.Controllers
                         List<string> Numeros = Calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         List<string> Letras = Calles.Where(item => !int.TryParse(item, out _)).ToList();
                         List<string> Ordenadas = Numeros.Concat(Letras).ToList();
-                        foreach (string arq in Ordenadas)
+                        foreach (string calle in Ordenadas)
                         {
                             Options.Add(new Return.Entry._List._Options()
                             {
-                                Value = arq
+                                Value = calle
                             });
                         }
 

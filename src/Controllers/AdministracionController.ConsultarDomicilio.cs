@@ -27,9 +27,9 @@ namespace Fraccionamiento.Controllers{
                     var elementosNumericos = ListaCalles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var elementosNoNumericos = ListaCalles.Where(item => !int.TryParse(item, out _)).ToList();
                     var ListaOrdenada = elementosNumericos.Concat(elementosNoNumericos).ToList();
-                    foreach(var Arq in ListaOrdenada){
+                    foreach(var calle in ListaOrdenada){
                         Options.Add(new Return.Entry._List._Options {
-                            Value = Arq
+                            Value = calle
                         });
                     }
                     Response_Api.Question = new Return.Entry(){
@@ -69,9 +69,9 @@ namespace Fraccionamiento.Controllers{
                     var elementosNumericosC = ListaCasas.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                     var elementosNoNumericosC = ListaCasas.Where(item => !int.TryParse(item, out _)).ToList();
                     var ListaOrdenadaC = elementosNumericosC.Concat(elementosNoNumericosC).ToList();
-                    foreach(var Arq in ListaOrdenadaC){
+                    foreach(var casa in ListaOrdenadaC){
                         Options.Add(new Return.Entry._List._Options {
-                            Value = Arq
+                            Value = casa
                         });
                     }
                     Response_Api.Question = new Return.Entry(){
@@ -175,8 +175,7 @@ namespace Fraccionamiento.Controllers{
                         PermisosTemporalesNombres = "🎫 Permisos temporales<br>"+PermisosTemporalesNombres+"<br><br>";
                     }
 
-                    string Respuesta = "";
-                    Respuesta = Respuesta+"🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: "+WebUtility.HtmlEncode(Domicilio.Calle)+"<br>🏡 Casa: "+WebUtility.HtmlEncode(Domicilio.Casa)+"<br><br>🛌 Residentes<br>"+ResidentesNombres+"<br>🚙 Vehiculos<br>"+VehiculosNombres+"<br>"+PermisosNombres+""+PermisosTemporalesNombres+"🧰 Mantenimiento: "+Morosidad+"<br><br>Te gustaria consultar otro domicilio?";
+                    string Respuesta = "🏠 Informacion del domicilio<br><br>📍 Ubicacion<br>🛣 Calle: "+WebUtility.HtmlEncode(Domicilio.Calle)+"<br>🏡 Casa: "+WebUtility.HtmlEncode(Domicilio.Casa)+"<br><br>🛌 Residentes<br>"+ResidentesNombres+"<br>🚙 Vehiculos<br>"+VehiculosNombres+"<br>"+PermisosNombres+""+PermisosTemporalesNombres+"🧰 Mantenimiento: "+Morosidad+"<br><br>Te gustaria consultar otro domicilio?";
 
 
 
@@ -210,9 +209,9 @@ namespace Fraccionamiento.Controllers{
                         var elementosNumericos = ListaCalles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
                         var elementosNoNumericos = ListaCalles.Where(item => !int.TryParse(item, out _)).ToList();
                         var ListaOrdenada = elementosNumericos.Concat(elementosNoNumericos).ToList();
-                        foreach(var Arq in ListaOrdenada){
+                        foreach(var calle in ListaOrdenada){
                             Options.Add(new Return.Entry._List._Options {
-                                Value = Arq
+                                Value = calle
                             });
                         }
                         Response_Api.Question = new Return.Entry(){

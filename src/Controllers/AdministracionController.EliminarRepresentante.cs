@@ -24,16 +24,16 @@ namespace Fraccionamiento.Controllers
       {
         if (Body.Status == 0)
         {
-          var info = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
-          var numberItems = info.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-          var nonNumberItems = info.Where(item => !int.TryParse(item, out _)).ToList();
+          var calles = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
+          var numberItems = calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+          var nonNumberItems = calles.Where(item => !int.TryParse(item, out _)).ToList();
           var sortedItems = numberItems.Concat(nonNumberItems).ToList();
 
-          foreach (var arq in sortedItems)
+          foreach (var calle in sortedItems)
           {
             Options.Add(new Return.Entry._List._Options()
             {
-              Value = arq
+              Value = calle
             });
           }
 
@@ -75,12 +75,12 @@ namespace Fraccionamiento.Controllers
 
           await db.SaveChangesAsync();
 
-          var representanteCalle = await db.T_Representantes.Where(u => u.Calle == Body.Text).ToListAsync();
-          foreach (var u in representanteCalle)
+          var representantes = await db.T_Representantes.Where(u => u.Calle == Body.Text).ToListAsync();
+          foreach (var representante in representantes)
           {
             Options.Add(new Return.Entry._List._Options()
             {
-              Value = u.Usuario
+              Value = representante.Usuario
             });
           }
 
@@ -161,10 +161,10 @@ namespace Fraccionamiento.Controllers
           if (Body.Text == "Si")
           {
             var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Representante" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
-            var Representante = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Representante" && u.Name == "Representante" && u.User == Body.Username).FirstOrDefaultAsync();
-            var T_Representante = await db.T_Representantes.Where(u => u.Calle == Calle.Text && u.Usuario == Representante.Text).FirstOrDefaultAsync();
+            var RepresentanteVariable = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Representante" && u.Name == "Representante" && u.User == Body.Username).FirstOrDefaultAsync();
+            var Representante = await db.T_Representantes.Where(u => u.Calle == Calle.Text && u.Usuario == RepresentanteVariable.Text).FirstOrDefaultAsync();
 
-            db.T_Representantes.Remove(T_Representante);
+            db.T_Representantes.Remove(Representante);
             await db.SaveChangesAsync();
 
             Response_Api.Question = new Return.Entry()
@@ -218,16 +218,16 @@ namespace Fraccionamiento.Controllers
         {
           if (Body.Text == "Si")
           {
-            var info = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
-            var numberItems = info.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
-            var nonNumberItems = info.Where(item => !int.TryParse(item, out _)).ToList();
+            var calles = await db.T_Representantes.Select(u => u.Calle).Distinct().OrderBy(u => u).ToListAsync();
+            var numberItems = calles.Where(item => int.TryParse(item, out _)).OrderBy(item => int.Parse(item)).ToList();
+            var nonNumberItems = calles.Where(item => !int.TryParse(item, out _)).ToList();
             var sortedItems = numberItems.Concat(nonNumberItems).ToList();
 
-            foreach (var arq in sortedItems)
+            foreach (var calle in sortedItems)
             {
               Options.Add(new Return.Entry._List._Options()
               {
-                Value = arq
+                Value = calle
               });
             }
             Response_Api.Question = new Return.Entry()

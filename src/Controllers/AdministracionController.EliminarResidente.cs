@@ -25,19 +25,19 @@ namespace Fraccionamiento.Controllers
                 #region Status 0
                 if (Body.Status == 0)
                 {
-                    var LIST = await db.T_Domicilios
+                    var Calles = await db.T_Domicilios
                              .Select(u => u.Calle)
                              .Distinct()
                              .OrderBy(u => u)
                              .ToListAsync();
 
 
-                    var numericItems = LIST.Where(item => int.TryParse(item, out _)).ToList();
+                    var numericItems = Calles.Where(item => int.TryParse(item, out _)).ToList();
                     numericItems = numericItems.OrderBy(item => int.Parse(item)).ToList();
 
 
                     // Filtrar elementos no numéricos
-                    var nonNumericItems = LIST.Where(item => !int.TryParse(item, out _)).ToList();
+                    var nonNumericItems = Calles.Where(item => !int.TryParse(item, out _)).ToList();
 
 
                     List<string> MergedList = numericItems.Concat(nonNumericItems).ToList();
@@ -101,19 +101,19 @@ namespace Fraccionamiento.Controllers
 
                     await db.SaveChangesAsync();
 
-                    var LIST2 = await db.T_Domicilios
+                    var Casas = await db.T_Domicilios
                                 .Where(u => u.Calle == Body.Text)
                              .Select(u => u.Casa)
                              .Distinct()
                              .OrderBy(u => u)
                              .ToListAsync();
 
-                    var numericItems2 = LIST2.Where(item => int.TryParse(item, out _)).ToList();
+                    var numericItems2 = Casas.Where(item => int.TryParse(item, out _)).ToList();
                     numericItems2 = numericItems2.OrderBy(item => int.Parse(item)).ToList();
 
 
                     // Filtrar elementos no numéricos
-                    var nonNumericItems2 = LIST2.Where(item => !int.TryParse(item, out _)).ToList();
+                    var nonNumericItems2 = Casas.Where(item => !int.TryParse(item, out _)).ToList();
 
 
                     List<string> MergedList = numericItems2.Concat(nonNumericItems2).ToList();
@@ -179,7 +179,7 @@ namespace Fraccionamiento.Controllers
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
 
 
-                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle!.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
+                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
                     if (Domicilio == null)
                     {
@@ -189,9 +189,9 @@ namespace Fraccionamiento.Controllers
                         return Ok(Response_Api);
                     }
 
-                    var ListR = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
+                    var Residentes = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID).ToListAsync();
 
-                    if (ListR.Count == 0)
+                    if (Residentes.Count == 0)
                     {
                         Response_Api.Question = new Return.Entry()
                         {
@@ -231,7 +231,7 @@ namespace Fraccionamiento.Controllers
                     }
 
 
-                    foreach (var item in ListR)
+                    foreach (var item in Residentes)
                     {
                         Options.Add(new Return.Entry._List._Options() { Value = item.Nombre });
                     }
@@ -292,9 +292,9 @@ namespace Fraccionamiento.Controllers
 
                     var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
 
-                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle!.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
+                    var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
-                    var ResidenteSelect = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio!.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
+                    var ResidenteSelect = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
                     if (ResidenteSelect == null)
                     {
                         Answers.Add(new Return.Message() { Text = new Return.Message._Text() { Text = "⚠️No se encontro el residente, selecciona el residente" } });
@@ -328,7 +328,7 @@ namespace Fraccionamiento.Controllers
                     {
                         Text = new Return.Message._Text()
                         {
-                            Text = $"Esta seguro de eliminar el residente {System.Net.WebUtility.HtmlEncode(ResidenteSelect!.Nombre)}, que opcion te interesa"
+                            Text = $"Esta seguro de eliminar el residente {System.Net.WebUtility.HtmlEncode(ResidenteSelect.Nombre)}, que opcion te interesa"
                         }
                     });
                     Response_Api.Answers = Answers;
@@ -350,15 +350,15 @@ namespace Fraccionamiento.Controllers
 
                         var Calle = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Residente" && u.Name == "Calle" && u.User == Body.Username).FirstOrDefaultAsync();
 
-                        var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle!.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
+                        var Domicilio = await db.T_Domicilios.Where(U => U.Calle == Calle.Text && U.Casa == Casa.Text).FirstOrDefaultAsync();
 
                         var Residente = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Eliminar_Residente" && u.Name == "Residente" && u.User == Body.Username).FirstOrDefaultAsync();
 
 
-                        var ResidenteSel = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio!.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
+                        var ResidenteSel = await db.T_Domicilios_Residentes.Where(u => u.Domicilio_ID == Domicilio.ID && u.Nombre == Residente.Text).FirstOrDefaultAsync();
 
 
-                        db.T_Domicilios_Residentes.Remove(ResidenteSel!);
+                        db.T_Domicilios_Residentes.Remove(ResidenteSel);
 
                         await db.SaveChangesAsync();
 
@@ -444,22 +444,22 @@ namespace Fraccionamiento.Controllers
                 {
                     if (Body.Text == "Si")
                     {
-                        var LIST2 = await db.T_Domicilios
+                        var Calles = await db.T_Domicilios
                              .Select(u => u.Calle)
                              .Distinct()
                              .OrderBy(u => u)
                              .ToListAsync();
 
 
-                        var numericItems2 = LIST2.Where(item => int.TryParse(item, out _)).ToList();
-                        numericItems2 = numericItems2.OrderBy(item => int.Parse(item)).ToList();
+                        var numericItems = Calles.Where(item => int.TryParse(item, out _)).ToList();
+                        numericItems = numericItems.OrderBy(item => int.Parse(item)).ToList();
 
 
                         // Filtrar elementos no numéricos
-                        var nonNumericItems2 = LIST2.Where(item => !int.TryParse(item, out _)).ToList();
+                        var nonNumericItems = Calles.Where(item => !int.TryParse(item, out _)).ToList();
 
 
-                        List<string> MergedList = numericItems2.Concat(nonNumericItems2).ToList();
+                        List<string> MergedList = numericItems.Concat(nonNumericItems).ToList();
 
 
                         foreach (var item in MergedList)
