@@ -108,15 +108,15 @@ namespace Fraccionamiento.Controllers
                              .OrderBy(u => u)
                              .ToListAsync();
 
-                    var numericItems2 = Casas.Where(item => int.TryParse(item, out _)).ToList();
-                    numericItems2 = numericItems2.OrderBy(item => int.Parse(item)).ToList();
+                    var numericItems = Casas.Where(item => int.TryParse(item, out _)).ToList();
+                    numericItems = numericItems.OrderBy(item => int.Parse(item)).ToList();
 
 
                     // Filtrar elementos no numéricos
-                    var nonNumericItems2 = Casas.Where(item => !int.TryParse(item, out _)).ToList();
+                    var nonNumericItems = Casas.Where(item => !int.TryParse(item, out _)).ToList();
 
 
-                    List<string> MergedList = numericItems2.Concat(nonNumericItems2).ToList();
+                    List<string> MergedList = numericItems.Concat(nonNumericItems).ToList();
 
 
                     foreach (var item in MergedList)
